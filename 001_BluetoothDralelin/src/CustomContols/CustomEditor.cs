@@ -1,0 +1,14 @@
+using Xamarin.Forms;
+
+namespace Bluetooth.Dralelin.CustomContols
+{
+    /// <summary>
+    /// The empty subclass gives platform renderers a distinct type to target.
+    /// </summary>
+    public class CustomEditor : Editor
+    {
+        public CustomEditor()
+        {
+        }
+    }
+}
