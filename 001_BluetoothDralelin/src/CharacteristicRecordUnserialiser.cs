@@ -3,7 +3,6 @@ namespace Bluetooth.Dralelin
     using System;
     using System.Linq;
     using System.Text;
-    using ZalriRen.Tools;
 
     /// <summary>
     /// Parses characteristic payloads into a ReaderCharacteristicData; each method returns false

@@ -1,7 +1,6 @@
 namespace Bluetooth.Dralelin
 {
     using System;
-    using ZalriRen.Tools;
 
     /// <summary>
     /// Pairs the serials read from an advertisement with the BLE device they came from.

@@ -2,8 +2,6 @@ namespace Bluetooth.Dralelin
 {
     using System;
     using System.Text;
-    using ZalriRen.Tools;
-    using ZalriRen;
     using System.Linq;
 
     using Plugin.BLE.Abstractions;
