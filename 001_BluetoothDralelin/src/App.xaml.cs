@@ -1,7 +1,6 @@
 using Acr.UserDialogs;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Bluetooth.Dralelin.Services;
 using System.Linq;
 using System.Collections.Generic;
 using System.Globalization;

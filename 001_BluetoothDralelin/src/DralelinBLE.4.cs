@@ -1,6 +1,4 @@
-using Plugin.BLE.Abstractions.Extensions;
 using Plugin.BLE.Abstractions.Contracts;
-using Plugin.BLE.Abstractions.Exceptions;
 using System.Threading.Tasks;
 using System.Linq;
 using System;
@@ -22,7 +20,7 @@ namespace Bluetooth.Dralelin
 {
     public partial class DralelinBle : IDisposable
     {
-        public async Task OpenSiteDoorFromViewModel(SiteViewModel itemVM, bool automaticTrigger = false, bool bypassTrigger = false, bool pairingEnabled = false)
+        public async Task OpenDoor(BluetoothDeviceViewModel itemVM, bool automaticTrigger = false, bool bypassTrigger = false, bool pairingEnabled = false)
         {
             // Waits at most 10,000 ms for the connection semaphore, and the release timer starts
             // right after. The method goes on whether or not the wait succeeded.
@@ -89,9 +87,9 @@ namespace Bluetooth.Dralelin
                     if (siteItemVM != null)
                     {
                         // Reloads the key list before the lookup so a key added since the last
-                        // load can be found by its credential token.
+                        // load can be found by its site's master module serial.
                         App.Database.UpdateKeyList();
-                        siteKeyItem = App.Database.SiteKeysList.FirstOrDefault(p => p.CredentialToken == itemVM.BaseItem.SiteItem.CredentialToken);
+                        siteKeyItem = App.Database.SiteKeysList.FirstOrDefault(p => p.MasterModuleSN == App.Database.GetString(itemVM.GetMasterModuleSN()));
                     }
 
                     // Without a matching site view model or key, no credential can be sent. The
@@ -117,7 +115,7 @@ namespace Bluetooth.Dralelin
                     {
                         itemVM.BaseItem.Device.UpdateConnectionInterval(ConnectionInterval.Normal);
 
-                        if (itemVM.DoorUnlockingTrigger == UnlockingTriggerType.OpenPhoneScreen)
+                        if (itemVM.DoorUnlockingTrigger == DoorUnlockingTriggerType.Touch)
                         {
                             // Bond state is read once and used by both the pairing and the
                             // unbonding branches below.
@@ -284,7 +282,7 @@ namespace Bluetooth.Dralelin
                                             // the transaction and disconnects.
                                             if (doorLabel != null)
                                             {
-                                                var readerData = await ReadSiteLabelCharacteristic(device, itemVM, doorLabel, systemDate);
+                                                var readerData = await ReadSiteLabel(device, doorLabel, itemVM, systemDate);
 
                                                 if ((readerData != null) && (siteItemVM != null))
                                                 {
@@ -296,7 +294,7 @@ namespace Bluetooth.Dralelin
 
                                                     // The status is preset to Okay before the write.
                                                     // Only the reply handling below may show a failure.
-                                                    itemVM.ReaderStatus = MobilePASSLicenseStatus.Okay;
+                                                    itemVM.ReaderStatus = (byte)ReaderStatusEnum.READER_ACCESS_GRANTED;
                                                     itemVM.WaitToShowStatus = true;
 
                                                     // The reader serial and sequence number come from
@@ -318,10 +316,10 @@ namespace Bluetooth.Dralelin
                                                         // device so that its stored trigger type is used.
                                                         var readerItem = GetReader(device);
                                                         
-                                                        // Readers set to the Instant trigger mark this
+                                                        // Readers set to the Automatic trigger mark this
                                                         // one-time automatic unlock as used once the
                                                         // credential has been sent.
-                                                        if ((readerItem != null) && (readerItem.UnlockingTriggerType == (int)UnlockingTriggerType.Instant))
+                                                        if ((readerItem != null) && (readerItem.UnlockingTriggerType == (int)DoorUnlockingTriggerType.Automatic))
                                                         {
                                                             itemVM.IsOnceUnlockAutomatically = true;
                                                         }

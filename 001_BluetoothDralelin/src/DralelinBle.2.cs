@@ -3,30 +3,16 @@ using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using System.Linq;
 using Xamarin.Essentials;
-using System.Reactive.Subjects;
-using System.Reactive.Linq;
 
 using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
-using Plugin.BLE.Abstractions.Exceptions;
 
-using Bluetooth.Dralelin.Access;
-using Bluetooth.Dralelin.Models;
-using Bluetooth.Dralelin.TimedAccess;
 using Bluetooth.Dralelin.Database;
-using Bluetooth.Dralelin.Utils;
 using Bluetooth.Dralelin.ViewModels;
-using Bluetooth.Dralelin.Base;
-using Bluetooth.Dralelin.Pages;
-using Rg.Plugins.Popup.Extensions;
 using System.Data.Common;
 using Xamarin.Forms;
 using System.IO.IsolatedStorage;
-using Bluetooth.Dralelin.Access.Models;
-using CoAP.Util;
-using Bluetooth.Dralelin.Access.Coap;
-using Bluetooth.Dralelin.Controls;
 
 namespace Bluetooth.Dralelin
 {
@@ -43,7 +29,7 @@ namespace Bluetooth.Dralelin
         /// <param name="aVM"></param>
         /// <param name="aStartTime"></param>
         /// <returns>Task of type ReaderCharacteristicData</returns>
-        public async Task<ReaderCharacteristicData> ReadSiteLabel( IDevice aDevice, ReaderCharacteristicData aData, ReaderViewModel aVM, DateTime aStartTime )
+        public async Task<ReaderCharacteristicData> ReadSiteLabel( IDevice aDevice, ReaderCharacteristicData aData, BluetoothDeviceViewModel aVM, DateTime aStartTime )
         {
             // Any exception from the read, the parse or the database writes is caught and logged
             // below, so callers only ever see null on failure, never an exception.
@@ -171,10 +157,10 @@ namespace Bluetooth.Dralelin
                                         App.Database.ReaderItemList = await App.Database.GetReadersAsync();
                                     }
 
-                                    // A door is keyed by site serial, device partition, object
-                                    // type and object ID; the reader serial is not part of the
-                                    // key, so one door entry can collect both of its sides.
-                                    lItem = App.Database.DoorItemList.FirstOrDefault( i => i.MasterModuleSN.SequenceEqual(lData.MasterModuleSN) && i.DevicePartiton == lData.GetDevicePartition && i.ObjectType == lData.GetObjectType && i.ObjectID == lData.ObjecID );
+                                    // A door is keyed by site serial, module serial and object
+                                    // ID; the reader serial is not part of the key, so one door
+                                    // entry can collect both of its sides.
+                                    lItem = App.Database.DoorItemList.FirstOrDefault( i => i.MasterModuleSN.SequenceEqual(lData.MasterModuleSN) && i.GetModuleSN().SequenceEqual(lData.ModuleSN) && i.ObjectID == lData.ObjecID );
 
                                     // No matching door means the first read of this door: a new
                                     // entry is made with only the side reported by the reader
@@ -306,11 +292,9 @@ namespace Bluetooth.Dralelin
                                                 {
                                                     lItem.PartitionNameB = lPartnerReaderItem.ReaderPartitionName;
 
-                                                    // This save overwrites lItem.ID with what
-                                                    // SaveItemAsync returns, and the door list is not
-                                                    // reloaded after these partner updates, unlike the
-                                                    // saves above.
-                                                    lItem.ID = await App.Database.SaveItemAsync(lItem);
+                                                    // The door list is not reloaded after these
+                                                    // partner updates, unlike the saves above.
+                                                    await App.Database.SaveItemAsync(lItem);
 
                                                     if ( aVM != null )
                                                     {
@@ -326,7 +310,7 @@ namespace Bluetooth.Dralelin
                                                 {
                                                     lItem.PartitionNameA = lPartnerReaderItem.ReaderPartitionName;
 
-                                                    lItem.ID = await App.Database.SaveItemAsync(lItem);
+                                                    await App.Database.SaveItemAsync(lItem);
 
                                                     if ( aVM != null )
                                                     {

@@ -63,7 +63,7 @@ namespace Bluetooth.Dralelin
 					ReleaseConnectSemaphore();
 					return;
 				}
-				if( connectionResult != BLEConnectResultEnum.Ok )
+				if( connectionResult != BLEConnectResultEnum.Connected )
 				{
 					BackgroundScanningEnabled = true;
 					ReleaseConnectSemaphore();
@@ -88,14 +88,14 @@ namespace Bluetooth.Dralelin
 					{
 						await DisconnectFromDevice( aDevice, true );
 						connectionResult = await ConnectToDevice( aDevice, true );
-						if( connectionResult == BLEConnectResultEnum.Ok )
+						if( connectionResult == BLEConnectResultEnum.Connected )
 							service = await GetReaderService( aDevice, null, transactionStartTime );
 					}
             
 					if( service != null )
 					{
                         var readerCharacteristicData = await GetReaderCharacteristics( service, null, transactionStartTime );
-						if( readerCharacteristicData != null )
+						if( readerCharacteristicData )
 						{
 							NewCoapTransaction();
                             

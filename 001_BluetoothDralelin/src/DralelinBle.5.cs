@@ -13,12 +13,10 @@ using Plugin.BLE.Abstractions.EventArgs;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
-using Plugin.BLE.Abstractions.Exceptions;
 using Plugin.BLE;
 using Plugin.SpeechRecognition;
 using Dralelin.Logging;
 using System.Collections.Concurrent;
-using Dralelin.BackgroundServices;
 
 
 namespace Bluetooth.Dralelin
@@ -71,7 +69,7 @@ namespace Bluetooth.Dralelin
                         // Unknown reader whose characteristics could not be read: drop it from the
                         // pending discovery list so a later advertisement can retry the query
                         // instead of leaving it stuck as pending.
-                        mKxDeviceDiscoveredList = mKxDeviceDiscoveredList.Remove(aDevice);
+                        mKxDeviceDiscoveredList = ConcurrentList<IDevice>.Remove(mKxDeviceDiscoveredList, aDevice);
                         return;
                     }
                     else
@@ -103,8 +101,7 @@ namespace Bluetooth.Dralelin
 
                             siteItem.MasterModuleSN = masterModuleSN;
                             App.Database.SiteItemList.Add(siteItem);
-                            int siteID = await App.Database.SaveItemAsync(siteItem);
-                            siteItem.ID = siteID;
+                            await App.Database.SaveItemAsync(siteItem);
                         }
 
                         // A door is identified by master module SN, module SN and object ID
@@ -152,11 +149,9 @@ namespace Bluetooth.Dralelin
                                 doorItem.PartitionNameB = partitionLabel;
                             }                            
 
-                            // The ID is assigned from the save result after the side fields are
-                            // set, so the persisted row already holds the reader SN and partition
-                            // name.
-                            int doorID = await App.Database.SaveItemAsync(doorItem);
-                            doorItem.ID = doorID;
+                            // The save comes after the side fields are set, so the persisted row
+                            // already holds the reader SN and partition name; the insert sets the ID.
+                            await App.Database.SaveItemAsync(doorItem);
                         }
 
                         // Create a new database entry for each connected Reader
@@ -199,8 +194,7 @@ namespace Bluetooth.Dralelin
 
         App.Database.ReaderItemList.Add(readerItem);
 
-                        int readerItemID = await App.Database.SaveItemAsync(readerItem);
-                        readerItem.ID = readerItemID;
+                        await App.Database.SaveItemAsync(readerItem);
 
                         //
                         // If the discovered reader is the second reader of the door -> update the ]PartitionB
@@ -220,8 +214,7 @@ namespace Bluetooth.Dralelin
                                 {
                                     doorItem.PartitionNameB = partnerReaderItem.ReaderPartitionName;
 
-                                    int doorID = await App.Database.SaveItemAsync(doorItem);
-                                    doorItem.ID = doorID;
+                                    await App.Database.SaveItemAsync(doorItem);
                                 }
                             }
                             else
@@ -233,8 +226,7 @@ namespace Bluetooth.Dralelin
                                 {
                                     doorItem.PartitionNameA = partnerReaderItem.ReaderPartitionName;
 
-                                    int doorID = await App.Database.SaveItemAsync(doorItem);
-                                    doorItem.ID = doorID;
+                                    await App.Database.SaveItemAsync(doorItem);
                                 }
                             }
                         }
@@ -255,7 +247,7 @@ namespace Bluetooth.Dralelin
                         {
                             // With the pinned-only preference on, an unpinned known reader is
                             // dropped here and never reaches the site's device list.
-                            mKxDeviceDiscoveredList = mKxDeviceDiscoveredList.Remove(aDevice);
+                            mKxDeviceDiscoveredList = ConcurrentList<IDevice>.Remove(mKxDeviceDiscoveredList, aDevice);
                             return;
                         }
                     }
@@ -330,7 +322,7 @@ namespace Bluetooth.Dralelin
 
                             // The device counts as handled only once it is added to the site, so
                             // it leaves the pending discovery list here.
-                            mKxDeviceDiscoveredList = mKxDeviceDiscoveredList.Remove(aDevice);
+                            mKxDeviceDiscoveredList = ConcurrentList<IDevice>.Remove(mKxDeviceDiscoveredList, aDevice);
 
                             RestartSpeechRecognitionTimer();
                         }

@@ -1,12 +1,9 @@
 using Acr.UserDialogs;
 using Dralelin;
 using Bluetooth.Dralelin.ViewModels;
-using CBOR;
-using COSE;
 using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
-using Plugin.BLE.Abstractions.Exceptions;
 using Plugin.BLE.Abstractions.EventArgs;
 using Plugin.Fingerprint;
 using Plugin.Fingerprint.Abstractions;
@@ -249,7 +246,7 @@ namespace Bluetooth.Dralelin
                         // not once per device. Each call sees only the records read so far, so
                         // vIsKx and vReadData reflect just those; an IsConnectable record after
                         // the name record triggers a second call with the updated flag.
-                        await UpdateDetectedReader(vType, vCveTotal, vCveBytes, vLastCveBytes, aDevice, vIsKx, vReadData.ToString());
+                        await UpdateDetectedReader(aDevice, vCveBytes, vLastCveBytes, vType, vIsKx, vCveTotal, vReadData.ToString());
                     }
                 }
             }

@@ -80,82 +80,6 @@ namespace Bluetooth.Dralelin
         }
 
         //*********************************************************
-        // UpdateForReader
-        //*********************************************************
-        private Task UpdateForReader(IDevice aDevice, bool aLog)
-        {
-            return Task.Run(async () =>
-            {
-                // if we allready have receive this advertisement message, wait 
-                if (true == App.Advertising.ReceiveAdvertisingMessage(aDevice.Id, (byte)aDevice.Rssi))
-                {
-                    return;
-                }
-
-                // let's look if the advertising reader is assigned to a door, in the database
-                foreach (var site in App.Database.SiteItemList)
-                {
-                    // A reader is matched both by the site's master module serial and by the
-                    // Bluetooth device id, so the same device id under another site is not shown
-                    // here.
-                    foreach (var reader in App.Database.ReaderItemList.Where(i => i.GetMasterModuleSN().SequenceEqual (site.GetMasterModuleSN ()) && i.DeviceID == aDevice.Id))
-                    {
-                        if (aLog)
-                        {
-                            TimeStampDebug(String.Format("Found advertising MasterModule {0} Reader {1}", StringHelper.BytesToHex(reader.GetModuleSN(), "-"), StringHelper.BytesToHex(reader.GetReaderSN(), "-")));
-                            DeviceDebug(aDevice);
-                        }
-
-                        // we found it
-                        var tmpSite = SiteViewModelList.FirstOrDefault(i => i.BaseItem.SiteItem.GetMasterModuleSN().SequenceEqual(site.GetMasterModuleSN()));
-                        // A site that has no view model yet is created on the first advertising
-                        // reader that belongs to it.
-                        if (tmpSite == null)
-                        {
-                            tmpSite = new SiteViewModel(new Site(site), BiometricAuthenticationType);
-                            SiteViewModelList.Add(tmpSite);
-                        }
-                        if (tmpSite != null)
-                        {                            
-                            // find the door name for display                            
-                            var tmpDoor = App.Database.DoorItemList.FirstOrDefault(i => i.GetModuleSN().SequenceEqual(reader.GetModuleSN()) && i.ObjectID == reader.ObjectID);
-                            string tmpDoorName = AppResources.Door;
-                            if (tmpDoor != null)
-                            {
-                                tmpDoorName = tmpDoor.Name;
-                            }
-
-                            // Only the first advertisement record's data is passed on, encoded as
-                            // Base64; a device with no advertisement records would throw here.
-                            var added = tmpSite.DeviceViewModelList.Add(reader.DeviceID, aDevice,
-                                true,
-                                tmpDoorName,
-                                reader.Name,
-                                reader.MasterModuleSN,
-                                reader.ModuleSN,
-                                reader.ObjectID,
-                                reader.ReaderSN,
-                                reader.UnlockingTriggerType,
-                                reader.MinimumRssiQuality,
-                                reader.NFCMinimumRssiQuality,                                
-                                Convert.ToBase64String(aDevice.AdvertisementRecords[0].Data));
-
-                            // Add returns null when nothing was added, and then the trigger check
-                            // is skipped.
-                            if (added != null)
-                            {
-                                added.IsVisible = true;
-                                // If we find old a a problem with old reader with allways "ALL" unlocking trigger, this method help to solve the problem
-                                UpdateDoorUnlockingTriggerIfTwoReadersAssignedToSameDoor(added);
-                            }                            
-                        }
-                    }
-                }            
-            }
-            );
-        }
-
-        //*********************************************************
         // CheckLocation
         //*********************************************************
         public void CheckLocation()
@@ -262,14 +186,14 @@ namespace Bluetooth.Dralelin
             {
                 await StopScanning();
 
-                // The advertisement mapping is always cleared after stopping, so the next
-                // advertisement of each device is handled again; the device list itself is cleared
-                // only on request.
-                App.Advertising.ClearAdvertisingMessageMapping();
+                // The pending-advertisement list is always cleared after stopping, so the next
+                // advertisement of each device is handled again; the device lists themselves are
+                // cleared only on request.
+                mKxDeviceDiscoveredList = ConcurrentList<IDevice>.Clear(mKxDeviceDiscoveredList);
 
                 if (aDeleteDevicelist)
                 {
-                    App.Advertising.ClearAdvertising();
+                    Device.BeginInvokeOnMainThread(() => SiteViewModelList.ClearDeviceLists());
                 }
             }
             );
@@ -437,13 +361,13 @@ namespace Bluetooth.Dralelin
                 // found again are displayed afterwards.
                 if (aClearDeviceList)
                 {
-                    App.Advertising.ClearAdvertising();
+                    Device.BeginInvokeOnMainThread(() => SiteViewModelList.ClearDeviceLists());
                 }
 
                 // remove all sites from display
-                App.ClearSites();
+                Device.BeginInvokeOnMainThread(() => SiteViewModelList.Clear());
                 // remove all devices from display
-                App.ClearDevices();
+                Device.BeginInvokeOnMainThread(() => SiteViewModelList.ClearDeviceLists());
 
                 try
                 {

@@ -92,6 +92,59 @@ namespace Bluetooth.Dralelin
         }
     }
 
+    /// <summary>
+    /// Reads the member or method named by a lambda, for Member.Of.
+    /// </summary>
+    public static class ExpressionMember
+    {
+        /// <summary>
+        /// The lambda body must be a method call, e.g. () => Refresh().
+        /// </summary>
+        public static Member AsMethod(LambdaExpression aExpression)
+        {
+            MethodCallExpression methodCall = RemoveConvert(aExpression.Body) as MethodCallExpression;
+            if (methodCall == null)
+            {
+                throw new InvalidOperationException(string.Format("'{0}' is not a method call", aExpression));
+            }
+
+            return new Member(methodCall.Method);
+        }
+
+        /// <summary>
+        /// The lambda body must be a property or field access, e.g. () => dummy.DisplayName, or a
+        /// method call. A value-type member comes boxed in a Convert node, which is skipped.
+        /// </summary>
+        public static Member AsMemberOrMethod(LambdaExpression aExpression)
+        {
+            Expression body = RemoveConvert(aExpression.Body);
+
+            MemberExpression memberAccess = body as MemberExpression;
+            if (memberAccess != null)
+            {
+                return new Member(memberAccess);
+            }
+
+            MethodCallExpression methodCall = body as MethodCallExpression;
+            if (methodCall != null)
+            {
+                return new Member(methodCall.Method);
+            }
+
+            throw new InvalidOperationException(string.Format("'{0}' is neither a member access nor a method call", aExpression));
+        }
+
+        private static Expression RemoveConvert(Expression aExpression)
+        {
+            while (aExpression.NodeType == ExpressionType.Convert || aExpression.NodeType == ExpressionType.ConvertChecked)
+            {
+                aExpression = ((UnaryExpression)aExpression).Operand;
+            }
+
+            return aExpression;
+        }
+    }
+
 #pragma warning disable S1944 // We need reflection in this class
 
     /// <summary>

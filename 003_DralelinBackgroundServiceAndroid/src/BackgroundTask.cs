@@ -3,7 +3,6 @@ using Android.OS;
 using Dralelin.BackgroundService;
 using Android.App;
 using Android.Content;
-using Android.App.Job;
 
 namespace Dralelin.BackgroundService.Android
 {

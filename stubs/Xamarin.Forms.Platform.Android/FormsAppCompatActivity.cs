@@ -4,6 +4,7 @@
 // views: the loaded App is kept in LoadedApplication, where the host reads its pages.
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Android.App;
 using Android.OS;
 
@@ -58,10 +59,21 @@ namespace Xamarin.Forms.Platform.Android
         {
             if (aPage is NavigationPage lNavigation)
             {
+                // As the renderer's animation does, a push or pop ends on a later turn of the main thread.
+                INavigationPageController lController = lNavigation;
+                lController.PushRequested += (s, e) => e.Task = NextTurn();
+                lController.PopRequested += (s, e) => e.Task = NextTurn();
                 lNavigation.Pushed += (s, e) => Shown(e.Page, lNavigation.Navigation.NavigationStack.Reverse().Skip(1).FirstOrDefault());
                 lNavigation.Popped += (s, e) => Shown(lNavigation.CurrentPage, e.Page);
                 lNavigation.PoppedToRoot += (s, e) => Shown(lNavigation.CurrentPage, null);
             }
+        }
+
+        private static Task<bool> NextTurn()
+        {
+            TaskCompletionSource<bool> lDone = new TaskCompletionSource<bool>();
+            MainThread.Post(() => lDone.SetResult(true));
+            return lDone.Task;
         }
 
         private Page CurrentPage()

@@ -1,5 +1,4 @@
 using SQLite;
-using Dralelin.Domain.Cose;
 using Dralelin.Logging;
 using System.Runtime.CompilerServices;
 using System.ComponentModel;

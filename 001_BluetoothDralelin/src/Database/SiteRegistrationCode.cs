@@ -57,7 +57,7 @@ namespace Bluetooth.Dralelin.Database
                 return false;
             }
 
-            return true;
+            return base.Equals(obj);
         }
         public override int GetHashCode()
         {

@@ -5,12 +5,11 @@ using Bluetooth.Dralelin.Resources;
 using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
-using Plugin.BLE.Abstractions.Exceptions;
-using Plugin.BLE.Abstractions.Extensions;
 using Plugin.Fingerprint.Abstractions;
 using Xamarin.Forms;
-using Bluetooth.Dralelin.PCL.Utilities;
 using System.Timers;
+using System.Threading.Tasks;
+using Acr.UserDialogs;
 
 namespace Bluetooth.Dralelin.ViewModels {
     public class BluetoothDeviceViewModel : BaseItemViewModel<BluetoothDevice> {
@@ -35,10 +34,10 @@ namespace Bluetooth.Dralelin.ViewModels {
 
         public string DisplayName {
             get {
-                if (string.IsNullOrEmpty(BaseItem.Device.Name)) {
+                if (string.IsNullOrEmpty(BaseItem.Device?.Name ?? ProductId)) {
                     return "Unknown Device";
                 } else {
-                    return BaseItem.Device.Name.Trim();
+                    return (BaseItem.Device?.Name ?? ProductId).Trim();
                 }
             }
         }
@@ -884,6 +883,13 @@ namespace Bluetooth.Dralelin.ViewModels {
                 }
                 return Color.FromHex("#2A80C7");
             }
+        }
+
+        /// <summary>
+        /// Tells the user that the reader refused the credential for want of a licence.
+        /// </summary>
+        public Task OpenLicensePopupAsync() {
+            return UserDialogs.Instance.AlertAsync(AppResources.LicenseNotAvailable, DoorName, AppResources.OK);
         }
 
         #endregion

@@ -1,8 +1,5 @@
-using Bluetooth.Dralelin.Communications;
-using Bluetooth.Dralelin.CustomContols.Dialogs;
 using Bluetooth.Dralelin.Database;
 using Bluetooth.Dralelin.Helpers;
-using Bluetooth.Dralelin.Providers;
 using Bluetooth.Dralelin.Resources;
 using System;
 using System.Linq;

@@ -4,7 +4,6 @@ using System;
 using System.Linq;
 using System.Timers;
 using Xamarin.Forms;
-using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Xamarin.Forms.Xaml;
 
 namespace Bluetooth.Dralelin.Views

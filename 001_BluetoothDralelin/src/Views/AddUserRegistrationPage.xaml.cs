@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 using Dralelin.Logging;
-using Rg.Plugins.Popup.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -154,12 +153,11 @@ namespace Bluetooth.Dralelin.Views
             {
                 var result = true;
                 // The retry prompt only appears for a non-empty code of the wrong length. An empty
-                // entry, or one the user confirms, stops the scan and leaves the page.
+                // entry, or one the user cancels, stops the scan and leaves the page.
                 if (!string.IsNullOrEmpty(mRegistrationCodeEntry.Text) && mRegistrationCodeEntry.Text.Length != 24)
                 {
-                    // ConfirmAsync returns true for Retry, so the page is left on that choice as
-                    // well.
-                    result = await mUserDialogs.ConfirmAsync(AppResources.RegistrationCodeIsNotValid, AppResources.RegistrationCode, AppResources.Retry, AppResources.Cancel);
+                    // ConfirmAsync returns true for Retry, which stays on the page.
+                    result = !await mUserDialogs.ConfirmAsync(AppResources.RegistrationCodeIsNotValid, AppResources.RegistrationCode, AppResources.Retry, AppResources.Cancel);
                 }
                 if (result)
                 {

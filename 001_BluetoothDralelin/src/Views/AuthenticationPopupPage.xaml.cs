@@ -2,6 +2,7 @@ using Bluetooth.Dralelin.Resources;
 using Plugin.Fingerprint;
 using Rg.Plugins.Popup.Services;
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -12,6 +13,7 @@ namespace Bluetooth.Dralelin.Views
   public partial class AuthenticationPopupPage : Rg.Plugins.Popup.Pages.PopupPage
   {
     private string mReason = AppResources.AuthenticateToOpenDoor;
+    private CancellationTokenSource mCancellationTokenSource = new CancellationTokenSource();
     public AuthenticationPopupPage()
     {
       InitializeComponent();
@@ -23,10 +25,11 @@ namespace Bluetooth.Dralelin.Views
     {
       mReason = aReason;
     }
-    private async void OnCancel(object sender, EventArgs e)
+    private void OnCancel(object sender, EventArgs e)
     {
-      // This only closes the popup and does not change what Authenticate returns.
-      await PopupNavigation.Instance.PopAsync();
+      // This ends the biometric prompt, so Authenticate returns false and the page waiting on it
+      // closes the popup.
+      mCancellationTokenSource.Cancel();
     }
     /// <summary>
     /// A throwaway Image is built only to reuse its string-to-ImageSource conversion.
@@ -55,7 +58,7 @@ namespace Bluetooth.Dralelin.Views
         //Present biometric prompt and wait for user response
         var result = await CrossFingerprint.Current.AuthenticateAsync(
                           new Plugin.Fingerprint.Abstractions.AuthenticationRequestConfiguration(
-                              AppResources.Authenticate, mReason));
+                              AppResources.Authenticate, mReason), mCancellationTokenSource.Token);
         //When user cancels Authentication the result is still valid.
         if (result != null && result.Authenticated)
         {

@@ -22,6 +22,8 @@ namespace Bluetooth.Dralelin.Views
 
         private bool mAccepted;
 
+        private bool mCancelled;
+
         private ILoggingService mlogger;
 
         /// <summary>
@@ -38,8 +40,8 @@ namespace Bluetooth.Dralelin.Views
             if (mNoPassword)
             {
                 mCurrentPasswordEntry.IsVisible = false;
-                mChangePasswordTitle.Text = Resources.AppResources.NewPasswordTitle;
-                mApplyChangesButton.Text = Resources.AppResources.Authenticate;
+                mChangePasswordTitle.Text = Bluetooth.Dralelin.Resources.AppResources.NewPasswordTitle;
+                mApplyChangesButton.Text = Bluetooth.Dralelin.Resources.AppResources.Authenticate;
             }
             else
             {
@@ -94,7 +96,12 @@ namespace Bluetooth.Dralelin.Views
 
         private async void OnCancel(object sender, EventArgs e)
         {
-            await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAsync(true);
+            // In first-password mode the page waiting on Authenticate closes the popup.
+            mCancelled = true;
+            if (!mNoPassword)
+            {
+                await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAsync(true);
+            }
         }
 
         private async void OnChangePassword(object sender, EventArgs e)
@@ -130,13 +137,13 @@ namespace Bluetooth.Dralelin.Views
                 else if (!string.IsNullOrEmpty(mNewPasswordEntry.Text) && mNewPasswordEntry.Text.Length >= 6 && !string.IsNullOrEmpty(mConfirmNewPasswordEntry.Text) && mNewPasswordEntry.Text.Equals(mConfirmNewPasswordEntry.Text) && string.IsNullOrEmpty(mHintPasswordEntry.Text))
                 {
                     // Reached only when every rule passes except that the hint is empty.
-                    await mUserDialogs.AlertAsync(Resources.AppResources.NoHintPassword, Resources.AppResources.ChangePassword, Resources.AppResources.OK);
+                    await mUserDialogs.AlertAsync(Bluetooth.Dralelin.Resources.AppResources.NoHintPassword, Bluetooth.Dralelin.Resources.AppResources.ChangePassword, Bluetooth.Dralelin.Resources.AppResources.OK);
                 }
                 else
                 {
                     // Any other failure, including a password shorter than 6 characters, shows the
                     // confirmation-mismatch message.
-                    await mUserDialogs.AlertAsync(Resources.AppResources.ThePasswordConfirmationDoesNotMatch, Resources.AppResources.ChangePassword, Resources.AppResources.OK);
+                    await mUserDialogs.AlertAsync(Bluetooth.Dralelin.Resources.AppResources.ThePasswordConfirmationDoesNotMatch, Bluetooth.Dralelin.Resources.AppResources.ChangePassword, Bluetooth.Dralelin.Resources.AppResources.OK);
                 }
             }
             else if (!string.IsNullOrEmpty(mCurrentPasswordEntry.Text) && mCurrentPasswordEntry.Text.Equals(mPassword) && !string.IsNullOrEmpty(mNewPasswordEntry.Text) && mNewPasswordEntry.Text.Length >= 6 && !string.IsNullOrEmpty(mConfirmNewPasswordEntry.Text) && mNewPasswordEntry.Text.Equals(mConfirmNewPasswordEntry.Text))
@@ -154,7 +161,7 @@ namespace Bluetooth.Dralelin.Views
                     {
                         // An empty hint is stored as the no-hint text, so the hint key holds a
                         // value after every change.
-                        Preferences.Set("DralelinBlePasswordHint", Resources.AppResources.NoHintPassword);
+                        Preferences.Set("DralelinBlePasswordHint", Bluetooth.Dralelin.Resources.AppResources.NoHintPassword);
                     }
                 }
                 else
@@ -168,7 +175,7 @@ namespace Bluetooth.Dralelin.Views
                         }
                         else
                         {
-                            SecureStorage.SetAsync("DralelinBlePasswordHint", Resources.AppResources.NoHintPassword).Wait();
+                            SecureStorage.SetAsync("DralelinBlePasswordHint", Bluetooth.Dralelin.Resources.AppResources.NoHintPassword).Wait();
                         }
                     }
                     catch (Exception)
@@ -181,19 +188,18 @@ namespace Bluetooth.Dralelin.Views
             }
             else
             {
-                await mUserDialogs.AlertAsync(Resources.AppResources.ThePasswordConfirmationDoesNotMatch, Resources.AppResources.ChangePassword, Resources.AppResources.OK);
+                await mUserDialogs.AlertAsync(Bluetooth.Dralelin.Resources.AppResources.ThePasswordConfirmationDoesNotMatch, Bluetooth.Dralelin.Resources.AppResources.ChangePassword, Bluetooth.Dralelin.Resources.AppResources.OK);
             }
         }
 
         /// <summary>
         /// Polls every 100 ms until a first password has been stored and reads back equal to the
-        /// new-password entry. The loop exits only when authenticated is true, so the result is
-        /// always true.
+        /// new-password entry, or until Cancel, which returns false.
         /// </summary>
         public async Task<bool> Authenticate()
         {
             bool authenticated = false;
-            while (!authenticated)
+            while (!authenticated && !mCancelled)
             {
                 // mAccepted is set only on the first-password path after both values were stored,
                 // so a change of an existing password never satisfies this.

@@ -45,7 +45,7 @@ namespace Bluetooth.Dralelin.Views
                             // The save is not awaited and failures are not logged; the in-memory
                             // item and view model are updated at once regardless of the write's
                             // outcome.
-                            App.Database.SaveItemAsync(reader).SafeFireAndForget(withLogging: false);
+                            App.Database.SaveItemAsync(reader).SafeFireAndForget(false);
 
                             DralelinBle.Instance.SiteViewModelList.Update(reader);
                         }
@@ -67,7 +67,7 @@ namespace Bluetooth.Dralelin.Views
                                 // door already on the same trigger keeps its stored biometric
                                 // type.
                                 door.BiometricAuthenticationType = (int)BiometricAuthenticationType;
-                                App.Database.SaveItemAsync(door).SafeFireAndForget(withLogging: false);
+                                App.Database.SaveItemAsync(door).SafeFireAndForget(false);
 
                                 DralelinBle.Instance.SiteViewModelList.Update(door);
 
@@ -137,7 +137,7 @@ namespace Bluetooth.Dralelin.Views
                     // threshold skips the save and refresh.
                     if (NFCMinimumRssiQuality != mReaderItem.NFCMinimumRssiQuality)
                     {
-                        App.Database.SaveItemAsync(mReaderItem).SafeFireAndForget(withLogging: false);
+                        App.Database.SaveItemAsync(mReaderItem).SafeFireAndForget(false);
 
                         DralelinBle.Instance.SiteViewModelList.Update(mReaderItem);
                     }
@@ -237,7 +237,7 @@ namespace Bluetooth.Dralelin.Views
                 // off.
                 mReaderItem.PairingRetries = 0;
 
-                App.Database.SaveItemAsync(mReaderItem).SafeFireAndForget(withLogging: false);
+                App.Database.SaveItemAsync(mReaderItem).SafeFireAndForget(false);
 
                 DralelinBle.Instance.SiteViewModelList.Update(mReaderItem);
             }
@@ -254,7 +254,7 @@ namespace Bluetooth.Dralelin.Views
                 mReaderItem.PairingEnabled = mPairingEnabledCheckBox.IsChecked;
                 mReaderItem.PairingRetries = 0;
 
-                App.Database.SaveItemAsync(mReaderItem).SafeFireAndForget(withLogging: false);
+                App.Database.SaveItemAsync(mReaderItem).SafeFireAndForget(false);
 
                 DralelinBle.Instance.SiteViewModelList.Update(mReaderItem);
             }

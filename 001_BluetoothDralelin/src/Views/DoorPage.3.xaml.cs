@@ -1,8 +1,5 @@
 using Xamarin.Forms;
-using Bluetooth.Dralelin.Models.Entities;
-using Bluetooth.Dralelin.Services;
 using Acr.UserDialogs;
-using Bluetooth.Dralelin.Models;
 using Dralelin.Logging;
 using Bluetooth.Dralelin.Helpers;
 using Bluetooth.Dralelin.CustomContols;
@@ -463,7 +460,7 @@ namespace Bluetooth.Dralelin.Views
         /// caller creates the controls and keeps the fields, so the tap handlers and later state
         /// updates use these same instances.
         /// </summary>
-        private static void BuildUnlockingTrigger(StackLayout layout, TapGestureRecognizer tapGestureRecognizer, Image image, string imageSource,
+        private void BuildUnlockingTrigger(StackLayout layout, TapGestureRecognizer tapGestureRecognizer, Image image, string imageSource,
             CustomRadioButton radioButton, Label label, string text, Style labelStyle, Color accentColor)
         {
             layout.Margin = new Thickness(0);

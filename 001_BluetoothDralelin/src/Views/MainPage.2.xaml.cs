@@ -1,5 +1,4 @@
 using Acr.UserDialogs;
-using Dralelin.Log;
 using Bluetooth.Dralelin.Database;
 using Bluetooth.Dralelin.Helpers;
 using Bluetooth.Dralelin.Resources;

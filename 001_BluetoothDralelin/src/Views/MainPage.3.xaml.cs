@@ -4,13 +4,16 @@ namespace Bluetooth.Dralelin.Views
 {
     public partial class MainPage : ContentPage
     {
-        public MainPage()
+        private void InitializeSiteItemTemplate()
         {
             this.InitializeComponent();
         }
 
         private sealed partial class SiteItemTemplate
         {
+            internal object[] parentValues;
+            internal MainPage root;
+
             /// <summary>
             /// Builds one site card as a ViewCell: a rounded frame holding a header row (name and
             /// list button) over a nested list of that site's devices. Every call returns a fresh

@@ -1,8 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using Bluetooth.Dralelin.Services;
-using Bluetooth.Dralelin.Models;
 using Bluetooth.Dralelin.ViewModels;
 using Bluetooth.Dralelin.Resources;
 using Acr.UserDialogs;
@@ -12,9 +10,11 @@ namespace Bluetooth.Dralelin.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MainPage : ContentPage
     {
-        public MainPage()
+        private DataTemplate dataTemplate;
+
+        private void InitializeDeviceItemTemplate()
         {
-            InitializeComponent();
+            InitializeSiteItemTemplate();
 
             // The template factory runs once per realized cell, so every card gets its own
             // controls and its own tap and click subscriptions; the handlers are shared page
@@ -349,6 +349,20 @@ namespace Bluetooth.Dralelin.Views
 
                 return root;
             });
+        }
+
+        /// <summary>
+        /// The door list inside each site card asks this loader for its rows; every call creates
+        /// a fresh door cell from the page's dataTemplate.
+        /// </summary>
+        private sealed class DeviceItemTemplate
+        {
+            internal MainPage root;
+
+            internal object LoadDataTemplate()
+            {
+                return root.dataTemplate.CreateContent();
+            }
         }
     }
 }

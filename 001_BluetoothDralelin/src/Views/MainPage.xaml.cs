@@ -6,12 +6,9 @@ using Dralelin.Logging;
 using Dralelin.BackgroundService;
 using Acr.UserDialogs;
 using Bluetooth.Dralelin.Database;
-using Bluetooth.Dralelin.Model;
 using Bluetooth.Dralelin.ViewModels;
-using COSE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
-using Plugin.BLE.Abstractions.Exceptions;
 using Plugin.Fingerprint;
 using Plugin.BLE.Abstractions.EventArgs;
 using Plugin.SpeechRecognition.Abstractions;
@@ -44,7 +41,7 @@ namespace Bluetooth.Dralelin.Views
         /// </summary>
         public MainPage()
         {
-            InitializeComponent();
+            InitializeDeviceItemTemplate();
             mUserDialogs = UserDialogs.Instance;
             mSiteListView.ItemsSource = DralelinBle.Instance.SiteViewModelList;
 
@@ -287,12 +284,12 @@ namespace Bluetooth.Dralelin.Views
                     (BindingContext as MainPageViewModel).NoNFCShowHelpIsVisible = false;
                     if (!DralelinNFC.Instance.IsAvailable)
                     {
-                        (BindingContext as MainPageViewModel).NFCNotAvailableText = Resources.AppResources.NFCIsNotAvailable;
+                        (BindingContext as MainPageViewModel).NFCNotAvailableText = Bluetooth.Dralelin.Resources.AppResources.NFCIsNotAvailable;
                         (BindingContext as MainPageViewModel).NFCNotAvailableLabelIsVisible = false;
                     }
                     else if (!DralelinNFC.Instance.IsEnabled)
                     {
-                        (BindingContext as MainPageViewModel).NFCNotAvailableText = Resources.AppResources.NFCIsNotEnabled;
+                        (BindingContext as MainPageViewModel).NFCNotAvailableText = Bluetooth.Dralelin.Resources.AppResources.NFCIsNotEnabled;
                     }
                     else
                     {
@@ -326,14 +323,14 @@ namespace Bluetooth.Dralelin.Views
                 mPageInitialize = true;
             }
 
-            mNoReaderInfoLabel.Text = Resources.AppResources.NoReaderInformation;
-            mNoReaderMoreInfoLabel.Text = Resources.AppResources.NoReaderMoreInformation;
-            mScanningLabel.Text = Resources.AppResources.Scanning;
-            mScanButtonLabel.Text = Resources.AppResources.Scan;
-            mRegistrationCodeLabel.Text = Resources.AppResources.PendingRegistrationCode;
-            mBluetoothUnavailableLabel.Text = Resources.AppResources.BluetoothUnavailableLabel;
-            mLocationDisabledLabel.Text = Resources.AppResources.LocationDisabledLabel;
-            mOpenLocationSettingButton.Text = Resources.AppResources.Enable;
+            mNoReaderInfoLabel.Text = Bluetooth.Dralelin.Resources.AppResources.NoReaderInformation;
+            mNoReaderMoreInfoLabel.Text = Bluetooth.Dralelin.Resources.AppResources.NoReaderMoreInformation;
+            mScanningLabel.Text = Bluetooth.Dralelin.Resources.AppResources.Scanning;
+            mScanButtonLabel.Text = Bluetooth.Dralelin.Resources.AppResources.Scan;
+            mRegistrationCodeLabel.Text = Bluetooth.Dralelin.Resources.AppResources.PendingRegistrationCode;
+            mBluetoothUnavailableLabel.Text = Bluetooth.Dralelin.Resources.AppResources.BluetoothUnavailableLabel;
+            mLocationDisabledLabel.Text = Bluetooth.Dralelin.Resources.AppResources.LocationDisabledLabel;
+            mOpenLocationSettingButton.Text = Bluetooth.Dralelin.Resources.AppResources.Enable;
 
             BluetoothStateUpdate(DralelinBle.Instance.Bluetooth.State);
 
@@ -419,14 +416,14 @@ namespace Bluetooth.Dralelin.Views
                 else
                 {
                     ReaderItem lReaderItem = DralelinBle.Instance.GetReader(aBluetoothDeviceViewModel.BaseItem.Device);
-                    if (lReaderItem != null && lReaderItem.UnlockingTriggerType == UnlockingTriggerType.FINGERPRINT)
+                    if (lReaderItem != null && lReaderItem.UnlockingTriggerType == (int)DoorUnlockingTriggerType.Biometric)
                     {
                         bool lIsFingerPrintAvailable = await CrossFingerprint.Current.IsAvailableAsync();
                         if (lIsFingerPrintAvailable)
                         {
                             var lAuthenticationPopupPage = new Views.AuthenticationPopupPage();
                             await PopupNavigation.Instance.PushAsync(lAuthenticationPopupPage);
-                            bool lIsLoginSuccess = await lAuthenticationPopupPage.Authenticate();
+                            bool lIsLoginSuccess = await lAuthenticationPopupPage.Authenticate(false);
                             if (lIsLoginSuccess)
                             {
                                 await PopupNavigation.Instance.PopAsync();

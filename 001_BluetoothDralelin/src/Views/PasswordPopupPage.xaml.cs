@@ -18,6 +18,7 @@ namespace Bluetooth.Dralelin.Views
         private string mPassword;
         private string mHintPassword;
         private ILoggingService mlogger;
+        private bool mCancelled;
 
         public PasswordPopupPage()
         {
@@ -75,10 +76,10 @@ namespace Bluetooth.Dralelin.Views
 
             bool authenticated = false;
 
-            while (!authenticated)
+            while (!authenticated && !mCancelled)
             {
-                // Polls every 100 ms until the entry matches the stored password. A null or empty
-                // stored password never matches, so the loop keeps waiting.
+                // Polls every 100 ms until the entry matches the stored password or Cancel is
+                // pressed. A null or empty stored password never matches.
                 if (!String.IsNullOrEmpty(mPasswordEntry.Text) && !String.IsNullOrEmpty(mPassword) && mPassword.Equals(mPasswordEntry.Text))
                 {
                     authenticated = true;
@@ -87,13 +88,13 @@ namespace Bluetooth.Dralelin.Views
                 await Task.Delay(100);
             }
 
-            // Only reached after a match, so this is always true.
+            // False after Cancel; the page waiting on it closes the popup.
             return authenticated;
         }
 
-        private async void OnCancel(object sender, EventArgs e)
+        private void OnCancel(object sender, EventArgs e)
         {
-            await PopupNavigation.Instance.PopAsync(true);
+            mCancelled = true;
         }
 
         private async void mHintImageButton_Clicked(object sender, EventArgs e)

@@ -265,8 +265,8 @@ namespace Bluetooth.Dralelin.Views
             {
                 aReaderItem.Position = GetNewReaderPosition();
             }
-            // The stored ID is replaced with the value returned by SaveItemAsync.
-            aReaderItem.ID = await App.Database.SaveItemAsync(aReaderItem);
+            // SaveItemAsync returns the row count; an insert sets the new ID on the item itself.
+            await App.Database.SaveItemAsync(aReaderItem);
             aReaderItem.RefreshView();
 
             App.Database.ReaderItemList = await App.Database.GetReadersAsync();

@@ -10,6 +10,35 @@ namespace Bluetooth.Dralelin.Views
 {
     public partial class MainPage : ContentPage
     {
+        private Image mMicrophoneImage;
+        private StackLayout mMicrophoneStackLayout;
+        private ImageButton mCredentialImageButton;
+        private StackLayout mTopBarStackLayout;
+        private ImageButton mLocationDisabledImageButton;
+        private Label mLocationDisabledLabel;
+        private Button mOpenLocationSettingButton;
+        private Label mSpeechLabel;
+        private StackLayout mSpeechStackLayout;
+        private Label mRegistrationCodeLabel;
+        private ImageButton mRegistrationCodeImageButton;
+        private StackLayout mPendingRegistrationCodeStackLayout;
+        private ListView mSiteListView;
+        private ContentView mSitesContentView;
+        private Label mNoReaderInfoLabel;
+        private Label mNoReaderMoreInfoLabel;
+        private StackLayout mNoReaderInfo;
+        private ImageButton mNoReaderInfoImageButton;
+        private Label mBluetoothUnavailableLabel;
+        private Label mScanningLabel;
+        private Image mNFCNotAvailableImage;
+        private Label mNFCNotAvailableLabel;
+        private Label mScanButtonLabel;
+        private TapGestureRecognizer mScanButtonTapGestureRecognizer;
+        private StackLayout mScanButton;
+        private ImageButton mScanButtonHelp;
+        private StackLayout mScanContentView;
+        private ImageButton mNoScanButtonHelp;
+
         private void InitializeComponent()
         {
             var accentColor = Color.FromRgb(42, 128, 199);
@@ -363,7 +392,7 @@ namespace Bluetooth.Dralelin.Views
             var sitesLayout = new StackLayout { Children = { sitesScrollView } };
 
             var siteItemTemplate = new DataTemplate();
-            ((Xamarin.Forms.Internals.IDataTemplate)siteItemTemplate).LoadTemplate = new SiteItemTemplateLoader
+            ((Xamarin.Forms.Internals.IDataTemplate)siteItemTemplate).LoadTemplate = new SiteItemTemplate
             {
                 parentValues = new object[] { siteItemTemplate, mSiteListView, siteFrame, siteStackLayout, siteGrid, mSitesContentView, sitesScrollView, sitesLayout, pageLayout, this },
                 root = this
