@@ -169,6 +169,12 @@ namespace AndroidHost
                     OnMain(() => lHeard = CrossSpeechRecognition.Hear(aRest));
                     return lHeard ? null : "(nothing is listening)";
                 case "finger":
+                    // "finger off|on": the phone has no biometrics (or has them again).
+                    if (aRest == "off" || aRest == "on")
+                    {
+                        ((Plugin.Fingerprint.SimulatedFingerprint)CrossFingerprint.Current).IsAvailable = aRest == "on";
+                        return null;
+                    }
                     return ((Plugin.Fingerprint.SimulatedFingerprint)CrossFingerprint.Current).Answer(aRest == "ok") ? null : "(no fingerprint is asked)";
                 case "sleep":
                     OnMain(() => { mAndroid.CallActivityOnPause(mActivity); mAndroid.CallActivityOnStop(mActivity); });
@@ -273,6 +279,9 @@ namespace AndroidHost
                 mTargets.Add(new KeyValuePair<string, Element>(lName ?? "", aElement));
                 mTargets.Add(new KeyValuePair<string, Element>(Text(aElement) ?? "", aElement));
             }
+            // The page's navigation bar, as the phone draws it above the page.
+            if (aElement is Page lBarPage && NavigationPage.GetHasNavigationBar(lBarPage) && NavigationPage.GetTitleView(lBarPage) is View lTitleView)
+                Show(lTitleView, aText, aDepth + 1, aNames);
 
             if (aElement is ListView lList)
             {
