@@ -234,8 +234,12 @@ namespace Bluetooth.Dralelin
 
         private void StartBackgroundService()
         {
-            // This runs on every start and resume. The service gets interval 1 and the current
-            // scan timeout.
+            // This runs on every start and resume, after the first scan. A sleep that ended that
+            // scan early has already stopped the service, so it is not started then.
+            if (DralelinBle.Instance.InBackground)
+                return;
+
+            // The service gets interval 1 and the current scan timeout.
             BackgrounBluetoothService.Add<BluetoothBackgroundService>(() => new BluetoothBackgroundService(1, DralelinBle.Instance.ScanTimeout, null));
             BackgrounBluetoothService.StartBackgroundService();
         }

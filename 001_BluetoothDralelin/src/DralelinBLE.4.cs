@@ -292,11 +292,6 @@ namespace Bluetooth.Dralelin
                                                     // request.
                                                     NewCoapTransaction();
 
-                                                    // The status is preset to Okay before the write.
-                                                    // Only the reply handling below may show a failure.
-                                                    itemVM.ReaderStatus = (byte)ReaderStatusEnum.READER_ACCESS_GRANTED;
-                                                    itemVM.WaitToShowStatus = true;
-
                                                     // The reader serial and sequence number come from
                                                     // the site label just read, not from the cached view
                                                     // model.
@@ -332,6 +327,10 @@ namespace Bluetooth.Dralelin
                                                         if (!string.IsNullOrEmpty(message) && !message.Contains("AID DRALELIN KRYPTO HELLO") && !message.Contains("400")
                                                             && !message.Contains("402") && !message.Contains("403") && message.Contains("200"))
                                                         {
+                                                            // The status is set to access granted only once the reply is valid;
+                                                            // every other reply shows the fail image.
+                                                            itemVM.ReaderStatus = (byte)ReaderStatusEnum.READER_ACCESS_GRANTED;
+                                                            itemVM.WaitToShowStatus = true;
                                                             Vibration.Vibrate();
                                                             TimeStampDebug("Open Door: " + itemVM.DoorName + " - Validating KRYPTO Mobile-PASS");
                                                             i = DateTime.Now - systemDate;
@@ -368,6 +367,8 @@ namespace Bluetooth.Dralelin
                                                             mlogger.Warn("Open Door - Received KRYPTO Mobile-PASS {0}::Elapsed time: {1}.{2} s::Name: {3}::Site Id: {4}::Reader Id: {5}", status,
                                                                             i.Seconds, i.Milliseconds, itemVM.DoorName,
                                                                             StringHelper.BytesToHex(itemVM.GetMasterModuleSN(), "-"), StringHelper.BytesToHex(itemVM.GetReaderSN(), "-"));
+
+                                                            itemVM.FailButtonIsVisible = true;
 
                                                             // The licence popup opens for every failed reply
                                                             // except "403". It runs on the main thread and is

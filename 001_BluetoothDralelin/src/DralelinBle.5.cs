@@ -257,19 +257,27 @@ namespace Bluetooth.Dralelin
                 // Get the door and reader items from the database
                 //                               
 
-                SiteViewModel sitevm = mSiteViewModelList.FirstOrDefault(s => s.BaseItem.SiteItem.GetMasterModuleSN().SequenceEqual(readerItem.GetMasterModuleSN()));
+                SiteViewModel sitevm = null;
+                // ShowSitesPinnedDoors adds sites on the main thread too, so the lookup and the
+                // creation below run there as well and a site never gets two view models.
+                await Device.InvokeOnMainThreadAsync(() =>
+                {
+                sitevm = mSiteViewModelList.FirstOrDefault(s => s.BaseItem.SiteItem.GetMasterModuleSN().SequenceEqual(readerItem.GetMasterModuleSN()));
                 // Site view models are created lazily, the first time a reader of that site is
                 // seen.
                 if (sitevm == null)
                 {
                     SiteItem si = App.Database.SiteItemList.FirstOrDefault(i => i.GetMasterModuleSN().SequenceEqual(readerItem.GetMasterModuleSN()));
-                    if (si != null)
+                    // Only a site the phone holds keys for is shown; the readers of other sites
+                    // are still recorded above.
+                    if (si != null && App.Database.SiteKeysList != null && App.Database.SiteKeysList.Any(k => k.MasterModuleSN == App.Database.GetString(si.GetMasterModuleSN())))
                     {
                         sitevm = new SiteViewModel(new Site(si), BiometricAuthenticationType);
 
                         mSiteViewModelList.Add(sitevm);
                     }
                 }
+                });
 
                 if (sitevm != null)
                 {
@@ -328,6 +336,12 @@ namespace Bluetooth.Dralelin
                         }
 
                     }));                    
+                }
+                else
+                {
+                    // A reader of a hidden site leaves the pending discovery list, so it is
+                    // handled again once its site's keys are saved.
+                    mKxDeviceDiscoveredList = ConcurrentList<IDevice>.Remove(mKxDeviceDiscoveredList, aDevice);
                 }
             }
             catch (Exception ex)

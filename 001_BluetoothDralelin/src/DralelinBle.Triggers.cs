@@ -163,6 +163,14 @@ namespace Bluetooth.Dralelin
                     CrossSpeechRecognition.Current.StopListening();
                 }
                 mSpeechRecognitionTimer.Start();
+
+                // a page that subscribed since the last change (MainPage on appearing) gets the
+                // current state; the tick raises it only when it changes
+                bool enabled = mSpeechEnabled;
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    OnSpeechEnabledHandler?.Invoke(enabled);
+                });
             }
         }
 

@@ -30,8 +30,9 @@ namespace Bluetooth.Dralelin
             // we try to find null serial number reader into already advertising readers for an unlocking trigger automatic updating
             if (aDeviceVM != null)
             {
-                // Finds the stored reader by the Bluetooth device id of the advertising device.
-                var tmpReader = App.Database.ReaderItemList.FirstOrDefault(i => i.DeviceID == aDeviceVM.BaseItem.Device.Id);
+                // Finds the stored reader by the Bluetooth device id of the advertising device (the
+                // view model's id: a pinned door's view model may not hold the live device yet).
+                var tmpReader = App.Database.ReaderItemList.FirstOrDefault(i => i.DeviceID == aDeviceVM.BaseItem.Id);
                 if (tmpReader != null)
                 {
                     // The door must match the reader on master module serial, module serial and

@@ -183,7 +183,15 @@ namespace AndroidHost
                     OnMain(() => { mAndroid.CallActivityOnRestart(mActivity); mAndroid.CallActivityOnStart(mActivity); mAndroid.CallActivityOnResume(mActivity); });
                     return null;
                 case "bluetooth":
-                    ((SimulatedBluetoothLE)CrossBluetoothLE.Current).State = aRest == "on" ? BluetoothState.On : BluetoothState.Off;
+                    // Android reports the Bluetooth state on the main thread (a broadcast receiver).
+                    OnMain(() => ((SimulatedBluetoothLE)CrossBluetoothLE.Current).State = aRest == "on" ? BluetoothState.On : BluetoothState.Off);
+                    return null;
+                case "location":
+                    OnMain(() => ((SimulatedBluetoothLE)CrossBluetoothLE.Current).LocationEnabled = aRest == "on");
+                    return null;
+                case "drag":
+                    string[] lEnds = aRest.Contains(" onto ") ? aRest.Split(new[] { " onto " }, 2, StringSplitOptions.None) : lArgs;
+                    OnMain(() => Drag(Find(lEnds[0]), Find(lEnds[1])));
                     return null;
                 case "near":
                     mReaders.Near(lArgs[0], int.Parse(lArgs[1]));
@@ -208,11 +216,18 @@ namespace AndroidHost
         }
 
         // Lets what the input started run on (timers, awaits, navigation) before the screen is read.
+        // The screen is read once it has stayed the same for a moment (at most a few seconds).
         private string Settle()
         {
-            Thread.Sleep(400);
-            string lScreen = null;
-            MainThread.Run(() => lScreen = Screen());
+            string lScreen = null, lBefore;
+            int lTries = 0;
+            do
+            {
+                lBefore = lScreen;
+                Thread.Sleep(250);
+                MainThread.Run(() => lScreen = Screen());
+            }
+            while (lScreen != lBefore && ++lTries < 12);
             lock (mPrinter)
             {
                 string lPrinted = mPrinted.ToString();
@@ -289,8 +304,12 @@ namespace AndroidHost
                 foreach (object lItem in Flatten(lList.ItemsSource, lList.IsGroupingEnabled))
                 {
                     Cell lCell = CellFor(lItem, lList.ItemTemplate, lList);
-                    aText.Append(' ', aDepth * 2 + 2).AppendLine("- item " + (lIndex + 1) + (lList.SelectedItem == lItem ? " (selected)" : "") + " [tap]");
+                    aText.Append(' ', aDepth * 2 + 2).AppendLine("- item " + (lIndex + 1) + (lList.SelectedItem == lItem ? " (selected)" : "") + " [tap]"
+                        + string.Concat(lCell.ContextActions.Select(m => " [hold: " + m.Text + "]")));
                     mTargets.Add(new KeyValuePair<string, Element>("item " + (lIndex + 1) + " of " + (lName ?? "list"), lCell));
+                    // A row's context actions (a long press shows them), tapped by their text.
+                    foreach (MenuItem lAction in lCell.ContextActions)
+                        mTargets.Add(new KeyValuePair<string, Element>(lAction.Text ?? "", lAction));
                     if (lCell is ViewCell lViewCell) Show(lViewCell.View, aText, aDepth + 2, aNames);
                     else if (lCell is TextCell lTextCell)
                     {
@@ -308,6 +327,12 @@ namespace AndroidHost
                     Cell lCell = CellFor(lItem, lItems.ItemTemplate, lItems);
                     if (lCell is ViewCell lViewCell) Show(lViewCell.View, aText, aDepth + 1, aNames);
                 }
+                return;
+            }
+            // A row of plain boxes (a signal gauge) on one line: '#' for a box drawn dark, '-' for one drawn light.
+            if (aElement is Layout<View> lBoxes && lBoxes.Children.Count > 0 && lBoxes.Children.All(c => c is BoxView))
+            {
+                aText.Append(' ', aDepth * 2).AppendLine("bars " + string.Concat(lBoxes.Children.Select(c => !c.BackgroundColor.IsDefault && c.BackgroundColor.Luminosity < 0.9 ? '#' : '-')));
                 return;
             }
             foreach (Element lChild in ((IElementController)aElement).LogicalChildren)
@@ -360,7 +385,7 @@ namespace AndroidHost
                 case Page lPage:
                     return "== " + (lPage.Title ?? "") + " (" + lPage.GetType().Name + ") ==";
                 case Label lLabel:
-                    return string.IsNullOrEmpty(Text(lLabel)) ? null : "\"" + Text(lLabel) + "\"";
+                    return string.IsNullOrEmpty(Text(lLabel)) ? null : "\"" + Text(lLabel) + "\"" + (lLabel.TextColor == Color.LightGray ? " (greyed)" : "");
                 case Entry lEntry:
                     return "entry \"" + (lEntry.IsPassword && !string.IsNullOrEmpty(lEntry.Text) ? new string('*', lEntry.Text.Length) : lEntry.Text) + "\"" + (string.IsNullOrEmpty(lEntry.Placeholder) ? "" : " (" + lEntry.Placeholder + ")");
                 case Editor lEditor:
@@ -368,7 +393,8 @@ namespace AndroidHost
                 case SearchBar lSearch:
                     return "search \"" + lSearch.Text + "\"" + (string.IsNullOrEmpty(lSearch.Placeholder) ? "" : " (" + lSearch.Placeholder + ")");
                 case Button lButton:
-                    return "button \"" + lButton.Text + "\"" + (lButton.ImageSource is FileImageSource lFile && !string.IsNullOrEmpty(lFile.File) ? " [" + lFile.File + "]" : "") + (lButton.IsEnabled ? "" : " (disabled)");
+                    return "button \"" + lButton.Text + "\"" + (lButton.ImageSource is FileImageSource lFile && !string.IsNullOrEmpty(lFile.File) ? " [" + lFile.File + "]" : "") + (lButton.IsEnabled ? "" : " (disabled)")
+                        + (lButton.BorderWidth > 0 ? " (border " + lButton.BorderColor.ToHex() + ")" : "");
                 case ImageButton lImageButton:
                     return "button [" + (lImageButton.Source as FileImageSource)?.File + "]" + (lImageButton.IsEnabled ? "" : " (disabled)");
                 case Image lImage:
@@ -446,10 +472,37 @@ namespace AndroidHost
             return lFound[lNumber - 1];
         }
 
+        // A long press that lifts a view and its release over another, as the phone's drag and drop does.
+        private static void Drag(Element aFrom, Element aTo)
+        {
+            DragGestureRecognizer lDrag = Recognizer<DragGestureRecognizer>(aFrom, out View lSource);
+            DropGestureRecognizer lDrop = Recognizer<DropGestureRecognizer>(aTo, out _);
+            if (lDrag == null || !lDrag.CanDrag)
+                throw new InvalidOperationException("that cannot be dragged");
+            DragStartingEventArgs lStart = lDrag.SendDragStarting(lSource);
+            if (lStart.Cancel)
+                return;
+            if (lDrop != null && lDrop.AllowDrop)
+                lDrop.SendDrop(new DropEventArgs(lStart.Data.View));
+            lDrag.SendDropCompleted(new DropCompletedEventArgs());
+        }
+
+        private static T Recognizer<T>(Element aElement, out View aView) where T : class, IGestureRecognizer
+        {
+            for (aView = null; aElement != null; aElement = aElement.Parent)
+                if (aElement is View lView && lView.GestureRecognizers.OfType<T>().FirstOrDefault() is T lRecognizer)
+                {
+                    aView = lView;
+                    return lRecognizer;
+                }
+            return null;
+        }
+
         private void Tap(Element aElement)
         {
             if (aElement is Button lButton) { lButton.SendClicked(); return; }
             if (aElement is ImageButton lImageButton) { lImageButton.SendClicked(); return; }
+            if (aElement is MenuItem lMenuItem) { ((IMenuItemController)lMenuItem).Activate(); return; }
             if (aElement is Cell lCell)
             {
                 if (lCell.Parent is ListView lList)

@@ -9,6 +9,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Threading.Tasks;
 using Com.AugustCellars.CoAP;
 using Plugin.BLE;
 using Plugin.BLE.Abstractions;
@@ -70,6 +71,8 @@ namespace AndroidHost
             public string Site { get; set; }
             public string Module { get; set; }
             public byte ObjectId { get; set; }
+            // The side of the door the reader is on: 0 side A, 1 side B (a door may have a reader on each side).
+            public byte DoorSide { get; set; }
             public ushort ObjectType { get; set; } = 4;
             public string ReaderSerial { get; set; }
             public string Door { get; set; }
@@ -80,6 +83,8 @@ namespace AndroidHost
             public string MasterKey { get; set; }
             public string Token { get; set; }
             public int Licences { get; set; }
+            // The time (ms) the reader takes to work the lock before it answers an opening.
+            public int OpenTime { get; set; } = 800;
             public int Openings { get; private set; }
 
             public SimulatedDevice Device { get; private set; }
@@ -106,18 +111,23 @@ namespace AndroidHost
             {
                 byte[] lSequence = BitConverter.GetBytes(Sequence);
                 Array.Reverse(lSequence);
-                return Bytes(Hex(Module), new[] { (byte)(ObjectType >> 8), (byte)ObjectType, ObjectId, (byte)0 }, lSequence,
+                return Bytes(Hex(Module), new[] { (byte)(ObjectType >> 8), (byte)ObjectType, ObjectId, DoorSide }, lSequence,
                     Label(SiteLabel), Label(Partition));
             }
 
-            // The request is answered on the notify characteristic, with its token and id.
+            // The request is answered on the notify characteristic, with its token and id; an
+            // opening once the lock has been worked (OpenTime).
             private bool Request(byte[] aData)
             {
                 Message lRequest = Message.Decode(aData);
                 int lCode;
                 string lText = Answer(lRequest.UriPath, lRequest.Payload ?? new byte[0], out lCode);
                 Message lReply = new Message(MessageType.ACK, lCode) { ID = lRequest.ID, Token = lRequest.Token, Payload = Encoding.UTF8.GetBytes(lText) };
-                mReply = lReply.Encode();
+                byte[] lEncoded = lReply.Encode();
+                if (lRequest.UriPath == "open")
+                    Task.Delay(OpenTime).ContinueWith(t => mReply = lEncoded);
+                else
+                    mReply = lEncoded;
                 return true;
             }
 

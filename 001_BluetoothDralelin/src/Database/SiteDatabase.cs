@@ -728,7 +728,8 @@ namespace Bluetooth.Dralelin.Database
         {
             List<SiteRegistrationCode> list = SiteRegistrationCodeList;
 
-            SiteRegistrationCodeList = new List<SiteRegistrationCode>();
+            // Filled aside and published whole, so a reader on another thread never sees it half-built.
+            List<SiteRegistrationCode> codes = new List<SiteRegistrationCode>();
             try
             {
                 if (Preferences.ContainsKey(REGISTRATION_CODES))
@@ -763,7 +764,7 @@ namespace Bluetooth.Dralelin.Database
 
                                 src.SiteAndRegistrationCodeBytes = App.Database.GetString(together);
 
-                                SiteRegistrationCodeList.Add(src);
+                                codes.Add(src);
                             }
                         }
                     }
@@ -777,7 +778,7 @@ namespace Bluetooth.Dralelin.Database
                     foreach (var item in list)
                     {
                         // if the code list was restored match it back up
-                        SiteRegistrationCode match = SiteRegistrationCodeList.FirstOrDefault(i => i.MasterModuleSN == item.MasterModuleSN);
+                        SiteRegistrationCode match = codes.FirstOrDefault(i => i.MasterModuleSN == item.MasterModuleSN);
                         if (match != null)
                         {
                             match.Ready = item.Ready;
@@ -795,6 +796,7 @@ namespace Bluetooth.Dralelin.Database
                 // loaded, and timers are not restored.
                 CrossLoggingService.Current.Warn("InitializeSiteRegistationCodeList: {0}", e.Message);
             }
+            SiteRegistrationCodeList = codes;
         }
 
         /// <summary>

@@ -285,6 +285,9 @@ namespace Bluetooth.Dralelin.ViewModels
                             } else if ((item.IsVisible && (item.RssiQuality < item.MinimumRssiQuality))) {
                                 item.DeviceNotAdvertising = true;
                                 sorted = true;
+                            } else if (item.IsVisible && item.DeviceNotAdvertising && (item.RssiQuality >= item.MinimumRssiQuality)) {
+                                item.DeviceNotAdvertising = false;
+                                sorted = true;
                             }
                         } else {
                             // Devices not in the advertised list are still shown once their signal

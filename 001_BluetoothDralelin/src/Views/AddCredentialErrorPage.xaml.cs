@@ -19,20 +19,23 @@ namespace Bluetooth.Dralelin.Views
 
             // Snapshot the stack first, since RemovePage changes NavigationStack during the loop.
             foreach (Page p in Navigation.NavigationStack.ToList())
-                if (!(p is MainPage))
+                if (!(p is MainPage || p == this))
                     Navigation.RemovePage(p);
 
+            // This page goes once covered: removing the shown page pops it and shows MainPage first.
             await Navigation.PushAsync(new CredentialPage());
+            Navigation.RemovePage(this);
         }
 
         private async void mRetryButton_Clicked(object sender, EventArgs e)
         {
             // Keeps MainPage and CredentialPage, so the new AddCredentialPage sits above the list.
             foreach (Page p in Navigation.NavigationStack.ToList())
-                if (!(p is MainPage || p is CredentialPage))
+                if (!(p is MainPage || p is CredentialPage || p == this))
                     Navigation.RemovePage(p);
 
             await Navigation.PushAsync(new AddCredentialPage());
+            Navigation.RemovePage(this);
         }
     }
 }

@@ -305,8 +305,8 @@ namespace Bluetooth.Dralelin.Views
                             }
                             else if (aVM.RssiQuality < (aVM.NFCMinimumRssiQuality - 10) && DralelinNFC.Instance.IsListening)
                             {
-                                // The user is still manually scanning nfc
-                                if (DralelinNFC.Instance.ListeningOnReaderID == null)
+                                // Unless the user is still manually scanning nfc
+                                if (DralelinNFC.Instance.ListeningOnReaderID != null)
                                 {
                                     DralelinNFC.Instance.StopListening();
                                 }
@@ -628,9 +628,10 @@ namespace Bluetooth.Dralelin.Views
                             await Task.Delay(500);
 
                             // Clean text after the door command and stop
-                            int index = mSpeechText.IndexOf(doorCmdText);
-                            // The text may have changed during the awaits, so the command is
-                            // searched for again and the removal is skipped when it is gone.
+                            int index = mSpeechText?.IndexOf(doorCmdText) ?? -1;
+                            // The text may have changed during the awaits (the door's opening
+                            // clears it), so the command is searched for again and the removal is
+                            // skipped when it is gone.
                             if (index < 0)
                             {
                                 break;

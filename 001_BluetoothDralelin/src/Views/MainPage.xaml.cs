@@ -60,6 +60,7 @@ namespace Bluetooth.Dralelin.Views
                 case BluetoothState.Unauthorized:
                 case BluetoothState.TurningOn:
                 case BluetoothState.TurningOff:
+                case BluetoothState.Off:
                     await DralelinBle.Instance.StopScan(false);
                     (BindingContext as MainPageViewModel).DevicesDetected = false;
                     (BindingContext as MainPageViewModel).BluetoothUnavailable = true;
@@ -67,7 +68,6 @@ namespace Bluetooth.Dralelin.Views
                     RebindSiteList();
                     break;
                 case BluetoothState.On:
-                case BluetoothState.Off:
                     (BindingContext as MainPageViewModel).DevicesDetected = true;
                     (BindingContext as MainPageViewModel).BluetoothUnavailable = false;
                     RebindSiteList();

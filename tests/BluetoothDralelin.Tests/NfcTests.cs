@@ -1,0 +1,171 @@
+using System;
+using System.IO;
+using System.Text;
+using Xunit;
+
+namespace BluetoothDralelin.Tests
+{
+    // The NFC jobs (issue 11), each run through the started app as a user does: a tag is brought to
+    // the phone with `nfc <text>`.
+    public class NfcTests
+    {
+        // The registration tag of site 0A0B0C0D: its master key and token are the ones the readers
+        // of the sample file hold.
+        private const string KxInitTag = "cdviatriumcredential://command?init=0A0B0C0D" + "00112233445566778899AABBCCDDEEFF" + "TOKEN00000000001";
+
+        // The NFC tag of reader "front" (site 0A0B0C0D, reader A0000001, sequence 7 sent little-endian).
+        private const string KxFrontTag = "cdviatriumcredential://command?action=0A0B0C0D" + "A0000001" + "07000000";
+
+        private const string KxFrontOpened = "Reader front: door \"Front door\" opened";
+        private const string KxNotListening = "(no app is listening for NFC)";
+
+        private static string Readers
+        {
+            get { return Path.Combine(AppContext.BaseDirectory, "readers.sample.json"); }
+        }
+
+        // Repeats "wait 1" until the screen holds aText, for at most aSeconds; gives the last screen.
+        private static string WaitFor(AppSession aApp, string aText, int aSeconds = 10)
+        {
+            for (int i = 0; i < aSeconds && !aApp.Screen.Contains(aText); i++)
+                aApp.Run("wait 1");
+            return aApp.Screen;
+        }
+
+        // Everything shown from now on (the screens and what the readers printed), until aText was
+        // shown or aSeconds have passed.
+        private static string CollectUntil(AppSession aApp, string aText, int aSeconds = 10)
+        {
+            StringBuilder lSeen = new StringBuilder(aApp.Screen);
+            for (int i = 0; i < aSeconds && !lSeen.ToString().Contains(aText); i++)
+                lSeen.AppendLine().Append(aApp.Run("wait 1"));
+            return lSeen.ToString();
+        }
+
+        // Which of the buttons called aButton sits in the row that shows aLabel ("name n" for Find).
+        private static string ButtonOfRow(string aScreen, string aButton, string aLabel)
+        {
+            int lEnd = aScreen.IndexOf(aButton, aScreen.IndexOf(aLabel, StringComparison.Ordinal), StringComparison.Ordinal);
+            int lNumber = 1;
+            for (int i = aScreen.IndexOf(aButton, StringComparison.Ordinal); i >= 0 && i < lEnd; i = aScreen.IndexOf(aButton, i + 1, StringComparison.Ordinal))
+                lNumber++;
+            return aButton + " " + lNumber;
+        }
+
+        // First start: RegistrationTypePage's scan button, then the registration tag.
+        private static string RegisterByNfc(AppSession aApp)
+        {
+            Assert.Contains("(RegistrationTypePage)", WaitFor(aApp, "(RegistrationTypePage)"));
+            string lSearching = aApp.Run("tap mScanButton");
+            Assert.Contains("(AddCredentialPage)", lSearching);
+            Assert.Contains("Searching", lSearching);
+
+            string lRead = aApp.Run("nfc " + KxInitTag);
+            Assert.DoesNotContain(KxNotListening, lRead);
+            return WaitFor(aApp, "(AddCredentialSuccessPage)");
+        }
+
+        [Fact]
+        public void ARegistrationTagSavesTheSiteKeysAndTheSuccessPageReturnsToTheCredentials()
+        {
+            string lData;
+            using (AppSession lApp = new AppSession(Readers))
+            {
+                lData = lApp.DataFolder;
+                string lSuccess = RegisterByNfc(lApp);
+                Assert.Contains("(AddCredentialSuccessPage)", lSuccess);
+                Assert.Contains("Added", lSuccess);
+
+                // The success page closes by itself after 3 s and shows the credentials.
+                string lCredentials = WaitFor(lApp, "(CredentialPage)");
+                Assert.Contains("(CredentialPage)", lCredentials);
+                Assert.Contains("My credentials", lCredentials);
+
+                // Back on MainPage, the registration check finds the site: no registration page.
+                string lMain = lApp.Run("tap Back");
+                Assert.Contains("(MainPage)", lMain);
+                Assert.DoesNotContain("(RegistrationTypePage)", lApp.Run("wait 1"));
+            }
+
+            // The keys were saved: a new start does not ask for a registration.
+            using (AppSession lApp = new AppSession(Readers, aDataFolder: lData))
+            {
+                Assert.Contains("(MainPage)", lApp.Screen);
+                Assert.DoesNotContain("(RegistrationTypePage)", lApp.Run("wait 1"));
+            }
+        }
+
+        [Fact]
+        public void AnInvalidTagShowsTheErrorPageWhoseRetryListensAgainAndWhoseCancelShowsTheCredentials()
+        {
+            using (AppSession lApp = new AppSession(Readers))
+            {
+                WaitFor(lApp, "(RegistrationTypePage)");
+                Assert.Contains("(AddCredentialPage)", lApp.Run("tap mScanButton"));
+
+                // A tag that holds no registration command.
+                lApp.Run("nfc hello");
+                string lError = WaitFor(lApp, "(AddCredentialErrorPage)");
+                Assert.Contains("(AddCredentialErrorPage)", lError);
+                Assert.Contains("error_red.png", lError);
+
+                string lRetried = lApp.Run("tap mRetryButton");
+                Assert.Contains("(AddCredentialPage)", lRetried);
+                Assert.Contains("Searching", lRetried);
+                Assert.Contains("(AddCredentialPage)", lApp.Run("wait 1"));
+
+                // A registration command whose site is all zeros is refused too.
+                lApp.Run("nfc cdviatriumcredential://command?init=00000000" + "00112233445566778899AABBCCDDEEFF" + "TOKEN00000000001");
+                Assert.Contains("(AddCredentialErrorPage)", WaitFor(lApp, "(AddCredentialErrorPage)"));
+
+                string lCancelled = lApp.Run("tap mCancelButton");
+                Assert.Contains("(CredentialPage)", lCancelled);
+                Assert.Contains("(CredentialPage)", lApp.Run("wait 1"));
+            }
+        }
+
+        [Fact]
+        public void NearADoorSetToNfcItsTagOpensTheDoorAndMovingAwayStopsListening()
+        {
+            using (AppSession lApp = new AppSession(Readers))
+            {
+                RegisterByNfc(lApp);
+                lApp.Run("tap mImageButton");
+                Assert.Contains("(CredentialPage)", WaitFor(lApp, "(CredentialPage)"));
+
+                // The front door's trigger is set to NFC on its DoorPage, as a user does.
+                string lSite = lApp.Run("tap " + ButtonOfRow(WaitFor(lApp, "Head office"), "settings_blue.png", "Head office"));
+                Assert.Contains("(SitePage)", lSite);
+                string lDoor = lApp.Run("tap " + ButtonOfRow(WaitFor(lApp, "Front door"), "config.png", "Front door"));
+                Assert.Contains("(DoorPage)", lDoor);
+                Assert.Contains("mNFCRadioButton: radio \"\" on", lApp.Run("tap mNFCStackLayout"));
+                lApp.Run("tap Back", "tap Back");
+                Assert.Contains("(MainPage)", lApp.Run("tap Back"));
+
+                // Near the reader the app listens: the reader's tag opens its door.
+                lApp.Run("near front -55");
+                string lOpened = null;
+                for (int i = 0; i < 10 && lOpened == null; i++)
+                {
+                    string lRead = lApp.Run("nfc " + KxFrontTag);
+                    if (!lRead.Contains(KxNotListening))
+                        lOpened = CollectUntil(lApp, KxFrontOpened);
+                    else
+                        lApp.Run("wait 1");
+                }
+                Assert.NotNull(lOpened);
+                Assert.Contains(KxFrontOpened, lOpened);
+
+                // Moving away (a weak signal from the reader) stops the listening.
+                lApp.Run("near front -95");
+                bool lStopped = false;
+                for (int i = 0; i < 10 && !lStopped; i++)
+                    lStopped = lApp.Run("wait 1", "nfc hello").Contains(KxNotListening);
+                Assert.True(lStopped);
+                string lAway = lApp.Run("nfc " + KxFrontTag);
+                Assert.Contains(KxNotListening, lAway);
+                Assert.DoesNotContain(KxFrontOpened, lAway + lApp.Run("wait 1"));
+            }
+        }
+    }
+}
