@@ -100,6 +100,13 @@ namespace Bluetooth.Dralelin.Views
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
+            // A page taken off the stack stops handling the drag and drop messages, so a later
+            // site page's drop is not swapped again by it; one covered by the door page keeps them.
+            if (!Navigation.NavigationStack.Contains(this))
+            {
+                MessagingCenter.Unsubscribe<ReaderItem, int>(this, "DragReader");
+                MessagingCenter.Unsubscribe<ReaderItem, int>(this, "DropReader");
+            }
         }
 
         async void mReaderImageButton_Clicked(object sender, EventArgs e)
@@ -191,7 +198,7 @@ namespace Bluetooth.Dralelin.Views
 
         /// <summary>
         /// The pinned readers come first, ordered by Position, followed by the unpinned readers
-        /// ordered by Name. This flag makes re-entrant calls return immediately.
+        /// ordered by door name. This flag makes re-entrant calls return immediately.
         /// </summary>
         private void ReorderPinnedDoorList()
         {
@@ -214,7 +221,7 @@ namespace Bluetooth.Dralelin.Views
                         // list only once.
                         var readerListFiltered = readerItemsInSite.ToList().GroupBy(x => x.ID).Where(x => x.Count() >= 1).Select(x => x.First()).ToList();
                         var where = readerListFiltered.Where(x => x.Pinned).OrderBy(x => x.Position).ToList();
-                        var reversed = readerListFiltered.Where(x => !x.Pinned).OrderBy(x => x.Name).ToList();
+                        var reversed = readerListFiltered.Where(x => !x.Pinned).OrderBy(x => x.DoorName).ToList();
 
                         var tempList = new System.Collections.Generic.List<ReaderItem>();
                         foreach (var item in where)
