@@ -1,6 +1,3 @@
-using System;
-using System.Diagnostics;
-using System.IO;
 using Xunit;
 
 namespace BluetoothDralelin.Tests
@@ -10,7 +7,8 @@ namespace BluetoothDralelin.Tests
     // scanning after the first 30-second scan.
     public class BackgroundTests
     {
-        private const string KxCode = "0A0B0C0D1122334455667788";
+        // How the test waits for the app: "wait 1" for at most 10 s.
+        private static readonly Pace KxPace = Pace.For("wait 1", 10);
 
         // The first scan (App.OnStart, or MainPage's when it appears) lasts 30 s.
         private const int KxFirstScanSeconds = 30;
@@ -41,67 +39,43 @@ namespace BluetoothDralelin.Tests
   }
 ]";
 
-        private static string WriteReaders()
-        {
-            string lFile = Path.Combine(Directory.CreateTempSubdirectory("dralelin.readers.").FullName, "readers.json");
-            File.WriteAllText(lFile, KxReaders);
-            return lFile;
-        }
-
-        // First start: the code typed by hand registers the site with the front reader, whose door
-        // MainPage then lists.
-        private static void RegisterSite(AppSession aApp)
-        {
-            Assert.Contains("(RegistrationTypePage)", WaitForScreen(aApp, "(RegistrationTypePage)", 10));
-            aApp.Run("tap Add manually", "type mRegistrationCodeEntry " + KxCode, "tap mSaveButton");
-            Assert.Contains("\"Front door\"", WaitForScreen(aApp, "\"Front door\"", 10));
-        }
-
-        // Repeats "wait 1" until the screen shows aText or aSeconds have passed.
-        private static string WaitForScreen(AppSession aApp, string aText, int aSeconds)
-        {
-            Stopwatch lWatch = Stopwatch.StartNew();
-            string lScreen = aApp.Run("screen");
-            while (!lScreen.Contains(aText) && lWatch.Elapsed.TotalSeconds < aSeconds)
-                lScreen = aApp.Run("wait 1");
-            return lScreen;
-        }
-
         [Fact]
         public void AReaderComingInRangeAfterTheFirstScanIsListedButNotAfterSleep()
         {
-            using (AppSession lApp = new AppSession(WriteReaders()))
+            using (AppSession lApp = new AppSession(AppSession.ReadersFile(KxReaders)))
             {
-                RegisterSite(lApp);
+                // First start: the code typed by hand registers the site with the front reader,
+                // whose door MainPage then lists.
+                lApp.RegisterHeadOffice(KxPace, KxPace, "Front door");
 
                 // Every scan started so far has ended; the background job scans now.
                 string lScreen = lApp.Run("wait " + (KxFirstScanSeconds + 3));
                 Assert.DoesNotContain("\"Back door\"", lScreen);
                 lApp.Run("near back -60");
-                Assert.Contains("\"Back door\"", WaitForScreen(lApp, "\"Back door\"", 10));
+                lApp.Shows("\"Back door\"", KxPace, "screen");
 
                 // Asleep, the job is stopped: a reader coming in range is not seen.
                 lApp.Run("sleep", "near side -60");
                 Assert.DoesNotContain("\"Side door\"", lApp.Run("wait 5"));
 
                 lApp.Run("resume");
-                Assert.Contains("\"Side door\"", WaitForScreen(lApp, "\"Side door\"", 10));
+                lApp.Shows("\"Side door\"", KxPace, "screen");
             }
         }
 
         [Fact]
         public void AfterSleepNothingScansUntilResumeEvenWhenAScanWasRunning()
         {
-            using (AppSession lApp = new AppSession(WriteReaders()))
+            using (AppSession lApp = new AppSession(AppSession.ReadersFile(KxReaders)))
             {
-                RegisterSite(lApp);
+                lApp.RegisterHeadOffice(KxPace, KxPace, "Front door");
 
                 // Each sleep comes while a 30-second scan runs (the second one the resume's).
                 lApp.Run("sleep", "wait 1", "resume", "wait 1", "sleep", "near back -60");
                 Assert.DoesNotContain("\"Back door\"", lApp.Run("wait 5"));
 
                 lApp.Run("resume");
-                Assert.Contains("\"Back door\"", WaitForScreen(lApp, "\"Back door\"", 10));
+                lApp.Shows("\"Back door\"", KxPace, "screen");
             }
         }
     }

@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using System.Text;
 using Xunit;
 
 namespace BluetoothDralelin.Tests
@@ -19,57 +16,24 @@ namespace BluetoothDralelin.Tests
         private const string KxFrontOpened = "Reader front: door \"Front door\" opened";
         private const string KxNotListening = "(no app is listening for NFC)";
 
-        private static string Readers
-        {
-            get { return Path.Combine(AppContext.BaseDirectory, "readers.sample.json"); }
-        }
-
-        // Repeats "wait 1" until the screen holds aText, for at most aSeconds; gives the last screen.
-        private static string WaitFor(AppSession aApp, string aText, int aSeconds = 10)
-        {
-            for (int i = 0; i < aSeconds && !aApp.Screen.Contains(aText); i++)
-                aApp.Run("wait 1");
-            return aApp.Screen;
-        }
-
-        // Everything shown from now on (the screens and what the readers printed), until aText was
-        // shown or aSeconds have passed.
-        private static string CollectUntil(AppSession aApp, string aText, int aSeconds = 10)
-        {
-            StringBuilder lSeen = new StringBuilder(aApp.Screen);
-            for (int i = 0; i < aSeconds && !lSeen.ToString().Contains(aText); i++)
-                lSeen.AppendLine().Append(aApp.Run("wait 1"));
-            return lSeen.ToString();
-        }
-
-        // Which of the buttons called aButton sits in the row that shows aLabel ("name n" for Find).
-        private static string ButtonOfRow(string aScreen, string aButton, string aLabel)
-        {
-            int lEnd = aScreen.IndexOf(aButton, aScreen.IndexOf(aLabel, StringComparison.Ordinal), StringComparison.Ordinal);
-            int lNumber = 1;
-            for (int i = aScreen.IndexOf(aButton, StringComparison.Ordinal); i >= 0 && i < lEnd; i = aScreen.IndexOf(aButton, i + 1, StringComparison.Ordinal))
-                lNumber++;
-            return aButton + " " + lNumber;
-        }
-
         // First start: RegistrationTypePage's scan button, then the registration tag.
         private static string RegisterByNfc(AppSession aApp)
         {
-            Assert.Contains("(RegistrationTypePage)", WaitFor(aApp, "(RegistrationTypePage)"));
+            Assert.Contains("(RegistrationTypePage)", aApp.WaitFor("(RegistrationTypePage)"));
             string lSearching = aApp.Run("tap mScanButton");
             Assert.Contains("(AddCredentialPage)", lSearching);
             Assert.Contains("Searching", lSearching);
 
             string lRead = aApp.Run("nfc " + KxInitTag);
             Assert.DoesNotContain(KxNotListening, lRead);
-            return WaitFor(aApp, "(AddCredentialSuccessPage)");
+            return aApp.WaitFor("(AddCredentialSuccessPage)");
         }
 
         [Fact]
         public void ARegistrationTagSavesTheSiteKeysAndTheSuccessPageReturnsToTheCredentials()
         {
             string lData;
-            using (AppSession lApp = new AppSession(Readers))
+            using (AppSession lApp = new AppSession(AppSession.SampleReaders))
             {
                 lData = lApp.DataFolder;
                 string lSuccess = RegisterByNfc(lApp);
@@ -77,7 +41,7 @@ namespace BluetoothDralelin.Tests
                 Assert.Contains("Added", lSuccess);
 
                 // The success page closes by itself after 3 s and shows the credentials.
-                string lCredentials = WaitFor(lApp, "(CredentialPage)");
+                string lCredentials = lApp.WaitFor("(CredentialPage)");
                 Assert.Contains("(CredentialPage)", lCredentials);
                 Assert.Contains("My credentials", lCredentials);
 
@@ -88,7 +52,7 @@ namespace BluetoothDralelin.Tests
             }
 
             // The keys were saved: a new start does not ask for a registration.
-            using (AppSession lApp = new AppSession(Readers, aDataFolder: lData))
+            using (AppSession lApp = new AppSession(AppSession.SampleReaders, aDataFolder: lData))
             {
                 Assert.Contains("(MainPage)", lApp.Screen);
                 Assert.DoesNotContain("(RegistrationTypePage)", lApp.Run("wait 1"));
@@ -98,14 +62,14 @@ namespace BluetoothDralelin.Tests
         [Fact]
         public void AnInvalidTagShowsTheErrorPageWhoseRetryListensAgainAndWhoseCancelShowsTheCredentials()
         {
-            using (AppSession lApp = new AppSession(Readers))
+            using (AppSession lApp = new AppSession(AppSession.SampleReaders))
             {
-                WaitFor(lApp, "(RegistrationTypePage)");
+                lApp.WaitFor("(RegistrationTypePage)");
                 Assert.Contains("(AddCredentialPage)", lApp.Run("tap mScanButton"));
 
                 // A tag that holds no registration command.
                 lApp.Run("nfc hello");
-                string lError = WaitFor(lApp, "(AddCredentialErrorPage)");
+                string lError = lApp.WaitFor("(AddCredentialErrorPage)");
                 Assert.Contains("(AddCredentialErrorPage)", lError);
                 Assert.Contains("error_red.png", lError);
 
@@ -116,10 +80,10 @@ namespace BluetoothDralelin.Tests
 
                 // A registration command whose site is all zeros is refused too.
                 lApp.Run("nfc cdviatriumcredential://command?init=00000000" + "00112233445566778899AABBCCDDEEFF" + "TOKEN00000000001");
-                Assert.Contains("(AddCredentialErrorPage)", WaitFor(lApp, "(AddCredentialErrorPage)"));
+                Assert.Contains("(AddCredentialErrorPage)", lApp.WaitFor("(AddCredentialErrorPage)"));
 
-                string lCancelled = lApp.Run("tap mCancelButton");
-                Assert.Contains("(CredentialPage)", lCancelled);
+                lApp.Run("tap mCancelButton");
+                Assert.Contains("(CredentialPage)", lApp.WaitFor("(CredentialPage)"));
                 Assert.Contains("(CredentialPage)", lApp.Run("wait 1"));
             }
         }
@@ -127,16 +91,16 @@ namespace BluetoothDralelin.Tests
         [Fact]
         public void NearADoorSetToNfcItsTagOpensTheDoorAndMovingAwayStopsListening()
         {
-            using (AppSession lApp = new AppSession(Readers))
+            using (AppSession lApp = new AppSession(AppSession.SampleReaders))
             {
                 RegisterByNfc(lApp);
                 lApp.Run("tap mImageButton");
-                Assert.Contains("(CredentialPage)", WaitFor(lApp, "(CredentialPage)"));
+                Assert.Contains("(CredentialPage)", lApp.WaitFor("(CredentialPage)"));
 
                 // The front door's trigger is set to NFC on its DoorPage, as a user does.
-                string lSite = lApp.Run("tap " + ButtonOfRow(WaitFor(lApp, "Head office"), "settings_blue.png", "Head office"));
+                string lSite = lApp.Run("tap " + ScreenText.InRow(lApp.WaitFor("Head office"), "Head office", "settings_blue.png"));
                 Assert.Contains("(SitePage)", lSite);
-                string lDoor = lApp.Run("tap " + ButtonOfRow(WaitFor(lApp, "Front door"), "config.png", "Front door"));
+                string lDoor = lApp.Run("tap " + ScreenText.InRow(lApp.WaitFor("Front door"), "Front door", "config.png"));
                 Assert.Contains("(DoorPage)", lDoor);
                 Assert.Contains("mNFCRadioButton: radio \"\" on", lApp.Run("tap mNFCStackLayout"));
                 lApp.Run("tap Back", "tap Back");
@@ -149,7 +113,7 @@ namespace BluetoothDralelin.Tests
                 {
                     string lRead = lApp.Run("nfc " + KxFrontTag);
                     if (!lRead.Contains(KxNotListening))
-                        lOpened = CollectUntil(lApp, KxFrontOpened);
+                        lOpened = lApp.CollectUntil(KxFrontOpened, 10, lApp.Screen);
                     else
                         lApp.Run("wait 1");
                 }

@@ -10,52 +10,8 @@ namespace BluetoothDralelin.Tests
     // registered site and its simulated readers, as a user does.
     public class SettingsTests
     {
-        private const string HeadOfficeCode = "0A0B0C0D1122334455667788";
-
-        private static string Readers
-        {
-            get { return Path.Combine(AppContext.BaseDirectory, "readers.sample.json"); }
-        }
-
-        // Runs the commands, then reads the screen again until aDone holds: on a loaded machine the
-        // app can take longer than the host's settle time. Gives the last screen either way.
-        private static string Until(AppSession aApp, Func<string, bool> aDone, params string[] aCommands)
-        {
-            string lScreen = aApp.Run(aCommands);
-            for (int i = 0; i < 30 && !aDone(lScreen); i++)
-                lScreen = aApp.Run("wait 0.5");
-            return lScreen;
-        }
-
-        private static string Shows(AppSession aApp, string aExpected, params string[] aCommands)
-        {
-            string lScreen = Until(aApp, s => s.Contains(aExpected), aCommands);
-            Assert.Contains(aExpected, lScreen);
-            return lScreen;
-        }
-
-        // The n-th view called aName on the screen, n taken from the list row that shows aRowText
-        // (views are numbered in screen order, as the host's "name n" takes them).
-        private static string InRow(string aScreen, string aRowText, string aName, string aShown = null)
-        {
-            string lShown = aShown ?? "[" + aName + "]";
-            int lText = aScreen.IndexOf("\"" + aRowText + "\"", StringComparison.Ordinal);
-            Assert.True(lText >= 0, aRowText + " is not on the screen");
-            int lRow = aScreen.LastIndexOf("- item ", lText, StringComparison.Ordinal);
-            int lNext = aScreen.IndexOf("- item ", lText, StringComparison.Ordinal);
-            string lBefore = aScreen.Substring(0, lRow);
-            string lInRow = aScreen.Substring(lRow, (lNext < 0 ? aScreen.Length : lNext) - lRow);
-            Assert.Contains(lShown, lInRow);
-            return aName + " " + (Count(lBefore, lShown) + 1);
-        }
-
-        private static int Count(string aText, string aPart)
-        {
-            int lCount = 0;
-            for (int i = aText.IndexOf(aPart, StringComparison.Ordinal); i >= 0; i = aText.IndexOf(aPart, i + aPart.Length, StringComparison.Ordinal))
-                lCount++;
-            return lCount;
-        }
+        // How the tests wait for the app: "wait 0.5" at most 30 times.
+        private static readonly Pace KxPace = Pace.Times("wait 0.5", 30);
 
         private static void Before(string aScreen, string aFirst, string aSecond)
         {
@@ -64,25 +20,12 @@ namespace BluetoothDralelin.Tests
             Assert.True(lFirst >= 0 && lSecond >= 0 && lFirst < lSecond, aFirst + " should show before " + aSecond + ":\n" + aScreen);
         }
 
-        // First start with the readers in range: the Head office code typed by hand registers the
-        // site, and MainPage shows its two doors.
-        private static AppSession Registered(string aReadersFile = null)
-        {
-            AppSession lApp = new AppSession(aReadersFile ?? Readers);
-            Shows(lApp, "(RegistrationTypePage)", "screen");
-            Shows(lApp, "(AddUserRegistrationPage)", "tap Add manually");
-            lApp.Run("type mRegistrationCodeEntry " + HeadOfficeCode);
-            Until(lApp, s => s.Contains("(MainPage)") && s.Contains("\"Head office\"") && Count(s, "door\"") >= 2, "tap mSaveButton");
-            Assert.Contains("\"Head office\"", lApp.Screen);
-            return lApp;
-        }
-
         // MainPage's credential button, then the fingerprint, gives "My credentials".
         private static string OpenCredentials(AppSession aApp)
         {
-            string lScreen = Until(aApp, s => s.Contains("(AuthenticationPopupPage)") || s.Contains("(CredentialPage)"), "tap mCredentialImageButton");
+            string lScreen = aApp.Until(s => s.Contains("(AuthenticationPopupPage)") || s.Contains("(CredentialPage)"), KxPace, "tap mCredentialImageButton");
             if (lScreen.Contains("(AuthenticationPopupPage)"))
-                lScreen = Until(aApp, s => s.Contains("(CredentialPage)") && !s.Contains("-- popup --"), "finger ok");
+                lScreen = aApp.Until(s => s.Contains("(CredentialPage)") && !s.Contains("-- popup --"), KxPace, "finger ok");
             Assert.Contains("(CredentialPage)", lScreen);
             return lScreen;
         }
@@ -90,35 +33,37 @@ namespace BluetoothDralelin.Tests
         private static string OpenSitePage(AppSession aApp)
         {
             string lScreen = OpenCredentials(aApp);
-            lScreen = Shows(aApp, "(SitePage)", "tap " + InRow(lScreen, "Head office", "settings_blue.png"));
-            return Until(aApp, s => s.Contains("\"Back door\"") && s.Contains("\"Front door\""), "screen");
+            lScreen = aApp.Shows("(SitePage)", KxPace, "tap " + ScreenText.InRow(lScreen, "Head office", "settings_blue.png"));
+            return aApp.Until(s => s.Contains("\"Back door\"") && s.Contains("\"Front door\""), KxPace, "screen");
         }
 
         private static string OpenDoorPage(AppSession aApp, string aSitePage, string aDoor)
         {
-            return Until(aApp, s => s.Contains("(DoorPage)") && s.Contains("mDoorTitleLabel: \"" + aDoor + "\"") && s.Contains("mSliderLabel"),
-                "tap " + InRow(aSitePage, aDoor, "config.png"));
+            return aApp.Until(s => s.Contains("(DoorPage)") && s.Contains("mDoorTitleLabel: \"" + aDoor + "\"") && s.Contains("mSliderLabel"), KxPace,
+                "tap " + ScreenText.InRow(aSitePage, aDoor, "config.png"));
         }
 
         private static string OpenPreferences(AppSession aApp)
         {
             OpenCredentials(aApp);
-            return Shows(aApp, "(PreferencePage)", "tap mConfigurationButton");
+            return aApp.Shows("(PreferencePage)", KxPace, "tap mConfigurationButton");
         }
 
         // Back from the pages above MainPage until MainPage shows, then until aDone holds there.
         private static string BackToMainPage(AppSession aApp, Func<string, bool> aDone)
         {
             for (int i = 0; i < 5 && !aApp.Screen.Contains("(MainPage)"); i++)
-                Until(aApp, s => true, "tap Back");
-            return Until(aApp, s => s.Contains("(MainPage)") && aDone(s), "screen");
+                aApp.Until(s => true, KxPace, "tap Back");
+            return aApp.Until(s => s.Contains("(MainPage)") && aDone(s), KxPace, "screen");
         }
 
         [Fact]
         public void TheSitePageListsItsDoorsPinsReordersAndDeletesThemAndMainPageFollows()
         {
-            using (AppSession lApp = Registered())
+            using (AppSession lApp = new AppSession(AppSession.SampleReaders))
             {
+                lApp.RegisterHeadOffice(KxPace, KxPace, "Front door", "Back door");
+
                 // Unpinned doors by name.
                 string lScreen = OpenSitePage(lApp);
                 Assert.Contains("mTitleLabel: \"Head office\"", lScreen);
@@ -126,35 +71,35 @@ namespace BluetoothDralelin.Tests
                 Before(lScreen, "\"Back door\"", "\"Front door\"");
 
                 // Pinned doors first, in the order they were pinned.
-                lScreen = Until(lApp, s => Count(s, "[pin.png]") == 1, "tap " + InRow(lScreen, "Front door", "unpin.png"));
+                lScreen = lApp.Until(s => ScreenText.Count(s, "[pin.png]") == 1, KxPace, "tap " + ScreenText.InRow(lScreen, "Front door", "unpin.png"));
                 Before(lScreen, "\"Front door\"", "\"Back door\"");
-                lScreen = Until(lApp, s => Count(s, "[pin.png]") == 2, "tap " + InRow(lScreen, "Back door", "unpin.png"));
+                lScreen = lApp.Until(s => ScreenText.Count(s, "[pin.png]") == 2, KxPace, "tap " + ScreenText.InRow(lScreen, "Back door", "unpin.png"));
                 Before(lScreen, "\"Front door\"", "\"Back door\"");
 
                 // MainPage shows both doors pinned, in that order, though the back door's signal is weaker.
-                lScreen = BackToMainPage(lApp, s => Count(s, "[pin.png]") == 2 && s.IndexOf("\"Front door\"") < s.IndexOf("\"Back door\""));
-                Assert.Equal(2, Count(lScreen, "[pin.png]"));
+                lScreen = BackToMainPage(lApp, s => ScreenText.Count(s, "[pin.png]") == 2 && s.IndexOf("\"Front door\"") < s.IndexOf("\"Back door\""));
+                Assert.Equal(2, ScreenText.Count(lScreen, "[pin.png]"));
                 Before(lScreen, "\"Front door\"", "\"Back door\"");
 
                 // Opened again (and back from a door's page), dragging the back door onto the
                 // front door swaps them once.
                 lScreen = OpenSitePage(lApp);
                 OpenDoorPage(lApp, lScreen, "Front door");
-                lScreen = Until(lApp, s => s.Contains("(SitePage)"), "tap Back");
-                lScreen = Until(lApp, s => s.IndexOf("\"Back door\"") < s.IndexOf("\"Front door\""), "drag Back door onto Front door");
+                lScreen = lApp.Until(s => s.Contains("(SitePage)"), KxPace, "tap Back");
+                lScreen = lApp.Until(s => s.IndexOf("\"Back door\"") < s.IndexOf("\"Front door\""), KxPace, "drag Back door onto Front door");
                 Before(lScreen, "\"Back door\"", "\"Front door\"");
-                Assert.Equal(2, Count(lScreen, "[pin.png]"));
+                Assert.Equal(2, ScreenText.Count(lScreen, "[pin.png]"));
 
-                lScreen = BackToMainPage(lApp, s => Count(s, "[pin.png]") == 2 && s.IndexOf("\"Back door\"") < s.IndexOf("\"Front door\""));
-                Assert.Equal(2, Count(lScreen, "[pin.png]"));
+                lScreen = BackToMainPage(lApp, s => ScreenText.Count(s, "[pin.png]") == 2 && s.IndexOf("\"Back door\"") < s.IndexOf("\"Front door\""));
+                Assert.Equal(2, ScreenText.Count(lScreen, "[pin.png]"));
                 Before(lScreen, "\"Back door\"", "\"Front door\"");
 
                 // Unpin the front door and delete the back door (its reader out of range).
                 lApp.Run("away back");
                 lScreen = OpenSitePage(lApp);
                 Before(lScreen, "\"Back door\"", "\"Front door\"");
-                lScreen = Until(lApp, s => Count(s, "[pin.png]") == 1, "tap " + InRow(lScreen, "Front door", "pin.png"));
-                lScreen = Until(lApp, s => !s.Contains("\"Back door\""), "tap " + InRow(lScreen, "Back door", "Delete", "[hold: Delete]"));
+                lScreen = lApp.Until(s => ScreenText.Count(s, "[pin.png]") == 1, KxPace, "tap " + ScreenText.InRow(lScreen, "Front door", "pin.png"));
+                lScreen = lApp.Until(s => !s.Contains("\"Back door\""), KxPace, "tap " + ScreenText.InRow(lScreen, "Back door", "Delete", "[hold: Delete]"));
                 Assert.Contains("\"Front door\"", lScreen);
                 Assert.DoesNotContain("[pin.png]", lScreen);
 
@@ -168,8 +113,10 @@ namespace BluetoothDralelin.Tests
         [Fact]
         public void TheDoorPageSetsTriggerDistanceAndPairingAppliesThemToAllDoorsAndMainPageUsesThem()
         {
-            using (AppSession lApp = Registered())
+            using (AppSession lApp = new AppSession(AppSession.SampleReaders))
             {
+                lApp.RegisterHeadOffice(KxPace, KxPace, "Front door", "Back door");
+
                 // A phone without biometrics (the app checks again when it comes back).
                 OpenCredentials(lApp);
                 lApp.Run("finger off", "sleep", "resume");
@@ -185,27 +132,27 @@ namespace BluetoothDralelin.Tests
                 Assert.Contains("RSSIBarColor_30: button \"\" (border", lScreen);
 
                 // NFC, a distance of 65% (the mark moves to the 60-70 bar) and pairing.
-                lScreen = Shows(lApp, "mNFCRadioButton: radio \"\" on", "tap mNFCStackLayout");
+                lScreen = lApp.Shows("mNFCRadioButton: radio \"\" on", KxPace, "tap mNFCStackLayout");
                 Assert.Contains("mNFCImage: [nfcscan.png]", lScreen);
                 Assert.Contains("mTouchRadioButton: radio \"\" off", lScreen);
-                lScreen = Shows(lApp, "mSliderLabel: \"65%\"", "slide RSSISlider 65");
+                lScreen = lApp.Shows("mSliderLabel: \"65%\"", KxPace, "slide RSSISlider 65");
                 Assert.Contains("RSSIBarColor_70: button \"\" (border", lScreen);
                 Assert.DoesNotContain("RSSIBarColor_30: button \"\" (border", lScreen);
-                Shows(lApp, "mPairingEnabledCheckBox: check on", "check mPairingEnabledCheckBox on");
+                lApp.Shows("mPairingEnabledCheckBox: check on", KxPace, "check mPairingEnabledCheckBox on");
 
                 // Apply to all doors, after confirming.
-                lScreen = Shows(lApp, "-- dialog:", "tap mApplyAll");
+                lScreen = lApp.Shows("-- dialog:", KxPace, "tap mApplyAll");
                 Assert.Contains("[Yes] [No]", lScreen);
                 lApp.Run("answer Yes");
 
                 // The back door got the trigger and the distance, not the pairing.
-                lScreen = Until(lApp, s => s.Contains("(SitePage)") && Count(s, "[nfcscan.png]") == 2, "tap Back");
-                Assert.Equal(2, Count(lScreen, "[nfcscan.png]"));
+                lScreen = lApp.Until(s => s.Contains("(SitePage)") && ScreenText.Count(s, "[nfcscan.png]") == 2, KxPace, "tap Back");
+                Assert.Equal(2, ScreenText.Count(lScreen, "[nfcscan.png]"));
                 lScreen = OpenDoorPage(lApp, lScreen, "Back door");
                 Assert.Contains("mNFCRadioButton: radio \"\" on", lScreen);
                 Assert.Contains("mSliderLabel: \"65%\"", lScreen);
                 Assert.Contains("mPairingEnabledCheckBox: check off", lScreen);
-                lScreen = Until(lApp, s => s.Contains("(SitePage)"), "tap Back");
+                lScreen = lApp.Until(s => s.Contains("(SitePage)"), KxPace, "tap Back");
                 lScreen = OpenDoorPage(lApp, lScreen, "Front door");
                 Assert.Contains("mPairingEnabledCheckBox: check on", lScreen);
                 Assert.Contains("mSliderLabel: \"65%\"", lScreen);
@@ -213,8 +160,8 @@ namespace BluetoothDralelin.Tests
                 // MainPage opens both doors by NFC now, and only the front door (90%) is near
                 // enough: the back door (50%) is greyed.
                 lScreen = BackToMainPage(lApp, s => s.Contains("button [nfcscan.png]") && s.Contains("\"Back door\" (greyed)"));
-                InRow(lScreen, "Front door", "nfcscan.png", "button [nfcscan.png]");
-                InRow(lScreen, "Back door", "nfcscanbw.png", "button [nfcscanbw.png]");
+                ScreenText.InRow(lScreen, "Front door", "nfcscan.png", "button [nfcscan.png]");
+                ScreenText.InRow(lScreen, "Back door", "nfcscanbw.png", "button [nfcscanbw.png]");
                 Assert.DoesNotContain("button [touch.png]", lScreen);
             }
         }
@@ -223,8 +170,7 @@ namespace BluetoothDralelin.Tests
         public void ADoorWithTwoReadersCannotKeepAutomaticOrVoice()
         {
             // The front door has a second reader on its other side.
-            string lReaders = Path.Combine(Directory.CreateTempSubdirectory("dralelin-readers").FullName, "readers.json");
-            File.WriteAllText(lReaders, File.ReadAllText(Readers).TrimEnd().TrimEnd(']') + @",
+            string lReaders = AppSession.ReadersFile(File.ReadAllText(AppSession.SampleReaders).TrimEnd().TrimEnd(']') + @",
   {
     ""Name"": ""inside"", ""DeviceId"": ""6f1c0001-0000-4000-8000-000000000004"", ""Rssi"": -60,
     ""Site"": ""0A0B0C0D"", ""Module"": ""11223344"", ""ObjectId"": 1, ""DoorSide"": 1, ""ReaderSerial"": ""A0000003"",
@@ -233,12 +179,14 @@ namespace BluetoothDralelin.Tests
     ""Token"": ""TOKEN00000000001"", ""Licences"": 5
   }
 ]");
-            using (AppSession lApp = Registered(lReaders))
+            using (AppSession lApp = new AppSession(lReaders))
             {
+                lApp.RegisterHeadOffice(KxPace, KxPace, "Front door", "Back door");
+
                 // Opening each door lets the app learn which reader is on which side.
-                string lScreen = Until(lApp, s => Count(s, "\"Front door\"") == 2, "screen");
+                string lScreen = lApp.Until(s => ScreenText.Count(s, "\"Front door\"") == 2, KxPace, "screen");
                 lApp.Run("tap Front door", "wait 2", "tap Front door 2", "wait 2");
-                Until(lApp, s => s.Contains("\"Lobby\""), "screen");
+                lApp.Until(s => s.Contains("\"Lobby\""), KxPace, "screen");
 
                 lScreen = OpenSitePage(lApp);
                 lScreen = OpenDoorPage(lApp, lScreen, "Front door");
@@ -247,13 +195,13 @@ namespace BluetoothDralelin.Tests
                 Assert.DoesNotContain("mNFCLabel: \"NFC\" (greyed)", lScreen);
 
                 // Automatic can be picked, but leaving the page puts the door back to touch; so for voice.
-                Shows(lApp, "mAutomaticRadioButton: radio \"\" on", "tap mAutomaticStackLayout");
-                lScreen = Until(lApp, s => s.Contains("(SitePage)"), "tap Back");
+                lApp.Shows("mAutomaticRadioButton: radio \"\" on", KxPace, "tap mAutomaticStackLayout");
+                lScreen = lApp.Until(s => s.Contains("(SitePage)"), KxPace, "tap Back");
                 Assert.DoesNotContain("[auto.png]", lScreen);
                 lScreen = OpenDoorPage(lApp, lScreen, "Front door");
                 Assert.Contains("mTouchRadioButton: radio \"\" on", lScreen);
-                Shows(lApp, "mVoiceRadioButton: radio \"\" on", "tap mVoiceLayout");
-                lScreen = Until(lApp, s => s.Contains("(SitePage)"), "tap Back");
+                lApp.Shows("mVoiceRadioButton: radio \"\" on", KxPace, "tap mVoiceLayout");
+                lScreen = lApp.Until(s => s.Contains("(SitePage)"), KxPace, "tap Back");
                 Assert.DoesNotContain("[voice.png]", lScreen);
                 lScreen = OpenDoorPage(lApp, lScreen, "Front door");
                 Assert.Contains("mTouchRadioButton: radio \"\" on", lScreen);
@@ -263,33 +211,35 @@ namespace BluetoothDralelin.Tests
         [Fact]
         public void TheEventsOfASiteShowNewestFirst()
         {
-            using (AppSession lApp = Registered())
+            using (AppSession lApp = new AppSession(AppSession.SampleReaders))
             {
-                Shows(lApp, "door \"Front door\" opened", "tap Front door");
+                lApp.RegisterHeadOffice(KxPace, KxPace, "Front door", "Back door");
+                lApp.Shows("door \"Front door\" opened", KxPace, "tap Front door");
                 lApp.Run("wait 2");
-                Shows(lApp, "door \"Back door\" opened", "tap Back door");
+                lApp.Shows("door \"Back door\" opened", KxPace, "tap Back door");
                 lApp.Run("wait 2");
-                string lScreen = Until(lApp, s => s.Contains("(EventPage)") && s.Contains("- item 2"), "tap list_blue.png");
+                string lScreen = lApp.Until(s => s.Contains("(EventPage)") && s.Contains("- item 2"), KxPace, "tap list_blue.png");
                 Assert.Contains("mTitleLabel: \"Events\"", lScreen);
                 Before(lScreen, "- item 1", "\"Back door\"");
                 Before(lScreen, "\"Back door\"", "- item 2");
                 Before(lScreen, "- item 2", "\"Front door\"");
                 Assert.DoesNotContain("- item 3", lScreen);
-                Shows(lApp, "(MainPage)", "tap Back");
+                lApp.Shows("(MainPage)", KxPace, "tap Back");
             }
         }
 
         [Fact]
         public void ShowPinnedDoorsOnlyHidesTheOtherDoorsOnMainPage()
         {
-            using (AppSession lApp = Registered())
+            using (AppSession lApp = new AppSession(AppSession.SampleReaders))
             {
+                lApp.RegisterHeadOffice(KxPace, KxPace, "Front door", "Back door");
                 string lScreen = OpenSitePage(lApp);
-                Until(lApp, s => Count(s, "[pin.png]") == 1, "tap " + InRow(lScreen, "Front door", "unpin.png"));
-                Until(lApp, s => s.Contains("(CredentialPage)"), "tap Back");
-                lScreen = Shows(lApp, "(PreferencePage)", "tap mConfigurationButton");
+                lApp.Until(s => ScreenText.Count(s, "[pin.png]") == 1, KxPace, "tap " + ScreenText.InRow(lScreen, "Front door", "unpin.png"));
+                lApp.Until(s => s.Contains("(CredentialPage)"), KxPace, "tap Back");
+                lScreen = lApp.Shows("(PreferencePage)", KxPace, "tap mConfigurationButton");
                 Assert.Contains("mShowPinnedDoorsOnlyEnabledCheckBox: check off", lScreen);
-                Shows(lApp, "mShowPinnedDoorsOnlyEnabledCheckBox: check on", "check mShowPinnedDoorsOnlyEnabledCheckBox on");
+                lApp.Shows("mShowPinnedDoorsOnlyEnabledCheckBox: check on", KxPace, "check mShowPinnedDoorsOnlyEnabledCheckBox on");
 
                 lScreen = BackToMainPage(lApp, s => s.Contains("\"Front door\"") && !s.Contains("\"Back door\""));
                 Assert.Contains("\"Front door\"", lScreen);
@@ -299,7 +249,7 @@ namespace BluetoothDralelin.Tests
                 // Off again: the other doors come back.
                 lScreen = OpenPreferences(lApp);
                 Assert.Contains("mShowPinnedDoorsOnlyEnabledCheckBox: check on", lScreen);
-                Shows(lApp, "mShowPinnedDoorsOnlyEnabledCheckBox: check off", "tap Show pinned doors only");
+                lApp.Shows("mShowPinnedDoorsOnlyEnabledCheckBox: check off", KxPace, "tap Show pinned doors only");
                 lScreen = BackToMainPage(lApp, s => s.Contains("\"Front door\"") && s.Contains("\"Back door\""));
                 Assert.Contains("\"Back door\"", lScreen);
             }
@@ -309,46 +259,45 @@ namespace BluetoothDralelin.Tests
         public void DeletingASiteRemovesItsCodeKeysDoorsReadersAndEvents()
         {
             string lData;
-            using (AppSession lApp = Registered())
+            using (AppSession lApp = new AppSession(AppSession.SampleReaders))
             {
                 lData = lApp.DataFolder;
-                Shows(lApp, "door \"Front door\" opened", "tap Front door");
+                lApp.RegisterHeadOffice(KxPace, KxPace, "Front door", "Back door");
+                lApp.Shows("door \"Front door\" opened", KxPace, "tap Front door");
                 string lScreen = OpenSitePage(lApp);
-                Until(lApp, s => Count(s, "[pin.png]") == 1, "tap " + InRow(lScreen, "Front door", "unpin.png"));
+                lApp.Until(s => ScreenText.Count(s, "[pin.png]") == 1, KxPace, "tap " + ScreenText.InRow(lScreen, "Front door", "unpin.png"));
 
                 // Away from the readers, the site is deleted after confirming.
                 lApp.Run("away front", "away back", "away garage");
-                Until(lApp, s => s.Contains("(CredentialPage)"), "tap Back");
-                Shows(lApp, "(PreferencePage)", "tap mConfigurationButton");
-                lScreen = Shows(lApp, "(DeleteSitePage)", "tap mDeleteSiteButton");
+                lApp.Until(s => s.Contains("(CredentialPage)"), KxPace, "tap Back");
+                lApp.Shows("(PreferencePage)", KxPace, "tap mConfigurationButton");
+                lScreen = lApp.Shows("(DeleteSitePage)", KxPace, "tap mDeleteSiteButton");
                 Assert.Contains("Head office", lScreen.Substring(lScreen.IndexOf("mSitePicker")));
                 lApp.Run("pick mSitePicker Head office");
-                lScreen = Shows(lApp, "-- dialog: Delete site --", "tap mDeleteButton");
+                lScreen = lApp.Shows("-- dialog: Delete site --", KxPace, "tap mDeleteButton");
                 Assert.Contains("[Yes] [No]", lScreen);
-                lScreen = Until(lApp, s => !s.Contains("-- dialog") && !s.Contains("Head office"), "answer Yes");
+                lScreen = lApp.Until(s => !s.Contains("-- dialog") && !s.Contains("Head office"), KxPace, "answer Yes");
                 Assert.DoesNotContain("Head office", lScreen);
 
-                Until(lApp, s => s.Contains("(PreferencePage)"), "tap Back");
-                lScreen = Until(lApp, s => s.Contains("(CredentialPage)"), "tap Back");
+                lApp.Until(s => s.Contains("(PreferencePage)"), KxPace, "tap Back");
+                lScreen = lApp.Until(s => s.Contains("(CredentialPage)"), KxPace, "tap Back");
                 Assert.DoesNotContain("\"Head office\"", lScreen);
                 // With no site left, MainPage asks for a registration again.
-                lScreen = Until(lApp, s => s.Contains("(RegistrationTypePage)"), "tap Back");
+                lScreen = lApp.Until(s => s.Contains("(RegistrationTypePage)"), KxPace, "tap Back");
                 Assert.Contains("(RegistrationTypePage)", lScreen);
             }
 
             // Back near the readers after a restart: with its code and keys gone the site is not
             // shown, and registering it again brings it back with new doors and no events.
-            using (AppSession lApp = new AppSession(Readers, null, lData))
+            using (AppSession lApp = new AppSession(AppSession.SampleReaders, null, lData))
             {
-                string lScreen = Until(lApp, s => s.Contains("(RegistrationTypePage)"), "wait 3");
+                string lScreen = lApp.Until(s => s.Contains("(RegistrationTypePage)"), KxPace, "wait 3");
                 Assert.Contains("(RegistrationTypePage)", lScreen);
                 Assert.DoesNotContain("Head office", lScreen);
-                Shows(lApp, "(AddUserRegistrationPage)", "tap Add manually");
-                lApp.Run("type mRegistrationCodeEntry " + HeadOfficeCode);
-                lScreen = Until(lApp, s => s.Contains("(MainPage)") && s.Contains("\"Head office\"") && Count(s, "door\"") >= 2, "tap mSaveButton");
+                lScreen = lApp.RegisterHeadOffice(KxPace, KxPace, "Front door", "Back door");
                 Assert.Contains("\"Front door\"", lScreen);
                 Assert.DoesNotContain("[pin.png]", lScreen);
-                lScreen = Until(lApp, s => s.Contains("(EventPage)"), "tap list_blue.png");
+                lScreen = lApp.Until(s => s.Contains("(EventPage)"), KxPace, "tap list_blue.png");
                 Assert.DoesNotContain("- item 1", lScreen);
             }
         }
@@ -356,25 +305,26 @@ namespace BluetoothDralelin.Tests
         [Fact]
         public void DeletingAllSitesRemovesEverySiteAndTheShowPinnedDoorsOnlyChoice()
         {
-            using (AppSession lApp = Registered())
+            using (AppSession lApp = new AppSession(AppSession.SampleReaders))
             {
+                lApp.RegisterHeadOffice(KxPace, KxPace, "Front door", "Back door");
                 OpenPreferences(lApp);
-                Shows(lApp, "mShowPinnedDoorsOnlyEnabledCheckBox: check on", "check mShowPinnedDoorsOnlyEnabledCheckBox on");
+                lApp.Shows("mShowPinnedDoorsOnlyEnabledCheckBox: check on", KxPace, "check mShowPinnedDoorsOnlyEnabledCheckBox on");
                 lApp.Run("away front", "away back", "away garage");
-                string lScreen = Shows(lApp, "(DeleteSitePage)", "tap mDeleteSiteButton");
+                string lScreen = lApp.Shows("(DeleteSitePage)", KxPace, "tap mDeleteSiteButton");
                 Assert.DoesNotContain("(disabled)", lScreen);
-                lScreen = Shows(lApp, "-- dialog: Delete all sites --", "tap mEraseAllButton");
-                lScreen = Until(lApp, s => !s.Contains("-- dialog") && s.Contains("(disabled)"), "answer Yes");
+                lScreen = lApp.Shows("-- dialog: Delete all sites --", KxPace, "tap mEraseAllButton");
+                lScreen = lApp.Until(s => !s.Contains("-- dialog") && s.Contains("(disabled)"), KxPace, "answer Yes");
                 Assert.Contains("mEraseAllButton: button \"Delete all sites\" (disabled)", lScreen);
                 Assert.Contains("mDeleteButton: button \"Delete\" (disabled)", lScreen);
                 Assert.DoesNotContain("Head office", lScreen);
 
-                lScreen = Until(lApp, s => s.Contains("(PreferencePage)"), "tap Back");
+                lScreen = lApp.Until(s => s.Contains("(PreferencePage)"), KxPace, "tap Back");
                 Assert.Contains("mShowPinnedDoorsOnlyEnabledCheckBox: check off", lScreen);
-                lScreen = Until(lApp, s => s.Contains("(CredentialPage)"), "tap Back");
+                lScreen = lApp.Until(s => s.Contains("(CredentialPage)"), KxPace, "tap Back");
                 Assert.DoesNotContain("\"Head office\"", lScreen);
                 // With no site left, MainPage asks for a registration again.
-                lScreen = Until(lApp, s => s.Contains("(RegistrationTypePage)"), "tap Back");
+                lScreen = lApp.Until(s => s.Contains("(RegistrationTypePage)"), KxPace, "tap Back");
                 Assert.Contains("(RegistrationTypePage)", lScreen);
             }
         }
@@ -383,24 +333,25 @@ namespace BluetoothDralelin.Tests
         public void FrenchChosenInTheLanguagePickerChangesTheTextsAndIsKeptAfterARestart()
         {
             string lData;
-            using (AppSession lApp = Registered())
+            using (AppSession lApp = new AppSession(AppSession.SampleReaders))
             {
                 lData = lApp.DataFolder;
+                lApp.RegisterHeadOffice(KxPace, KxPace, "Front door", "Back door");
                 OpenPreferences(lApp);
-                string lScreen = Shows(lApp, "(LanguagePage)", "tap mDefaultLanguageButton");
+                string lScreen = lApp.Shows("(LanguagePage)", KxPace, "tap mDefaultLanguageButton");
                 Assert.Contains("mLanguagePicker: picker [English | français]", lScreen);
                 lApp.Run("pick mLanguagePicker français");
-                lScreen = Until(lApp, s => s.Contains("(PreferencePage)"), "tap Back");
+                lScreen = lApp.Until(s => s.Contains("(PreferencePage)"), KxPace, "tap Back");
                 Assert.Contains("mPreferencesLabel: \"Préférences\"", lScreen);
-                lScreen = Until(lApp, s => s.Contains("(CredentialPage)"), "tap Back");
+                lScreen = lApp.Until(s => s.Contains("(CredentialPage)"), KxPace, "tap Back");
                 Assert.Contains("mCredentialLabel: \"Mes identifiants\"", lScreen);
                 lScreen = BackToMainPage(lApp, s => s.Contains("Recherche en cours..."));
                 Assert.Contains("Recherche en cours...", lScreen);
             }
 
-            using (AppSession lApp = new AppSession(Readers, null, lData))
+            using (AppSession lApp = new AppSession(AppSession.SampleReaders, null, lData))
             {
-                string lScreen = Until(lApp, s => s.Contains("(MainPage)") && s.Contains("Recherche en cours..."), "screen");
+                string lScreen = lApp.Until(s => s.Contains("(MainPage)") && s.Contains("Recherche en cours..."), KxPace, "screen");
                 Assert.Contains("Recherche en cours...", lScreen);
                 lScreen = OpenCredentials(lApp);
                 Assert.Contains("mCredentialLabel: \"Mes identifiants\"", lScreen);
@@ -411,22 +362,23 @@ namespace BluetoothDralelin.Tests
         [Fact]
         public void TheLogsAreListedSearchedReloadedAndSentByEmail()
         {
-            using (AppSession lApp = Registered())
+            using (AppSession lApp = new AppSession(AppSession.SampleReaders))
             {
+                lApp.RegisterHeadOffice(KxPace, KxPace, "Front door", "Back door");
                 OpenPreferences(lApp);
-                string lScreen = Until(lApp, s => s.Contains("(LogPage)") && s.Contains("Door Label"), "tap mLogButton");
+                string lScreen = lApp.Until(s => s.Contains("(LogPage)") && s.Contains("Door Label"), KxPace, "tap mLogButton");
                 Assert.Contains("\"Door Label", lScreen);
                 Assert.Contains("\"Site Label", lScreen);
 
-                lScreen = Until(lApp, s => !s.Contains("\"Site Label"), "type mSearchBar Door Label");
+                lScreen = lApp.Until(s => !s.Contains("\"Site Label"), KxPace, "type mSearchBar Door Label");
                 Assert.Contains("\"Door Label", lScreen);
                 Assert.DoesNotContain("\"Site Label", lScreen);
-                Assert.Equal(Count(lScreen, "- item "), Count(lScreen.Substring(lScreen.IndexOf("- item ")), "\"Door Label"));
+                Assert.Equal(ScreenText.Count(lScreen, "- item "), ScreenText.Count(lScreen.Substring(lScreen.IndexOf("- item ")), "\"Door Label"));
 
-                lScreen = Until(lApp, s => s.Contains("\"Site Label"), "tap Reload log file");
+                lScreen = lApp.Until(s => s.Contains("\"Site Label"), KxPace, "tap Reload log file");
                 Assert.Contains("\"Site Label", lScreen);
 
-                lScreen = Shows(lApp, "Email: ", "tap mSendLogButton");
+                lScreen = lApp.Shows("Email: ", KxPace, "tap mSendLogButton");
                 Assert.Contains("subject \"Dralelin BT: Logs\"", lScreen);
                 Assert.Contains("attachments [Log-", lScreen);
                 string lZip = Directory.GetFiles(Path.Combine(lApp.DataFolder, "zip"), "Log-*.zip").Single();
@@ -443,33 +395,34 @@ namespace BluetoothDralelin.Tests
         [Fact]
         public void AboutHelpLinksBluetoothInformationAndLocationSettingsShowWhatTheyOpen()
         {
-            using (AppSession lApp = Registered())
+            using (AppSession lApp = new AppSession(AppSession.SampleReaders))
             {
-                Shows(lApp, "Browser: the phone opens https://www.vendor.example/mobile-pass/", "tap mScanButtonHelp");
+                lApp.RegisterHeadOffice(KxPace, KxPace, "Front door", "Back door");
+                lApp.Shows("Browser: the phone opens https://www.vendor.example/mobile-pass/", KxPace, "tap mScanButtonHelp");
 
                 // About, its link, and the help link of the preferences.
                 OpenCredentials(lApp);
-                string lScreen = Shows(lApp, "(AboutPage)", "tap mAbout");
+                string lScreen = lApp.Shows("(AboutPage)", KxPace, "tap mAbout");
                 Assert.Contains("mVersionText: \"Version ", lScreen);
-                Shows(lApp, "Browser: the phone opens https://www.vendor.example", "tap Vendor Worldwide");
-                Until(lApp, s => s.Contains("(CredentialPage)"), "tap Back");
-                Shows(lApp, "(PreferencePage)", "tap mConfigurationButton");
-                Shows(lApp, "Browser: the phone opens https://www.vendor.example/help/", "tap mHyperlinkLabel");
+                lApp.Shows("Browser: the phone opens https://www.vendor.example", KxPace, "tap Vendor Worldwide");
+                lApp.Until(s => s.Contains("(CredentialPage)"), KxPace, "tap Back");
+                lApp.Shows("(PreferencePage)", KxPace, "tap mConfigurationButton");
+                lApp.Shows("Browser: the phone opens https://www.vendor.example/help/", KxPace, "tap mHyperlinkLabel");
                 BackToMainPage(lApp, s => true);
 
                 // Location off: the card explains it and Enable opens the phone's location settings.
-                lScreen = Shows(lApp, "mOpenLocationSettingButton: button \"Enable\"", "location off");
+                lScreen = lApp.Shows("mOpenLocationSettingButton: button \"Enable\"", KxPace, "location off");
                 Assert.Contains("mLocationDisabledLabel", lScreen);
-                lScreen = Shows(lApp, "-- dialog: Location service --", "tap mLocationDisabledImageButton");
+                lScreen = lApp.Shows("-- dialog: Location service --", KxPace, "tap mLocationDisabledImageButton");
                 lApp.Run("answer OK");
-                Shows(lApp, "StartActivity: the phone opens Intent { act=android.settings.LOCATION_SOURCE_SETTINGS", "tap mOpenLocationSettingButton");
-                lScreen = Until(lApp, s => !s.Contains("mOpenLocationSettingButton"), "location on");
+                lApp.Shows("StartActivity: the phone opens Intent { act=android.settings.LOCATION_SOURCE_SETTINGS", KxPace, "tap mOpenLocationSettingButton");
+                lScreen = lApp.Until(s => !s.Contains("mOpenLocationSettingButton"), KxPace, "location on");
                 Assert.DoesNotContain("mOpenLocationSettingButton", lScreen);
 
                 // No reader in sight: the information button opens the Bluetooth information page.
-                Shows(lApp, "mNoReaderInfoImageButton", "bluetooth off");
-                Shows(lApp, "(BluetoothInformationPage)", "tap mNoReaderInfoImageButton");
-                Shows(lApp, "(MainPage)", "tap Back");
+                lApp.Shows("mNoReaderInfoImageButton", KxPace, "bluetooth off");
+                lApp.Shows("(BluetoothInformationPage)", KxPace, "tap mNoReaderInfoImageButton");
+                lApp.Shows("(MainPage)", KxPace, "tap Back");
             }
         }
     }
