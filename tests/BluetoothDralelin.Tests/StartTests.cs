@@ -9,7 +9,7 @@ namespace BluetoothDralelin.Tests
         {
             using (AppSession lApp = new AppSession())
             {
-                Assert.Contains("(RegistrationTypePage)", lApp.Screen);
+                Assert.Contains("(RegistrationTypePage)", lApp.WaitFor("(RegistrationTypePage)"));
                 Assert.Contains("(AddUserRegistrationPage)", lApp.Run("tap Add manually"));
                 Assert.Contains("(RegistrationTypePage)", lApp.Run("back"));
             }
