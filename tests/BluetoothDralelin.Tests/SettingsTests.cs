@@ -215,7 +215,8 @@ namespace BluetoothDralelin.Tests
             {
                 lApp.RegisterHeadOffice(KxPace, KxPace, "Front door", "Back door");
                 lApp.Shows("door \"Front door\" opened", KxPace, "tap Front door");
-                lApp.Run("wait 2");
+                // A tap is taken only once the front door's opening has let go of the connection.
+                lApp.Run("wait 5");
                 lApp.Shows("door \"Back door\" opened", KxPace, "tap Back door");
                 lApp.Run("wait 2");
                 string lScreen = lApp.Until(s => s.Contains("(EventPage)") && s.Contains("- item 2"), KxPace, "tap list_blue.png");
