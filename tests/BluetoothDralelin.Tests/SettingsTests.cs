@@ -185,7 +185,9 @@ namespace BluetoothDralelin.Tests
 
                 // Opening each door lets the app learn which reader is on which side.
                 string lScreen = lApp.Until(s => ScreenText.Count(s, "\"Front door\"") == 2, KxPace, "screen");
-                lApp.Run("tap Front door", "wait 2", "tap Front door 2", "wait 2");
+                // A tap is taken only once the previous opening has let go of the connection.
+                lApp.Shows("Reader front: door \"Front door\" opened", KxPace, "tap Front door");
+                lApp.Shows("Reader inside: door \"Front door\" opened", KxPace, "wait 5", "tap Front door 2");
                 lApp.Until(s => s.Contains("\"Lobby\""), KxPace, "screen");
 
                 lScreen = OpenSitePage(lApp);
