@@ -27,7 +27,7 @@ namespace BluetoothDralelin.Tests
             Assert.Contains("(CredentialPage)", lScreen);
             string lSite = aApp.Run("tap " + ScreenText.InRow(aApp.WaitFor("Head office"), "Head office", "settings_blue.png"));
             Assert.Contains("(SitePage)", lSite);
-            return lSite;
+            return aApp.WaitFor("\"Front door\"");
         }
 
         // The front door's DoorPage (SitePage's config icon of its row).
