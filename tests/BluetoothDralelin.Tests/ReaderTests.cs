@@ -115,7 +115,7 @@ namespace BluetoothDralelin.Tests
                 lApp.Shows("(CredentialPage)", Looking(5));
                 string lSitePage = lApp.Run("tap settings_blue.png");
                 Assert.Contains("(SitePage)", lSitePage);
-                lSitePage = lApp.Run("tap " + ScreenText.InRow(lApp.WaitFor("\"Front door\""), "Front door", "unpin.png"));
+                lSitePage = lApp.Until(s => s.Contains("[pin.png]"), Looking(5), "tap " + ScreenText.InRow(lApp.WaitFor("\"Front door\""), "Front door", "unpin.png"));
                 string[] lRows = lSitePage.Split('\n');
                 int lFront = Array.FindIndex(lRows, l => l.Trim().StartsWith("\"Front door\"", StringComparison.Ordinal));
                 Assert.True(lFront > 0 && lRows[lFront - 1].Contains("[pin.png]"), lSitePage);
