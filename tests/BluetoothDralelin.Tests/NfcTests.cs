@@ -89,7 +89,7 @@ namespace BluetoothDralelin.Tests
         }
 
         [Fact]
-        public void NearADoorSetToNfcItsTagOpensTheDoorAndMovingAwayStopsListening()
+        public void NearADoorSetToNfcItsTagOpensTheDoorEachTimeWhileAnotherNfcDoorIsFarAndMovingAwayStopsListening()
         {
             using (AppSession lApp = new AppSession(AppSession.SampleReaders))
             {
@@ -97,13 +97,18 @@ namespace BluetoothDralelin.Tests
                 lApp.Run("tap mImageButton");
                 Assert.Contains("(CredentialPage)", lApp.WaitFor("(CredentialPage)"));
 
-                // The front door's trigger is set to NFC on its DoorPage, as a user does.
+                // Both doors' triggers are set to NFC on their DoorPages, as a user does; the back
+                // door's reader (-75 dBm) is too far to start the listening.
                 string lSite = lApp.Run("tap " + ScreenText.InRow(lApp.WaitFor("Head office"), "Head office", "settings_blue.png"));
                 Assert.Contains("(SitePage)", lSite);
-                string lDoor = lApp.Run("tap " + ScreenText.InRow(lApp.WaitFor("Front door"), "Front door", "config.png"));
-                Assert.Contains("(DoorPage)", lDoor);
-                Assert.Contains("mNFCRadioButton: radio \"\" on", lApp.Run("tap mNFCStackLayout"));
-                lApp.Run("tap Back", "tap Back");
+                foreach (string lName in new[] { "Front door", "Back door" })
+                {
+                    string lDoor = lApp.Run("tap " + ScreenText.InRow(lApp.WaitFor("\"" + lName + "\""), lName, "config.png"));
+                    Assert.Contains("(DoorPage)", lDoor);
+                    Assert.Contains("mNFCRadioButton: radio \"\" on", lApp.Run("tap mNFCStackLayout"));
+                    Assert.Contains("(SitePage)", lApp.Run("tap Back"));
+                }
+                lApp.Run("tap Back");
                 Assert.Contains("(MainPage)", lApp.Run("tap Back"));
 
                 // Near the reader the app listens: the reader's tag opens its door.
@@ -119,6 +124,15 @@ namespace BluetoothDralelin.Tests
                 }
                 Assert.NotNull(lOpened);
                 Assert.Contains(KxFrontOpened, lOpened);
+
+                // The far reader's advertisements do not stop the listening that the front reader
+                // started: its tag opens the door again on each try, once the opening let go.
+                for (int i = 0; i < 2; i++)
+                {
+                    string lRead = lApp.Run("wait 5", "nfc " + KxFrontTag);
+                    Assert.DoesNotContain(KxNotListening, lRead);
+                    Assert.Contains(KxFrontOpened, lApp.CollectUntil(KxFrontOpened, 10, lRead));
+                }
 
                 // Moving away (a weak signal from the reader) stops the listening.
                 lApp.Run("near front -95");

@@ -305,8 +305,8 @@ namespace Bluetooth.Dralelin.Views
                             }
                             else if (aVM.RssiQuality < (aVM.NFCMinimumRssiQuality - 10) && DralelinNFC.Instance.IsListening)
                             {
-                                // Unless the user is still manually scanning nfc
-                                if (DralelinNFC.Instance.ListeningOnReaderID != null)
+                                // Only the reader that started the listening stops it
+                                if (DralelinNFC.Instance.ListeningOnReaderID?.SequenceEqual(aVM.GetReaderSN()) == true)
                                 {
                                     DralelinNFC.Instance.StopListening();
                                 }
