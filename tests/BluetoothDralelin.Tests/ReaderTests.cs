@@ -166,9 +166,14 @@ namespace BluetoothDralelin.Tests
             using (AppSession lApp = new AppSession(AppSession.SampleReaders))
             {
                 lData = lApp.DataFolder;
+                // the code is typed away from the site's readers: it stays pending
+                lApp.Run("away front", "away back");
                 lApp.TypeCode(AppSession.HeadOfficeCode, Looking(5));
-                string lSeen = lApp.Seen(s => s.Contains("\"Head office\""), Looking());
-                Assert.Contains(AppResources.PendingRegistrationCode, lSeen);
+                lApp.Shows(AppResources.PendingRegistrationCode, Looking(5), "wait 2");
+                Assert.DoesNotContain("\"Head office\"", lApp.Screen);
+
+                lApp.Run("near front -55");
+                lApp.Shows("\"Head office\"", Looking());
 
                 // the keys saved, the code is no longer pending and the site is shown
                 lApp.Until(s => !s.Contains(AppResources.PendingRegistrationCode), Looking(8));
