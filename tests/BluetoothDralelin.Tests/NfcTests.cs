@@ -98,12 +98,13 @@ namespace BluetoothDralelin.Tests
                 Assert.Contains("(CredentialPage)", lApp.WaitFor("(CredentialPage)"));
 
                 // Both doors' triggers are set to NFC on their DoorPages, as a user does; the back
-                // door's reader (-75 dBm) is too far to start the listening.
-                string lSite = lApp.Run("tap " + ScreenText.InRow(lApp.WaitFor("Head office"), "Head office", "settings_blue.png"));
+                // door's reader (-75 dBm) is too far to start the listening. The site shows once
+                // the app has queried its readers, which on a loaded machine can take a while.
+                string lSite = lApp.Run("tap " + ScreenText.InRow(lApp.WaitFor("\"Head office\"", 30), "Head office", "settings_blue.png"));
                 Assert.Contains("(SitePage)", lSite);
                 foreach (string lName in new[] { "Front door", "Back door" })
                 {
-                    string lDoor = lApp.Run("tap " + ScreenText.InRow(lApp.WaitFor("\"" + lName + "\""), lName, "config.png"));
+                    string lDoor = lApp.Run("tap " + ScreenText.InRow(lApp.WaitFor("\"" + lName + "\"", 30), lName, "config.png"));
                     Assert.Contains("(DoorPage)", lDoor);
                     Assert.Contains("mNFCRadioButton: radio \"\" on", lApp.Run("tap mNFCStackLayout"));
                     Assert.Contains("(SitePage)", lApp.Run("tap Back"));
