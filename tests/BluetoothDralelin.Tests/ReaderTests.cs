@@ -194,28 +194,21 @@ namespace BluetoothDralelin.Tests
         [Fact]
         public void AWrongCodeOrNoLicenceOpensTheErrorPageWithItsMessage()
         {
-            // 400: the reader refuses the registration code
-            using (AppSession lApp = new AppSession(AppSession.SampleReaders))
+            // 400: the reader refuses the registration code; 402: the garage's site has no licence left
+            foreach ((string lCode, string lMessage, string lSite) in new[] {
+                (KxWrongHeadOfficeCode, AppResources.RegistrationCodeValidationError, "\"Head office\""),
+                (KxWarehouseCode, AppResources.LicenseNotAvailable, "Warehouse") })
             {
-                lApp.TypeCode(KxWrongHeadOfficeCode, Looking(5));
-                lApp.Until(s => s.Contains("(AuthenticationErrorPage)"), Looking());
-                string lScreen = lApp.Screen;
-                Assert.Contains("(AuthenticationErrorPage)", lScreen);
-                Assert.Contains(AppResources.RegistrationCodeValidationError, lScreen);
-                Assert.Contains("(MainPage)", lApp.Run("tap OK"));
-                Assert.DoesNotContain("\"Head office\"", lApp.Run("wait 2"));
-            }
-
-            // 402: the garage's site has no licence left
-            using (AppSession lApp = new AppSession(AppSession.SampleReaders))
-            {
-                lApp.TypeCode(KxWarehouseCode, Looking(5));
-                lApp.Until(s => s.Contains("(AuthenticationErrorPage)"), Looking());
-                string lScreen = lApp.Screen;
-                Assert.Contains("(AuthenticationErrorPage)", lScreen);
-                Assert.Contains(AppResources.LicenseNotAvailable, lScreen);
-                Assert.Contains("(MainPage)", lApp.Run("tap OK"));
-                Assert.DoesNotContain("Warehouse", lApp.Run("wait 2"));
+                using (AppSession lApp = new AppSession(AppSession.SampleReaders))
+                {
+                    lApp.TypeCode(lCode, Looking(5));
+                    lApp.Until(s => s.Contains("(AuthenticationErrorPage)"), Looking());
+                    string lScreen = lApp.Screen;
+                    Assert.Contains("(AuthenticationErrorPage)", lScreen);
+                    Assert.Contains(lMessage, lScreen);
+                    Assert.Contains("(MainPage)", lApp.Run("tap OK"));
+                    Assert.DoesNotContain(lSite, lApp.Run("wait 2"));
+                }
             }
         }
 
