@@ -37,7 +37,7 @@ namespace Bluetooth.Dralelin
                 return false;
 
 
-            return true;
+            return base.Equals(obj);
         }
         public override int GetHashCode()
         {

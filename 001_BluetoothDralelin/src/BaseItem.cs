@@ -65,9 +65,8 @@ namespace Bluetooth.Dralelin
 
         public override int GetHashCode()
         {
-            // The hash comes from the object reference rather than Id, so two instances that are
-            // equal by Id can hash differently.
-            return base.GetHashCode();
+            // The hash comes from Id, as equality does.
+            return this.Id.GetHashCode();
         }
 
         public virtual void ResetState()

@@ -44,7 +44,7 @@ namespace Bluetooth.Dralelin
                 return false;
 
 
-            return true;
+            return base.Equals(obj);
         }
         public override int GetHashCode()
         {

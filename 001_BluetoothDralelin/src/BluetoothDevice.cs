@@ -55,7 +55,7 @@ namespace Bluetooth.Dralelin
                 return false;
 
 
-            return true;
+            return base.Equals(obj);
         }
         public override int GetHashCode()
         {

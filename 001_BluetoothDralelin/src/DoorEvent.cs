@@ -60,15 +60,14 @@ namespace Bluetooth.Dralelin
 		/// <returns><c>true</c> if the specified object is a <see cref="Bluetooth.Dralelin.DoorEvent"/>; otherwise, <c>false</c>.</returns>
 		public override bool Equals(object obj)
         {
-            // Equality depends on type only: any two DoorEvent instances compare equal, whatever
-            // event they wrap.
+            // Equality is by Id, as for every BaseItem.
             if (!(obj is DoorEvent))
             {
                 return false;
             }
 
 
-            return true;
+            return base.Equals(obj);
         }
 
         /// <summary>

@@ -60,14 +60,13 @@ namespace Bluetooth.Dralelin
 		/// <returns><c>true</c> if the specified object is a <see cref="Bluetooth.Dralelin.Language"/>; otherwise, <c>false</c>.</returns>
 		public override bool Equals(object obj)
         {
-            // Only the type is checked, so entries with a different ResxId or LanguageName still
-            // compare equal.
+            // Equality is by Id, as for every BaseItem.
             if (!(obj is Language))
             {
                 return false;
             }
 
-            return true;
+            return base.Equals(obj);
         }
 
         /// <summary>

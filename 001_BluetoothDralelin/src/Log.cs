@@ -152,7 +152,7 @@ namespace Bluetooth.Dralelin
             }
 
            
-            return true;
+            return base.Equals(obj);
         }
 
         /// <summary>

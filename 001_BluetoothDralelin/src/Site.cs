@@ -60,14 +60,13 @@ namespace Bluetooth.Dralelin
 		/// <returns><c>true</c> if the specified object is a <see cref="Bluetooth.Dralelin.Site"/>; otherwise, <c>false</c>.</returns>
 		public override bool Equals(object obj)
         {
-            // Equality checks the type only, so sites wrapping different items still compare
-            // equal.
+            // Equality is by Id, as for every BaseItem.
             if (!(obj is Site))
             {
                 return false;
             }
 
-            return true;
+            return base.Equals(obj);
         }
 
         /// <summary>
