@@ -115,6 +115,31 @@ namespace BluetoothDralelin.Tests
         }
 
         [Fact]
+        public void TheEventsOfAnEarlierVersionAreKeptWhenTheirTableGainsAColumn()
+        {
+            // The database of an earlier version, whose events have no DetailVisible column yet.
+            string data = Directory.CreateTempSubdirectory("dralelin").FullName;
+            string file = Path.Combine(data, DatabaseConstants.DatabaseFilename);
+            using (var old = new SQLiteConnection(file))
+            {
+                old.Execute("CREATE TABLE VersionItem (ID integer primary key autoincrement not null, Version float)");
+                old.Execute("INSERT INTO VersionItem (Version) VALUES (?)", 1.2);
+                old.Execute("CREATE TABLE EventItem (ID integer primary key autoincrement not null, MasterModuleSN blob, ReaderSN blob, DisplayName varchar(128), DetailId varchar, Date bigint)");
+                old.Execute("INSERT INTO EventItem (DisplayName, DetailId, Date) VALUES (?, ?, ?)", "Front door", "InvalidCard", DateTime.Now.Ticks);
+            }
+
+            // The app's start brings it to the current version.
+            using (AppSession app = new AppSession(aDataFolder: data))
+                app.Run("wait 2");
+
+            using (var current = new SQLiteConnection(file))
+            {
+                Assert.Equal(1.3, current.ExecuteScalar<double>("SELECT Version FROM VersionItem"));
+                Assert.Equal("Front door", current.ExecuteScalar<string>("SELECT DisplayName FROM EventItem"));
+            }
+        }
+
+        [Fact]
         public async Task AnUpdateKeepsTheRowKey()
         {
             byte[] site = Serial(2, 0);

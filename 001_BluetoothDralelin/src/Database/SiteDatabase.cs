@@ -102,10 +102,10 @@ namespace Bluetooth.Dralelin.Database
                         {
                             if (mappingInfo.Columns != null)
                             {
-                                // Only the columns in the current mapping are listed. If the
-                                // backup lacks any of them, the SELECT fails and the catch below
-                                // takes over.
-                                string columns = string.Join(",", mappingInfo.Columns.Select(p => p.Name));
+                                // Only the columns of the current mapping that the backup also
+                                // has are listed; a column new in this version keeps its default.
+                                var backupColumns = (await Database.GetTableInfoAsync(backupTable)).Select(c => c.Name).ToList();
+                                string columns = string.Join(",", mappingInfo.Columns.Select(p => p.Name).Where(n => backupColumns.Contains(n, StringComparer.OrdinalIgnoreCase)));
 
                                 // Old and new columns are matched by name. Given mapping columns
                                 // ID,Name,Serial, the SQL is "INSERT INTO SiteItem
@@ -212,13 +212,13 @@ namespace Bluetooth.Dralelin.Database
 
                         // Need to call this to update the version in the table, 
                         // or this will be called eveytime.
-                        UpdateDatabaseVersion();
+                        await UpdateDatabaseVersion();
                     }
                     else
                     {
                         // keep it so we don't have to do this everytime.
                         // just save for the next time.
-                        UpdateDatabaseVersion();
+                        await UpdateDatabaseVersion();
 
                         // Creating tables that already match is harmless. This also covers a data
                         // table that is missing while the version still matches.
@@ -370,7 +370,7 @@ namespace Bluetooth.Dralelin.Database
         /// The method keeps exactly one VersionItem row. The first row is set to mVersion and any
         /// other rows are deleted.
         /// </summary>
-        public async void UpdateDatabaseVersion()
+        public async Task UpdateDatabaseVersion()
         {
             await Database.CreateTablesAsync(CreateFlags.None, typeof(VersionItem)).ConfigureAwait(false);
 
