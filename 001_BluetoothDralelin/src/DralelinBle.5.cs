@@ -135,24 +135,24 @@ namespace Bluetooth.Dralelin
                             // concurrent lookup during the await finds it and does not create a
                             // duplicate door.
                             App.Database.DoorItemList.Add(doorItem);
-
-                            // Only the side this reader reports is filled in; the other side stays
-                            // as is until its partner reader is discovered.
-                            if (isDoorSideA)
-                            {
-                                doorItem.ReaderSNSideA = readerSN;
-                                doorItem.PartitionNameA = partitionLabel;
-                            }                                
-                            else
-                            {
-                                doorItem.ReaderSNSideB = readerSN;
-                                doorItem.PartitionNameB = partitionLabel;
-                            }                            
-
-                            // The save comes after the side fields are set, so the persisted row
-                            // already holds the reader SN and partition name; the insert sets the ID.
-                            await App.Database.SaveItemAsync(doorItem);
                         }
+
+                        // Only the side this reader reports is filled in, on a new door or on the
+                        // one its partner reader created; the other side stays as is.
+                        if (isDoorSideA)
+                        {
+                            doorItem.ReaderSNSideA = readerSN;
+                            doorItem.PartitionNameA = partitionLabel;
+                        }                                
+                        else
+                        {
+                            doorItem.ReaderSNSideB = readerSN;
+                            doorItem.PartitionNameB = partitionLabel;
+                        }                            
+
+                        // The save comes after the side fields are set, so the persisted row
+                        // already holds the reader SN and partition name; an insert sets the ID.
+                        await App.Database.SaveItemAsync(doorItem);
 
                         // Create a new database entry for each connected Reader
 
@@ -346,8 +346,10 @@ namespace Bluetooth.Dralelin
             }
             catch (Exception ex)
             {
-                // Any failure is only logged; the device stays in the pending discovery list.
+                // Any failure is logged, and the device leaves the pending discovery list so a
+                // later advertisement tries again.
                 TimeStampDebug($"UpdateDetectedReader exception: {ex.Message}");
+                mKxDeviceDiscoveredList = ConcurrentList<IDevice>.Remove(mKxDeviceDiscoveredList, aDevice);
             }
         }
     }

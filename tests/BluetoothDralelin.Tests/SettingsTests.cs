@@ -183,8 +183,9 @@ namespace BluetoothDralelin.Tests
             {
                 lApp.RegisterHeadOffice(KxPace, KxPace, "Front door", "Back door");
 
-                // Opening each door lets the app learn which reader is on which side.
-                string lScreen = lApp.Until(s => ScreenText.Count(s, "\"Front door\"") == 2, KxPace, "screen");
+                // Both readers' sides are known once both are found: each row shows its partition.
+                string lScreen = lApp.Until(s => ScreenText.Count(s, "\"Front door\"") == 2 && s.Contains("\"Lobby\""), KxPace, "screen");
+                Assert.Contains("\"Lobby\"", lScreen);
                 // A tap is taken only once the previous opening has let go of the connection.
                 lApp.Shows("Reader front: door \"Front door\" opened", KxPace, "tap Front door");
                 lApp.Shows("Reader inside: door \"Front door\" opened", KxPace, "wait 5", "tap Front door 2");
