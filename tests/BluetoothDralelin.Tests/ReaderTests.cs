@@ -215,7 +215,9 @@ namespace BluetoothDralelin.Tests
         [Fact]
         public void TappingADoorOpensItAndTheReaderRecordsTheOpening()
         {
-            using (AppSession lApp = new AppSession(AppSession.SampleReaders))
+            // The front door's reader works its lock for 2.5 s before it answers.
+            string lReaders = AppSession.ReadersFile(File.ReadAllText(AppSession.SampleReaders).Replace("\"Rssi\": -55,", "\"Rssi\": -55, \"OpenTime\": 2500,"));
+            using (AppSession lApp = new AppSession(lReaders))
             {
                 lApp.RegisterHeadOffice(Looking(5), Looking(), "Front door");
                 lApp.Until(s => BarsOf(s, "Front door") != null, Looking(5));
@@ -226,6 +228,13 @@ namespace BluetoothDralelin.Tests
                 Assert.Contains("Reader front: door \"Front door\" opened", lSeen);
                 Assert.DoesNotContain("[fail.png]", lSeen);
                 Assert.DoesNotContain("Reader back:", lSeen);
+
+                // A second tap, whose answer comes after the first opening's 10 s window has
+                // ended, shows its opening in its own window.
+                lApp.Run("wait 5");
+                lSeen = lApp.Run("tap Front door") + lApp.Seen(s => s.Contains("[unlock.png]"), Looking(10));
+                Assert.Contains("Reader front: door \"Front door\" opened", lSeen);
+                Assert.Contains("[unlock.png]", lSeen);
             }
         }
 

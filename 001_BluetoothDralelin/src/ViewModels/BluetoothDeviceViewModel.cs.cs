@@ -121,6 +121,7 @@ namespace Bluetooth.Dralelin.ViewModels {
             // second.
             set {
                 mWaitToShowStatus = value;
+                mWaitToShowStatusTimer.Stop();
                 mWaitToShowStatusTimer.Start();
             }
         }
@@ -270,7 +271,7 @@ namespace Bluetooth.Dralelin.ViewModels {
                         // Only a one-byte Tx power record is accepted. Anything else is shown as
                         // "n/a".
                         if (adr.Type == AdvertisementRecordType.TxPowerLevel && adr.Data.Length == 1) {
-                            return Convert.ToString(adr.Data[0]);
+                            return Convert.ToString((sbyte)adr.Data[0]);
                         }
                     }
                 }
@@ -282,11 +283,10 @@ namespace Bluetooth.Dralelin.ViewModels {
             get {
                 if (BaseItem.Device != null) {
                     foreach (Plugin.BLE.Abstractions.AdvertisementRecord adr in BaseItem.Device.AdvertisementRecords) {
-                        // The Tx power byte is passed as an unsigned value of 0–255. A signed dBm
-                        // value such as -59 therefore arrives as 197. The result is then truncated
-                        // to whole meters.
+                        // The Tx power byte is a signed dBm value, such as -59. The result is
+                        // truncated to whole meters.
                         if (adr.Type == AdvertisementRecordType.TxPowerLevel && adr.Data.Length == 1) {
-                            return Convert.ToString(Math.Truncate(GetDistance(adr.Data[0], BaseItem.Device.Rssi, 2)));
+                            return Convert.ToString(Math.Truncate(GetDistance((sbyte)adr.Data[0], BaseItem.Device.Rssi, 2)));
                         }
                     }
                 }
@@ -340,8 +340,7 @@ namespace Bluetooth.Dralelin.ViewModels {
                 // The order matters here. mAcceptStatusTime has to be 10 before a granted status
                 // arrives, and the start time has to be set before Refresh so bindings read the
                 // in-progress state. Each true assignment queues a new 5 s reset and a new 10 s
-                // accept window. Earlier timers are not cancelled, so an older timer can end a
-                // newer attempt early.
+                // accept window; the timers of an earlier attempt then do nothing.
                 if (mIsOpeningDoor) {
                     mAcceptStatusTime = 10;
                     if (AutomaticTrigger) {
@@ -363,7 +362,9 @@ namespace Bluetooth.Dralelin.ViewModels {
         }
 
         void StartTimer(double aSeconds) {
-            Device.StartTimer(TimeSpan.FromSeconds(aSeconds), TimerElapsed);
+            // A timer of an earlier attempt leaves a newer attempt alone.
+            DateTime? lStartTime = mIsOpeningDoorStartTime;
+            Device.StartTimer(TimeSpan.FromSeconds(aSeconds), () => mIsOpeningDoorStartTime > lStartTime ? false : TimerElapsed());
         }
 
         /// <summary>
@@ -375,7 +376,8 @@ namespace Bluetooth.Dralelin.ViewModels {
         }
 
         void StartAcceptStatusTimer(double aSeconds) {
-            Device.StartTimer(TimeSpan.FromSeconds(aSeconds), TimerAcceptStatusElapsed);
+            DateTime? lStartTime = mIsOpeningDoorStartTime;
+            Device.StartTimer(TimeSpan.FromSeconds(aSeconds), () => mIsOpeningDoorStartTime > lStartTime ? false : TimerAcceptStatusElapsed());
         }
 
         double mAcceptStatusTime;
