@@ -233,8 +233,8 @@ namespace Bluetooth.Dralelin
             uint part2 = BitConverter.ToUInt32(buffer, 4);
             part1 = ToNetworkOrder(part1);
             part2 = ToNetworkOrder(part2);
-            Buffer.BlockCopy(BitConverter.GetBytes(part1), 0, buffer, 0, 4);
-            Buffer.BlockCopy(BitConverter.GetBytes(part2), 0, buffer, 4, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes(part1), 0, buffer, 4, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes(part2), 0, buffer, 0, 4);
             return BitConverter.ToUInt64(buffer, 0);
         }
 
@@ -286,8 +286,8 @@ namespace Bluetooth.Dralelin
             uint part2 = BitConverter.ToUInt32(buffer, 4);
             part1 = ToHostOrder(part1);
             part2 = ToHostOrder(part2);
-            Buffer.BlockCopy(BitConverter.GetBytes(part1), 0, buffer, 0, 4);
-            Buffer.BlockCopy(BitConverter.GetBytes(part2), 0, buffer, 4, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes(part1), 0, buffer, 4, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes(part2), 0, buffer, 0, 4);
             return BitConverter.ToUInt64(buffer, 0);
         }
 

@@ -60,8 +60,8 @@ namespace Bluetooth.Dralelin
             //Prefix hex string with 0x if missing.
             String newString;
             // Input without 0x gets the prefix, so "0A1B" becomes "0x0A1B" and then the bytes 0x0A
-            // and 0x1B.
-            if (!aString.Contains("0x"))
+            // and 0x1B; space-separated input, as BytesToHex gives, is read three characters a byte.
+            if (!aString.Contains("0x") && !aString.Contains(" "))
             {
                 newString = String.Format("0x{0}", aString);
             }
@@ -84,13 +84,13 @@ namespace Bluetooth.Dralelin
                 bytes = new byte[numberChars];
                 for (int i = 0; i < numberChars; i++)
                 {
-                    bytes[i] = Convert.ToByte(newString.Substring(i * 3, 2), 16);
+                    bytes[i] = Convert.ToByte(newString.Substring(i * 3, Math.Min(2, newString.Length - i * 3)), 16);
                 }
             }
             else
             {
                 // The two leading characters are dropped, and the rest is read as two hex digits
-                // per byte.
+                // per byte; an odd last digit makes a byte of its own.
                 string hexString = newString.Substring(2);
                 if ((hexString.Length % 2) != 0)
                 {
@@ -104,7 +104,7 @@ namespace Bluetooth.Dralelin
                 bytes = new byte[numberChars];
                 for (int i = 0; i < numberChars; i++)
                 {
-                    bytes[i] = Convert.ToByte(hexString.Substring(i * 2, 2), 16);
+                    bytes[i] = Convert.ToByte(hexString.Substring(i * 2, Math.Min(2, hexString.Length - i * 2)), 16);
                 }
             }
 

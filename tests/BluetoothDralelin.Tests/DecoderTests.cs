@@ -12,6 +12,8 @@ namespace BluetoothDralelin.Tests
         {
             Assert.Equal(new byte[] { 0x01, 0xAB, 0xFF }, StringHelper.HexToBytes("01abFF"));
             Assert.Equal("01 AB FF", StringHelper.BytesToHex(new byte[] { 0x01, 0xAB, 0xFF }));
+            Assert.Equal(new byte[] { 0x01, 0xAB, 0xFF }, StringHelper.HexToBytes("01 AB FF"));
+            Assert.Equal(new byte[] { 0x01, 0xAB, 0x0F }, StringHelper.HexToBytes("01abF"));
             Assert.Null(StringHelper.HexToBytes(""));
         }
 
