@@ -23,8 +23,10 @@ namespace Bluetooth.Dralelin
         public async Task OpenDoor(BluetoothDeviceViewModel itemVM, bool automaticTrigger = false, bool bypassTrigger = false, bool pairingEnabled = false)
         {
             // Waits at most 10,000 ms for the connection semaphore, and the release timer starts
-            // right after. The method goes on whether or not the wait succeeded.
+            // right after. Without it another connection is still running, so nothing is done.
             var mConnectSemaphorePermission = await mConnectSemaphore.WaitAsync(10 * 1000);
+            if (!mConnectSemaphorePermission)
+                return;
             mReleaseConnectionSemaphoreTimer.Start();
             try
             {
@@ -364,7 +366,7 @@ namespace Bluetooth.Dralelin
                                                             }
 
                                                             i = DateTime.Now - systemDate;
-                                                            mlogger.Warn("Open Door - Received KRYPTO Mobile-PASS {0}::Elapsed time: {1}.{2} s::Name: {3}::Site Id: {4}::Reader Id: {5}", status,
+                                                            mlogger.Warn("Open Door - Received KRYPTO Mobile-PASS {0}::Elapsed time: {1}.{2:000} s::Name: {3}::Site Id: {4}::Reader Id: {5}", status,
                                                                             i.Seconds, i.Milliseconds, itemVM.DoorName,
                                                                             StringHelper.BytesToHex(itemVM.GetMasterModuleSN(), "-"), StringHelper.BytesToHex(itemVM.GetReaderSN(), "-"));
 

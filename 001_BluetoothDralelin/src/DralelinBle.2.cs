@@ -62,8 +62,8 @@ namespace Bluetooth.Dralelin
                                 aVM.ObjectID = lData.ObjecID;
                             }
 
-                            // The elapsed time is logged as Seconds and Milliseconds only, so
-                            // minutes are dropped: 65.25 s elapsed prints as "5.250 s".
+                            // The elapsed time is logged in whole seconds and milliseconds: 65.25 s
+                            // elapsed prints as "65.250 s".
                             TimeSpan lTS = DateTime.Now - aStartTime;
 
                             // The site and reader serials are only printed when both passed in are
@@ -71,13 +71,13 @@ namespace Bluetooth.Dralelin
                             // serial, and the shorter log lines are used instead.
                             if ( !aData.MasterModuleSN.SequenceEqual( new byte [ ] { 0, 0, 0, 0 } ) && !aData.ReaderSN.SequenceEqual( new byte [ ] { 0, 0, 0, 0 } ) )
                             {
-                                mlogger.Info( "Site Label::Elapsed time: {0}.{1:000} s::Name: {2}::Site Id: {3}::Reader Id: {4}", lTS.Seconds, lTS.Milliseconds, lData.SiteLabel, StringHelper.BytesToHex(lData.MasterModuleSN, "-"), StringHelper.BytesToHex(lData.ReaderSN, "-") );
-                                mlogger.Info( "Partition Label::Elapsed time: {0}.{1:000} s::Name: {2}::Site Id: {3}::Reader Id: {4}::Door Id: {5}::Door Number: {6}::Door Side {7}::Type: {8}", lTS.Seconds, lTS.Milliseconds, lData.PartitionLabel, StringHelper.BytesToHex(lData.MasterModuleSN, "-"), StringHelper.BytesToHex(lData.ReaderSN, "-"), StringHelper.BytesToHex(lData.ModuleSN, "-"), lData.ObjecID, lData.GetDoorSide, Convert.ToString(lData.GetEntityType ) );
+                                mlogger.Info( "Site Label::Elapsed time: {0}.{1:000} s::Name: {2}::Site Id: {3}::Reader Id: {4}", (int)lTS.TotalSeconds, lTS.Milliseconds, lData.SiteLabel, StringHelper.BytesToHex(lData.MasterModuleSN, "-"), StringHelper.BytesToHex(lData.ReaderSN, "-") );
+                                mlogger.Info( "Partition Label::Elapsed time: {0}.{1:000} s::Name: {2}::Site Id: {3}::Reader Id: {4}::Door Id: {5}::Door Number: {6}::Door Side {7}::Type: {8}", (int)lTS.TotalSeconds, lTS.Milliseconds, lData.PartitionLabel, StringHelper.BytesToHex(lData.MasterModuleSN, "-"), StringHelper.BytesToHex(lData.ReaderSN, "-"), StringHelper.BytesToHex(lData.ModuleSN, "-"), lData.ObjecID, lData.GetDoorSide, Convert.ToString(lData.GetEntityType ) );
                             }
                             else
                             {
-                                mlogger.Info( "Site Label::Elapsed time: {0}.{1:000} s::Name: {2}", lTS.Seconds, lTS.Milliseconds, lData.SiteLabel );
-                                mlogger.Info( "Partition Label::Elapsed time: {0}.{1:000} s::Name: {2}::Door Id: {3}::Door Number: {4}::Door Side {5}::Type: {6}", lTS.Seconds, lTS.Milliseconds, lData.PartitionLabel, StringHelper.BytesToHex(lData.ModuleSN, "-"), lData.ObjecID, lData.GetDoorSide, Convert.ToString(lData.GetEntityType ) );
+                                mlogger.Info( "Site Label::Elapsed time: {0}.{1:000} s::Name: {2}", (int)lTS.TotalSeconds, lTS.Milliseconds, lData.SiteLabel );
+                                mlogger.Info( "Partition Label::Elapsed time: {0}.{1:000} s::Name: {2}::Door Id: {3}::Door Number: {4}::Door Side {5}::Type: {6}", (int)lTS.TotalSeconds, lTS.Milliseconds, lData.PartitionLabel, StringHelper.BytesToHex(lData.ModuleSN, "-"), lData.ObjecID, lData.GetDoorSide, Convert.ToString(lData.GetEntityType ) );
                             }
 
                             // The stored site is matched by master module serial; its name is only

@@ -23,9 +23,10 @@ namespace Bluetooth.Dralelin
 			if( !aSiteRegistrationCode.Ready )
 				return;
     
-			// Waits at most 10 s; the result is ignored, so the exchange proceeds even if the
-			// semaphore was not acquired.
-			await mConnectSemaphore.WaitAsync( 10000 );
+			// Waits at most 10 s; without the semaphore another connection is still running, and a
+			// later advertisement tries again.
+			if( !await mConnectSemaphore.WaitAsync( 10000 ) )
+				return;
 
 			// The timer is started alongside the semaphore wait, before the connection work
 			// begins.
@@ -233,11 +234,10 @@ namespace Bluetooth.Dralelin
 				await DisconnectFromDevice( aDevice, true );
                 
                 TimeSpan transactionTime = DateTime.Now - transactionStartTime;
-				// Uses Seconds, not TotalSeconds, so a run of over a minute shows only its
-				// remaining seconds; the debug line also does not zero-pad the milliseconds,
-				// unlike the log line.
-				TimeStampDebug($"Get Credential: {masterModuleSN} - Elapsed time: {transactionTime.Seconds}.{transactionTime.Milliseconds} s");
-                mlogger.Info("Get Credential process terminated::Elapsed time: {0}.{1:000} s::Site Id: {2}::Reader Id: {3}", transactionTime.Seconds, transactionTime.Milliseconds, masterModuleSN, readerSN );
+				// Whole seconds, so a run of over a minute shows all of them; the debug line does
+				// not zero-pad the milliseconds, unlike the log line.
+				TimeStampDebug($"Get Credential: {masterModuleSN} - Elapsed time: {(int)transactionTime.TotalSeconds}.{transactionTime.Milliseconds} s");
+                mlogger.Info("Get Credential process terminated::Elapsed time: {0}.{1:000} s::Site Id: {2}::Reader Id: {3}", (int)transactionTime.TotalSeconds, transactionTime.Milliseconds, masterModuleSN, readerSN );
 				}
                         
             // Normal exit restores scanning and releases the semaphore here; the outer catch does

@@ -90,7 +90,7 @@ namespace Bluetooth.Dralelin
         {
             mReleaseConnectionSemaphoreTimer.Stop();
 
-            // released only when held: the callers go on even when their wait timed out
+            // released only when held: the release timer may have released it already
             lock (mConnectSemaphoreLock)
             {
                 if (mConnectSemaphore.CurrentCount == 0)

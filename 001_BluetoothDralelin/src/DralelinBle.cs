@@ -637,7 +637,7 @@ namespace Bluetooth.Dralelin
                         mUserDialogs.ShowLoading(String.Format("Disconnecting {0}...", aDevice.Id));
                     }
                     // Only on Android does the result wait for the Disconnected state; on other
-                    // platforms success is never reported and the method returns false.
+                    // platforms a disconnect that returns counts as success.
                     if (Device.RuntimePlatform == Device.Android)
                     {
                         if (aDevice.State != DeviceState.Disconnected)
@@ -651,6 +651,7 @@ namespace Bluetooth.Dralelin
                         if (aDevice.State != DeviceState.Disconnected)
                         {
                             await mBluetooth.Adapter.DisconnectDeviceAsync(aDevice);
+                            lResult = true;
                         }
                     }
                 }
@@ -705,11 +706,9 @@ namespace Bluetooth.Dralelin
                     cts.CancelAfter(1000);
                     byte retryCount = 0;
                     // The loop keeps trying while no services came back, up to 4 attempts
-                    // (retryCount 0..3 pass, the fifth check breaks). Once the 1000 ms token has
-                    // fired, the first condition stays true, so each remaining attempt runs with
-                    // an already cancelled token and the loop only ends through the retry limit or
-                    // an exception.
-                    while (cts.IsCancellationRequested == true || services == null || (services != null && services.Count() == 0))
+                    // (retryCount 0..3 pass, the fifth check breaks), and ends once the 1000 ms
+                    // token has fired.
+                    while (cts.IsCancellationRequested == false && (services == null || (services != null && services.Count() == 0)))
                     {
                         // Post-increment: the check sees 0,1,2,3 and lets those through, so at
                         // most 4 calls to GetServicesAsync are made, each followed by a 250 ms
