@@ -179,12 +179,12 @@ namespace Bluetooth.Dralelin
                 var culture = Preferences.Get("Culture", string.Empty);
                 if (!string.IsNullOrEmpty(culture))
                 {
-                    // First picks the first culture whose name contains the saved text. If none
-                    // matches it throws, and the default culture is kept.
+                    // First picks the culture of the saved name. If none matches it throws, and the
+                    // default culture is kept.
                     try
                     {
                         // get first culture item in list
-                        CultureInfo cultureInfo = CultureInfo.GetCultures(CultureTypes.AllCultures).ToList().First(element => element.Name.Contains(culture));
+                        CultureInfo cultureInfo = CultureInfo.GetCultures(CultureTypes.AllCultures).ToList().First(element => element.Name == culture);
 
                         // set culture to application level
                         Thread.CurrentThread.CurrentUICulture = cultureInfo;

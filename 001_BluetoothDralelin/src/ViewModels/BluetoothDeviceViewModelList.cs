@@ -271,7 +271,7 @@ namespace Bluetooth.Dralelin.ViewModels
                             sorted = true;
                         }
                     } else if (aDoNotShowDeviceNotAdvertising) {
-                        if (aAdvertisedDeviceList.FirstOrDefault(i => (item.BaseItem.Device != null) && (i.Device.Id == item.BaseItem.Device.Id)) == null) {
+                        if (aAdvertisedDeviceList.FirstOrDefault(i => (item.BaseItem.Device != null) && (i.Device.Id == item.BaseItem.Device.Id)) == null && (item.IsVisible || !item.DeviceNotAdvertising)) {
                             item.IsVisible = false;
                             item.DeviceNotAdvertising = true;
                             sorted = true;

@@ -22,8 +22,8 @@ namespace Bluetooth.Dralelin.Views
         };
 
         /// <summary>
-        /// Subscribes to the shared DralelinNFC instance once per page; only the back paths
-        /// unsubscribe, so events can still reach this page after it is covered by a pushed page.
+        /// Subscribes to the shared DralelinNFC instance once per page, so events still reach this
+        /// page while it is covered by a pushed page; it unsubscribes once taken off the stack.
         /// </summary>
         public AddCredentialPage()
         {
@@ -97,6 +97,17 @@ namespace Bluetooth.Dralelin.Views
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
+        }
+
+        protected override void OnParentSet()
+        {
+            base.OnParentSet();
+            // Taken off the stack (back, or the error page's Retry or Cancel): no more NFC events.
+            if (Parent == null)
+            {
+                DralelinNFC.Instance.OnCredentialSuccessHandler -= MNFC_OnCredentialSuccessHandler;
+                DralelinNFC.Instance.OnCredentialFailedHandler -= MNFC_OnCredentialFailedHandler;
+            }
         }
 
         private async void MNFC_OnCredentialFailedHandler()

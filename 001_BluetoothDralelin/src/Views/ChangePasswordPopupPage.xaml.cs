@@ -125,11 +125,12 @@ namespace Bluetooth.Dralelin.Views
                             SecureStorage.SetAsync("DralelinBlePassword", mNewPasswordEntry.Text).Wait();
                             SecureStorage.SetAsync("DralelinBlePasswordHint", mHintPasswordEntry.Text).Wait();
                             // Set only after both writes succeed. If either throws, mAccepted
-                            // stays false and Authenticate keeps waiting.
+                            // stays false, the user is told, and Authenticate keeps waiting.
                             mAccepted = true;
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            await mUserDialogs.AlertAsync(ex.GetBaseException().Message, Bluetooth.Dralelin.Resources.AppResources.ChangePassword, Bluetooth.Dralelin.Resources.AppResources.OK);
                         }
                     }
 
@@ -178,12 +179,15 @@ namespace Bluetooth.Dralelin.Views
                             SecureStorage.SetAsync("DralelinBlePasswordHint", Bluetooth.Dralelin.Resources.AppResources.NoHintPassword).Wait();
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        // The popup stays open, so the change is not shown as done.
+                        await mUserDialogs.AlertAsync(ex.GetBaseException().Message, Bluetooth.Dralelin.Resources.AppResources.ChangePassword, Bluetooth.Dralelin.Resources.AppResources.OK);
+                        return;
                     }
                 }
-                // Only the change path closes the popup here. The first-password path leaves it
-                // open.
+                // Only the change path closes the popup here, once stored. The first-password path
+                // leaves it open.
                 await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAsync(true);
             }
             else

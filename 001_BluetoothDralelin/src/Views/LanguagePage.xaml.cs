@@ -50,10 +50,9 @@ namespace Bluetooth.Dralelin.Views
                     if (picker.SelectedIndex != -1 && picker.SelectedIndex < mLanguageViewModels.Count)
                     {
                         LanguageViewModel languageVM = (LanguageViewModel)picker.ItemsSource[picker.SelectedIndex];
-                        // Contains matches by substring, so the first culture whose name holds the
-                        // saved id is taken; First throws when none matches and the catch below
-                        // logs it.
-                        CultureInfo cultureInfo = CultureInfo.GetCultures(CultureTypes.AllCultures).ToList().First((element) => element.Name.Contains(languageVM.BaseItem.ResxId));
+                        // The culture of the chosen name is taken; First throws when none matches
+                        // and the catch below logs it.
+                        CultureInfo cultureInfo = CultureInfo.GetCultures(CultureTypes.AllCultures).ToList().First((element) => element.Name == languageVM.BaseItem.ResxId);
 
                         if (cultureInfo == null)
                             return;

@@ -285,7 +285,7 @@ namespace Bluetooth.Dralelin.Views
                     if (!DralelinNFC.Instance.IsAvailable)
                     {
                         (BindingContext as MainPageViewModel).NFCNotAvailableText = Bluetooth.Dralelin.Resources.AppResources.NFCIsNotAvailable;
-                        (BindingContext as MainPageViewModel).NFCNotAvailableLabelIsVisible = false;
+                        (BindingContext as MainPageViewModel).NFCNotAvailableLabelIsVisible = true;
                     }
                     else if (!DralelinNFC.Instance.IsEnabled)
                     {

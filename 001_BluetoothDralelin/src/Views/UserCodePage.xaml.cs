@@ -16,11 +16,9 @@ namespace Bluetooth.Dralelin.Views
 
         private Task Done()
         {
-            // Cleared before the flag is set, so a cancel makes UserCodeEntered return null rather
-            // than partly typed text.
-            mUserCode = null;
+            // UserCodeEntered sees the flag and pops the page, once.
             mUserCodeEntered = true;
-            return Navigation.PopAsync();
+            return Task.CompletedTask;
         }
 
         async private void mDoneButton_Clicked(object sender, EventArgs e)
@@ -30,12 +28,15 @@ namespace Bluetooth.Dralelin.Views
 
         async private void Back_Clicked(object sender, EventArgs e)
         {
+            // Cleared before the flag is set, so a cancel makes UserCodeEntered return null rather
+            // than partly typed text.
+            mUserCode = null;
             await Done();
         }
 
         async public Task<string> UserCodeEntered()
         {
-            // Polls every 100 ms; ends only after a non-empty Completed or a cancel.
+            // Polls every 100 ms; ends only after a non-empty Completed, Done or a cancel.
             while(!mUserCodeEntered)
             {
                 await Task.Delay(100);
