@@ -28,7 +28,7 @@ namespace Bluetooth.Dralelin.Droid
 {
     // SingleTask sends links that arrive while the app runs to OnNewIntent instead of a new
     // instance. The listed config changes keep rotation from re-running OnCreate.
-    [Activity(Label = "Dralelin BT", Icon = "@mipmap/icon", Theme = "@style/MainTheme.Splash", MainLauncher = true, NoHistory = true, ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation, LaunchMode = LaunchMode.SingleTask)]
+    [Activity(Label = "Dralelin BT", Icon = "@mipmap/icon", Theme = "@style/MainTheme.Splash", MainLauncher = true, NoHistory = false, ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation, LaunchMode = LaunchMode.SingleTask)]
     [IntentFilter(new[] { Intent.ActionView },
         DataScheme = "https",
         DataHost = "ralsano.ca",
