@@ -54,7 +54,7 @@ namespace Dralelin.BackgroundService.Android
     public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
     {
       if (!_isRunning) {
-                        BackgrounBluetoothService.Instance.Start();
+                        BackgroundAggregatorService.Instance.Start();
                         _isRunning = true;
                     }
       return StartCommandResult.Sticky;
@@ -64,7 +64,7 @@ namespace Dralelin.BackgroundService.Android
             // Clear the flag before stopping so a later start message starts the Bluetooth work
             // again.
             _isRunning = false;
-            BackgrounBluetoothService.Instance.Stop();
+            BackgroundAggregatorService.Instance.Stop();
             base.OnDestroy();
 
         }

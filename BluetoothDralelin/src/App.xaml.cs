@@ -229,7 +229,7 @@ namespace Bluetooth.Dralelin
             await DralelinBle.Instance.StopScan(false); 
 
             // stop background service
-            BackgrounBluetoothService.StopBackgroundService();
+            BackgroundAggregatorService.StopBackgroundService();
         }
 
         private void StartBackgroundService()
@@ -240,8 +240,8 @@ namespace Bluetooth.Dralelin
                 return;
 
             // The service gets interval 1 and the current scan timeout.
-            BackgrounBluetoothService.Add<BluetoothBackgroundService>(() => new BluetoothBackgroundService(1, DralelinBle.Instance.ScanTimeout, null));
-            BackgrounBluetoothService.StartBackgroundService();
+            BackgroundAggregatorService.Add<BluetoothBackgroundService>(() => new BluetoothBackgroundService(1, DralelinBle.Instance.ScanTimeout, null));
+            BackgroundAggregatorService.StartBackgroundService();
         }
 
         public static SiteDatabase Database

@@ -103,7 +103,7 @@ namespace Bluetooth.Dralelin
                 // little-endian host.
                 Array.Reverse(aData.ObjectType, 0, aData.ObjectType.Length);
 
-                aData.ObjecID = aRxBytes[6];
+                aData.ObjectID = aRxBytes[6];
                 aData.DoorSide = aRxBytes[7];
 
                 Array.Copy(aRxBytes, 8, aData.SequenceNumber, 0, aData.SequenceNumber.Length);

@@ -52,7 +52,7 @@ namespace Bluetooth.Dralelin
 
                                         // Only the reader's own service is dumped. Other services
                                         // are looked up but not logged.
-                                        if (i.Id == new Guid(KxServiceUIID))
+                                        if (i.Id == new Guid(KxServiceUUID))
                                         {
                                             TimeStampDebug(string.Format("Device: {0}", aDevice.Id));
                                             TimeStampDebug("Device: " + aDevice.Name);
@@ -170,12 +170,12 @@ namespace Bluetooth.Dralelin
                 ///-----------------------------
                 /// Handle new devices
                 ///-----------------------------
-                bool vIsKx = false;
+                bool vIsConnectable = false;
                 bool vIsRecognized = false;
-                string vType = string.Empty;
-                byte vCveTotal = 0;
-                byte[] vCveBytes = null;
-                byte[] vLastCveBytes = null;
+                string vProductId = string.Empty;
+                byte vReaderStatus = 0;
+                byte[] vMasterModuleSN = null;
+                byte[] vReaderSN = null;
                 int vRecordCount = 0;
                 StringBuilder vReadData = new StringBuilder();
 
@@ -190,9 +190,9 @@ namespace Bluetooth.Dralelin
                         case AdvertisementRecordType.CompleteLocalName:
                             vData = Encoding.UTF8.GetString(i.Data);
 
-                            // The unserializer fills vType and the CVE fields by ref. Their values
+                            // The unserializer fills vProductId and the reader fields by ref. Their values
                             // are only used once it reports a valid name.
-                            bool vIsValidAdvName = KxAdvertisementRecordUnserializer.Unserialize(i, ref vType, ref vCveTotal, ref vCveBytes, ref vLastCveBytes);
+                            bool vIsValidAdvName = KxAdvertisementRecordUnserializer.Unserialize(i, ref vProductId, ref vReaderStatus, ref vMasterModuleSN, ref vReaderSN);
 
                             // Once a CompleteLocalName record is decoded, this stays set for all
                             // later records. Only another CompleteLocalName record can clear it.
@@ -223,12 +223,12 @@ namespace Bluetooth.Dralelin
                             // counts as false.
                             if (i.Data != null && i.Data.Length > 0 && i.Data[0] > 0)
                             {
-                                vIsKx = true;
+                                vIsConnectable = true;
                                 vData = "true";
                             }
                             else
                             {
-                                vIsKx = false;
+                                vIsConnectable = false;
                                 vData = "false";
                             }
                             break;
@@ -244,9 +244,9 @@ namespace Bluetooth.Dralelin
                     {
                         // This runs once for every record from the recognised name record onward,
                         // not once per device. Each call sees only the records read so far, so
-                        // vIsKx and vReadData reflect just those; an IsConnectable record after
+                        // vIsConnectable and vReadData reflect just those; an IsConnectable record after
                         // the name record triggers a second call with the updated flag.
-                        await UpdateDetectedReader(aDevice, vCveBytes, vLastCveBytes, vType, vIsKx, vCveTotal, vReadData.ToString());
+                        await UpdateDetectedReader(aDevice, vMasterModuleSN, vReaderSN, vProductId, vIsConnectable, vReaderStatus, vReadData.ToString());
                     }
                 }
             }
@@ -362,13 +362,13 @@ namespace Bluetooth.Dralelin
 
                 TimeStampDebug("Writing Characteristic: " + aCharacteristic.Uuid);
 
-                bool aWriteSucceeded = await aCharacteristic.WriteAsync(aByteArray, vCancellationTokenSource.Token);
+                bool vWriteSucceeded = await aCharacteristic.WriteAsync(aByteArray, vCancellationTokenSource.Token);
 
                 // This logs the characteristic's cached Value after the write. That may not be the
                 // bytes just sent.
                 TimeStampDebug("Writing Characteristic done: " + aCharacteristic.Uuid + "  Bytes: " + StringHelper.BytesToHex(aCharacteristic.Value, ""));
 
-                if (aWriteSucceeded == true)
+                if (vWriteSucceeded == true)
                 {
                     if (aCharacteristic.CanUpdate)
                     {

@@ -29,7 +29,7 @@ namespace Bluetooth.Dralelin
             {
                 // The Bluetooth device ID is the key linking an advertisement to a stored
                 // ReaderItem.
-                Guid aReaderUiid = aDevice.Id;
+                Guid deviceId = aDevice.Id;
 
                 // look for a matching existing SiteItem
 
@@ -40,7 +40,7 @@ namespace Bluetooth.Dralelin
                 if (App.Database.ReaderItemList == null)
                     await App.Database.UpdateList(true);
 
-                ReaderItem readerItem = App.Database.ReaderItemList.FirstOrDefault(i => i.DeviceID == aReaderUiid);
+                ReaderItem readerItem = App.Database.ReaderItemList.FirstOrDefault(i => i.DeviceID == deviceId);
 
                 DoorItem doorItem = null;
                 string doorLabel = null;
@@ -78,7 +78,7 @@ namespace Bluetooth.Dralelin
                         masterModuleSN = readerCharacteristicData.MasterModuleSN;
                         moduleSN = readerCharacteristicData.ModuleSN;
                         objectType = readerCharacteristicData.ObjectType;
-                        objectID = readerCharacteristicData.ObjecID;
+                        objectID = readerCharacteristicData.ObjectID;
                         isDoorSideA =readerCharacteristicData.IsDoorSideA;
                         doorLabel = readerCharacteristicData.DoorLabel;
                         siteLabel = readerCharacteristicData.SiteLabel;
@@ -169,7 +169,7 @@ namespace Bluetooth.Dralelin
 
                         readerItem.ObjectID = objectID;
 
-                        readerItem.DeviceID = aReaderUiid;
+                        readerItem.DeviceID = deviceId;
 
                         readerItem.ReaderSN = readerSN;
 
@@ -183,7 +183,7 @@ namespace Bluetooth.Dralelin
                         // (95) than on other platforms (70).
                         readerItem.MinimumRssiQuality = 20;
 
-                        readerItem.UnlockingTriggerType = 0;
+                        readerItem.UnlockingTriggerType = (int)DoorUnlockingTriggerType.Touch;
 
                         if (Device.RuntimePlatform == "iOS")
                             readerItem.NFCMinimumRssiQuality = 95;

@@ -24,8 +24,8 @@ namespace Bluetooth.Dralelin
         {
             // Waits at most 10,000 ms for the connection semaphore, and the release timer starts
             // right after. Without it another connection is still running, so nothing is done.
-            var mConnectSemaphorePermission = await mConnectSemaphore.WaitAsync(10 * 1000);
-            if (!mConnectSemaphorePermission)
+            var connectSemaphoreAcquired = await mConnectSemaphore.WaitAsync(10 * 1000);
+            if (!connectSemaphoreAcquired)
                 return;
             mReleaseConnectionSemaphoreTimer.Start();
             try
@@ -224,10 +224,10 @@ namespace Bluetooth.Dralelin
                             // Only the Seconds and Milliseconds parts of the span are logged, so
                             // 61.5 s shows as 1.500. The debug text uses {2} without padding, so 1
                             // s 5 ms prints as "1.5" while the logger's {1:000} prints "1.005".
-                            TimeSpan i = DateTime.Now - systemDate;
-                            TimeStampDebug(string.Format("Open Door Failed to Connect: {0} - Elapsed time: {1}.{2} s", itemVM.DoorName, i.Seconds, i.Milliseconds));
+                            TimeSpan elapsedTime = DateTime.Now - systemDate;
+                            TimeStampDebug(string.Format("Open Door Failed to Connect: {0} - Elapsed time: {1}.{2} s", itemVM.DoorName, elapsedTime.Seconds, elapsedTime.Milliseconds));
                             mlogger.Warn("Open Door Failed to Connect::Elapsed time: {0}.{1:000} s::Name: {2}::Site Id: {3}::Reader Id: {4}",
-                                            i.Seconds, i.Milliseconds, itemVM.DoorName,
+                                            elapsedTime.Seconds, elapsedTime.Milliseconds, itemVM.DoorName,
                                             StringHelper.BytesToHex(itemVM.GetMasterModuleSN(), "-"), StringHelper.BytesToHex(itemVM.GetReaderSN(), "-"));
                             itemVM.IsOpeningDoor = false;
                             itemVM.InProcess = false;
@@ -303,10 +303,10 @@ namespace Bluetooth.Dralelin
 
                                                     if (writeResult)
                                                     {
-                                                        var i = DateTime.Now - systemDate;
+                                                        var elapsedTime = DateTime.Now - systemDate;
 
                                                         mlogger.Info("Open Door - Sent KRYPTO Mobile-PASS::Elapsed time: {0}.{1:000} s::Name: {2}::Site Id: {3}::Reader Id: {4}",
-                                                                    i.Seconds, i.Milliseconds, itemVM.DoorName,
+                                                                    elapsedTime.Seconds, elapsedTime.Milliseconds, itemVM.DoorName,
                                                                     StringHelper.BytesToHex(itemVM.GetMasterModuleSN(), "-"), StringHelper.BytesToHex(itemVM.GetReaderSN(), "-"));
 
                                                         // The reader record is looked up from the connected
@@ -335,9 +335,9 @@ namespace Bluetooth.Dralelin
                                                             itemVM.WaitToShowStatus = true;
                                                             Vibration.Vibrate();
                                                             TimeStampDebug("Open Door: " + itemVM.DoorName + " - Validating KRYPTO Mobile-PASS");
-                                                            i = DateTime.Now - systemDate;
+                                                            elapsedTime = DateTime.Now - systemDate;
                                                             mlogger.Info("Open Door - Received Valid KRYPTO Mobile-PASS::Elapsed time: {0}.{1:000} s::Name: {2}::Site Id: {3}::Reader Id: {4}",
-                                                                        i.Seconds, i.Milliseconds, itemVM.DoorName,
+                                                                        elapsedTime.Seconds, elapsedTime.Milliseconds, itemVM.DoorName,
                                                                         StringHelper.BytesToHex(itemVM.GetMasterModuleSN(), "-"), StringHelper.BytesToHex(itemVM.GetReaderSN(), "-"));
                                                             // Only a valid reply is logged as a successful
                                                             // event.
@@ -365,9 +365,9 @@ namespace Bluetooth.Dralelin
                                                                 status = "Encryption Failed";
                                                             }
 
-                                                            i = DateTime.Now - systemDate;
+                                                            elapsedTime = DateTime.Now - systemDate;
                                                             mlogger.Warn("Open Door - Received KRYPTO Mobile-PASS {0}::Elapsed time: {1}.{2:000} s::Name: {3}::Site Id: {4}::Reader Id: {5}", status,
-                                                                            i.Seconds, i.Milliseconds, itemVM.DoorName,
+                                                                            elapsedTime.Seconds, elapsedTime.Milliseconds, itemVM.DoorName,
                                                                             StringHelper.BytesToHex(itemVM.GetMasterModuleSN(), "-"), StringHelper.BytesToHex(itemVM.GetReaderSN(), "-"));
 
                                                             itemVM.FailButtonIsVisible = true;
@@ -390,9 +390,9 @@ namespace Bluetooth.Dralelin
                                                             TimeStampDebug("Open Door: " + itemVM.DoorName + " - Read Ack Coap Chararteristic ID: " +
                                                                            mReadCharacteristic.Uuid + "  - NO VALUE");
 
-                                                            i = DateTime.Now - systemDate;
+                                                            elapsedTime = DateTime.Now - systemDate;
                                                             mlogger.Warn("Open Door - ACK no value::Elapsed time: {0}.{1:000} s::Name: {2}::Site Id: {3}::Reader Id: {4}",
-                                                                            i.Seconds, i.Milliseconds, itemVM.DoorName,
+                                                                            elapsedTime.Seconds, elapsedTime.Milliseconds, itemVM.DoorName,
                                                                             StringHelper.BytesToHex(itemVM.GetMasterModuleSN(), "-"), StringHelper.BytesToHex(itemVM.GetReaderSN(), "-"));
 
                                                             itemVM.FailButtonIsVisible = true;
@@ -401,10 +401,10 @@ namespace Bluetooth.Dralelin
                                                     else
                                                     {
                                                         TimeStampDebug("Open Door: " + itemVM.DoorName + " - write characteristic failed");
-                                                        var i = DateTime.Now - systemDate;
+                                                        var elapsedTime = DateTime.Now - systemDate;
 
                                                         mlogger.Error("Open Door - Data transmission failed::Elapsed time: {0}.{1:000} s::Name: {2}::Site Id: {3}::Reader Id: {4}",
-                                                                        i.Seconds, i.Milliseconds, itemVM.DoorName,
+                                                                        elapsedTime.Seconds, elapsedTime.Milliseconds, itemVM.DoorName,
                                                                         StringHelper.BytesToHex(itemVM.GetMasterModuleSN(), "-"), StringHelper.BytesToHex(itemVM.GetReaderSN(), "-"));
 
                                                         itemVM.FailButtonIsVisible = true;
@@ -417,10 +417,10 @@ namespace Bluetooth.Dralelin
                                 catch (Exception ex)
                                 {
                                     TimeStampDebug("Open Door: " + ex.Message);
-                                    var i = DateTime.Now - systemDate;
+                                    var elapsedTime = DateTime.Now - systemDate;
 
                                     mlogger.Error("Open Door::Elapsed time: {0}.{1:000} s::Name: {2}::Site Id: {3}::Reader Id: {4}::Message {5}",
-                                                    i.Seconds, i.Milliseconds, itemVM.DoorName,
+                                                    elapsedTime.Seconds, elapsedTime.Milliseconds, itemVM.DoorName,
                                                     StringHelper.BytesToHex(itemVM.GetMasterModuleSN(), "-"), StringHelper.BytesToHex(itemVM.GetReaderSN(), "-"), ex.Message);
 
                                     // Any exception during the service, label or write steps
@@ -436,19 +436,19 @@ namespace Bluetooth.Dralelin
                                 // logged last.
                                 await SignalEndOfTransaction(systemDate);
                                 await DisconnectFromDevice(itemVM.BaseItem.Device, true);
-                                var ii = DateTime.Now - systemDate;
-                                TimeStampDebug(string.Format("Open Door: {0} - Elapsed time: {1}.{2} s", itemVM.DoorName, ii.Seconds, ii.Milliseconds));
+                                var totalTime = DateTime.Now - systemDate;
+                                TimeStampDebug(string.Format("Open Door: {0} - Elapsed time: {1}.{2} s", itemVM.DoorName, totalTime.Seconds, totalTime.Milliseconds));
                                 mlogger.Info("Open Door process terminated::Elapsed time: {0}.{1:000} s::Name: {2}::Site Id: {3}::Reader Id: {4}",
-                                             ii.Seconds, ii.Milliseconds, itemVM.DoorName,
+                                             totalTime.Seconds, totalTime.Milliseconds, itemVM.DoorName,
                                              StringHelper.BytesToHex(itemVM.GetMasterModuleSN(), "-"), StringHelper.BytesToHex(itemVM.GetReaderSN(), "-"));
                             }
                         }
                         else
                         {
-                            TimeSpan i = DateTime.Now - systemDate;
-                            TimeStampDebug(string.Format("Open Door Failed to Connect: {0} - Elapsed time: {1}.{2} s", itemVM.DoorName, i.Seconds, i.Milliseconds));
+                            TimeSpan elapsedTime = DateTime.Now - systemDate;
+                            TimeStampDebug(string.Format("Open Door Failed to Connect: {0} - Elapsed time: {1}.{2} s", itemVM.DoorName, elapsedTime.Seconds, elapsedTime.Milliseconds));
                             mlogger.Warn("Open Door Failed to Connect::Elapsed time: {0}.{1:000} s::Name: {2}::Site Id: {3}::Reader Id: {4}",
-                                            i.Seconds, i.Milliseconds, itemVM.DoorName,
+                                            elapsedTime.Seconds, elapsedTime.Milliseconds, itemVM.DoorName,
                                             StringHelper.BytesToHex(itemVM.GetMasterModuleSN(), "-"), StringHelper.BytesToHex(itemVM.GetReaderSN(), "-"));
 
                             // A connection result other than Connected or error 133 still

@@ -16,7 +16,7 @@ namespace Bluetooth.Dralelin
     //*********************************************************
     // DralelinBle: reader protocol
     //
-    // The reader service (KxServiceUIID) has four characteristics:
+    // The reader service (KxServiceUUID) has four characteristics:
     //   door label (read):  reader SN [4] | master module SN [4] | UTF-8 door label
     //   site label (read):  module SN [4] | object type [2] | object id [1] | door side [1] |
     //                       sequence number [4] | site label length [1] + UTF-8 | partition label length [1] + UTF-8
@@ -38,10 +38,10 @@ namespace Bluetooth.Dralelin
     {
         #region Constants
 
-        public const string KxDoorLabelCharacteristicUIID = "4b780002-7c3e-4d2a-9a51-1f0d2c6b5e01";
-        public const string KxSiteLabelCharacteristicUIID = "4b780003-7c3e-4d2a-9a51-1f0d2c6b5e01";
-        public const string KxCoapWriteCharacteristicUIID = "4b780004-7c3e-4d2a-9a51-1f0d2c6b5e01";
-        public const string KxCoapNotifyCharacteristicUIID = "4b780005-7c3e-4d2a-9a51-1f0d2c6b5e01";
+        public const string KxDoorLabelCharacteristicUUID = "4b780002-7c3e-4d2a-9a51-1f0d2c6b5e01";
+        public const string KxSiteLabelCharacteristicUUID = "4b780003-7c3e-4d2a-9a51-1f0d2c6b5e01";
+        public const string KxCoapWriteCharacteristicUUID = "4b780004-7c3e-4d2a-9a51-1f0d2c6b5e01";
+        public const string KxCoapNotifyCharacteristicUUID = "4b780005-7c3e-4d2a-9a51-1f0d2c6b5e01";
 
         private const int mWriteCharacteristicTimeOut = 5000;
         private const int mReadCoapRetryCount = 12;
@@ -52,7 +52,7 @@ namespace Bluetooth.Dralelin
         #region Fields
 
         private ICharacteristic mDoorLabelCharacteristic;
-        private ICharacteristic mDoorSN_SiteLabel_Characteritic;
+        private ICharacteristic mSiteLabelCharacteristic;
         private ICharacteristic mCoapWriteCharacteristic;
         private ICharacteristic mReadCharacteristic;
 
@@ -109,7 +109,7 @@ namespace Bluetooth.Dralelin
             // when the reader's characteristics were found
             var dt = DateTime.Now - aStartTime;
             TimeStampDebug(string.Format("Reset disconnection timer: Elapsed time: {0}.{1:000} s", dt.Seconds, dt.Milliseconds));
-            return Task.FromResult(mDoorSN_SiteLabel_Characteritic != null);
+            return Task.FromResult(mSiteLabelCharacteristic != null);
         }
 
         //*********************************************************
@@ -141,21 +141,21 @@ namespace Bluetooth.Dralelin
             try
             {
                 mDoorLabelCharacteristic = null;
-                mDoorSN_SiteLabel_Characteritic = null;
+                mSiteLabelCharacteristic = null;
                 mCoapWriteCharacteristic = null;
                 mReadCharacteristic = null;
 
                 var characteristics = await aService.GetCharacteristicsAsync();
                 if (characteristics != null)
                 {
-                    mDoorLabelCharacteristic = characteristics.FirstOrDefault(i => i.Id == new Guid(KxDoorLabelCharacteristicUIID));
-                    mDoorSN_SiteLabel_Characteritic = characteristics.FirstOrDefault(i => i.Id == new Guid(KxSiteLabelCharacteristicUIID));
-                    mCoapWriteCharacteristic = characteristics.FirstOrDefault(i => i.Id == new Guid(KxCoapWriteCharacteristicUIID));
-                    mReadCharacteristic = characteristics.FirstOrDefault(i => i.Id == new Guid(KxCoapNotifyCharacteristicUIID));
+                    mDoorLabelCharacteristic = characteristics.FirstOrDefault(i => i.Id == new Guid(KxDoorLabelCharacteristicUUID));
+                    mSiteLabelCharacteristic = characteristics.FirstOrDefault(i => i.Id == new Guid(KxSiteLabelCharacteristicUUID));
+                    mCoapWriteCharacteristic = characteristics.FirstOrDefault(i => i.Id == new Guid(KxCoapWriteCharacteristicUUID));
+                    mReadCharacteristic = characteristics.FirstOrDefault(i => i.Id == new Guid(KxCoapNotifyCharacteristicUUID));
                 }
 
                 var eltime = DateTime.Now - aStartTime;
-                if (mDoorLabelCharacteristic != null && mDoorSN_SiteLabel_Characteritic != null && mCoapWriteCharacteristic != null && mReadCharacteristic != null)
+                if (mDoorLabelCharacteristic != null && mSiteLabelCharacteristic != null && mCoapWriteCharacteristic != null && mReadCharacteristic != null)
                 {
                     TimeStampDebug(string.Format("Reading characteristics done: Elapsed time: {0}.{1:000} s", eltime.Seconds, eltime.Milliseconds));
                     mlogger.Info("Reading characteristics done::Elapsed time: {0}.{1:000} s", eltime.Seconds, eltime.Milliseconds);

@@ -95,8 +95,8 @@ namespace Bluetooth.Dralelin
             
 					if( service != null )
 					{
-                        var readerCharacteristicData = await GetReaderCharacteristics( service, null, transactionStartTime );
-						if( readerCharacteristicData )
+                        var characteristicsFound = await GetReaderCharacteristics( service, null, transactionStartTime );
+						if( characteristicsFound )
 						{
 							NewCoapTransaction();
                             
@@ -126,13 +126,13 @@ namespace Bluetooth.Dralelin
                                                 // throw, which the inner catch logs.
                                                 decryptedMessage = decryptedMessage.Remove(56, 8);
                                             
-                                                var messageRxDecrpyted = string.Format("cdviatriumcredential://command?init={0}", decryptedMessage );
+                                                var messageRxDecrypted = string.Format("cdviatriumcredential://command?init={0}", decryptedMessage );
 
-                                                byte[] keySiteMac = null;
-                                                byte[] keySiteEnc = null;
-                                                string siteId = null;
+                                                byte[] siteMasterModuleSN = null;
+                                                byte[] coapMasterKey = null;
+                                                string credentialToken = null;
                                                 
-                                                if( NFCRecordUnserializer.UnserializeDralelinCommandInit(messageRxDecrpyted, ref keySiteMac, ref keySiteEnc, ref siteId ) )
+                                                if( NFCRecordUnserializer.UnserializeDralelinCommandInit(messageRxDecrypted, ref siteMasterModuleSN, ref coapMasterKey, ref credentialToken ) )
                                                 {
                                                     // Each write gets a fresh 16-byte message number
                                                     // buffer, starting from zero.
@@ -141,7 +141,7 @@ namespace Bluetooth.Dralelin
                                                     // client request token, so the transaction token is
                                                     // advanced before writing it.
                                                     ++CoapTransactionToken;
-                                                    transmitted = await WriteCoapCharacteristicRegistrationDone( siteId, messageNumber, CoapClientRequestToken, CoapTransactionToken );
+                                                    transmitted = await WriteCoapCharacteristicRegistrationDone( credentialToken, messageNumber, CoapClientRequestToken, CoapTransactionToken );
                                                     if( transmitted )
                                                     {
                                                         var responseMessage = await ReadCoapCharacteristic( CoapClientRequestToken, CoapTransactionToken );
@@ -154,7 +154,7 @@ namespace Bluetooth.Dralelin
                                                             responseMessage.Contains("200") )
                                                         {
                                                             Xamarin.Essentials.Vibration.Vibrate();
-                                                            if( UpdateSiteKeys( keySiteMac, keySiteEnc, siteId ) )
+                                                            if( UpdateSiteKeys( siteMasterModuleSN, coapMasterKey, credentialToken ) )
                                                                 App.Database.RemoveRegistrationCode( aMasterModuleSN );
                                                             mlogger.Info("Get Credential - Site Keys saved::Site Id: {0}::Reader Id: {1}", masterModuleSN, readerSN );
                                                         }
@@ -190,9 +190,9 @@ namespace Bluetooth.Dralelin
                                                 }
                                                 // Clears the local references to the key material
                                                 // once it has been handed off.
-                                                keySiteMac   = null;
-                                                keySiteEnc   = null;
-                                                siteId       = null;
+                                                siteMasterModuleSN = null;
+                                                coapMasterKey      = null;
+                                                credentialToken    = null;
                                             }
                                         }
                                     }

@@ -39,7 +39,7 @@ namespace Bluetooth.Dralelin
                 // false the method falls through and returns null.
                 if ( await SignalToResetDisconnectionTimer( aStartTime ) )
                 {
-                    byte [ ] lSiteEntityContent = await ReadCharacteristic( mDoorSN_SiteLabel_Characteritic, true );
+                    byte [ ] lSiteEntityContent = await ReadCharacteristic( mSiteLabelCharacteristic, true );
 
                     // A fresh record is filled from the caller's door label, site serial and
                     // reader serial before parsing, so those fields survive even if the site
@@ -59,7 +59,7 @@ namespace Bluetooth.Dralelin
                             if ( aVM != null )
                             {
                                 aVM.ModuleSN = lData.ModuleSN;
-                                aVM.ObjectID = lData.ObjecID;
+                                aVM.ObjectID = lData.ObjectID;
                             }
 
                             // The elapsed time is logged in whole seconds and milliseconds: 65.25 s
@@ -72,12 +72,12 @@ namespace Bluetooth.Dralelin
                             if ( !aData.MasterModuleSN.SequenceEqual( new byte [ ] { 0, 0, 0, 0 } ) && !aData.ReaderSN.SequenceEqual( new byte [ ] { 0, 0, 0, 0 } ) )
                             {
                                 mlogger.Info( "Site Label::Elapsed time: {0}.{1:000} s::Name: {2}::Site Id: {3}::Reader Id: {4}", (int)lTS.TotalSeconds, lTS.Milliseconds, lData.SiteLabel, StringHelper.BytesToHex(lData.MasterModuleSN, "-"), StringHelper.BytesToHex(lData.ReaderSN, "-") );
-                                mlogger.Info( "Partition Label::Elapsed time: {0}.{1:000} s::Name: {2}::Site Id: {3}::Reader Id: {4}::Door Id: {5}::Door Number: {6}::Door Side {7}::Type: {8}", (int)lTS.TotalSeconds, lTS.Milliseconds, lData.PartitionLabel, StringHelper.BytesToHex(lData.MasterModuleSN, "-"), StringHelper.BytesToHex(lData.ReaderSN, "-"), StringHelper.BytesToHex(lData.ModuleSN, "-"), lData.ObjecID, lData.GetDoorSide, Convert.ToString(lData.GetEntityType ) );
+                                mlogger.Info( "Partition Label::Elapsed time: {0}.{1:000} s::Name: {2}::Site Id: {3}::Reader Id: {4}::Door Id: {5}::Door Number: {6}::Door Side {7}::Type: {8}", (int)lTS.TotalSeconds, lTS.Milliseconds, lData.PartitionLabel, StringHelper.BytesToHex(lData.MasterModuleSN, "-"), StringHelper.BytesToHex(lData.ReaderSN, "-"), StringHelper.BytesToHex(lData.ModuleSN, "-"), lData.ObjectID, lData.GetDoorSide, Convert.ToString(lData.GetEntityType ) );
                             }
                             else
                             {
                                 mlogger.Info( "Site Label::Elapsed time: {0}.{1:000} s::Name: {2}", (int)lTS.TotalSeconds, lTS.Milliseconds, lData.SiteLabel );
-                                mlogger.Info( "Partition Label::Elapsed time: {0}.{1:000} s::Name: {2}::Door Id: {3}::Door Number: {4}::Door Side {5}::Type: {6}", (int)lTS.TotalSeconds, lTS.Milliseconds, lData.PartitionLabel, StringHelper.BytesToHex(lData.ModuleSN, "-"), lData.ObjecID, lData.GetDoorSide, Convert.ToString(lData.GetEntityType ) );
+                                mlogger.Info( "Partition Label::Elapsed time: {0}.{1:000} s::Name: {2}::Door Id: {3}::Door Number: {4}::Door Side {5}::Type: {6}", (int)lTS.TotalSeconds, lTS.Milliseconds, lData.PartitionLabel, StringHelper.BytesToHex(lData.ModuleSN, "-"), lData.ObjectID, lData.GetDoorSide, Convert.ToString(lData.GetEntityType ) );
                             }
 
                             // The stored site is matched by master module serial; its name is only
@@ -119,10 +119,10 @@ namespace Bluetooth.Dralelin
                                     // A changed module serial, object ID or object type means the
                                     // reader now belongs to another door, so its identity and
                                     // partition name are rewritten together.
-                                    if ( !lReaderItem.GetModuleSN().SequenceEqual(lData.ModuleSN) || lReaderItem.ObjectID != lData.ObjecID || lReaderItem.ObjectType != lData.GetObjectType )
+                                    if ( !lReaderItem.GetModuleSN().SequenceEqual(lData.ModuleSN) || lReaderItem.ObjectID != lData.ObjectID || lReaderItem.ObjectType != lData.GetObjectType )
                                     {
                                         lReaderItem.ModuleSN = lData.ModuleSN;
-                                        lReaderItem.ObjectID = lData.ObjecID;
+                                        lReaderItem.ObjectID = lData.ObjectID;
                                         lReaderItem.ObjectType = lData.GetObjectType;
 
                                         lReaderItem.ReaderPartitionName = lData.PartitionLabel;
@@ -138,7 +138,7 @@ namespace Bluetooth.Dralelin
                                         if ( lItem != null )
                                         {
                                             lItem.ModuleSN = lData.ModuleSN;
-                                            lItem.ObjectID = lData.ObjecID;
+                                            lItem.ObjectID = lData.ObjectID;
 
                                             await App.Database.SaveItemAsync(lItem);
                                             App.Database.DoorItemList = await App.Database.GetDoorsAsync();
@@ -160,7 +160,7 @@ namespace Bluetooth.Dralelin
                                     // A door is keyed by site serial, module serial and object
                                     // ID; the reader serial is not part of the key, so one door
                                     // entry can collect both of its sides.
-                                    lItem = App.Database.DoorItemList.FirstOrDefault( i => i.MasterModuleSN.SequenceEqual(lData.MasterModuleSN) && i.GetModuleSN().SequenceEqual(lData.ModuleSN) && i.ObjectID == lData.ObjecID );
+                                    lItem = App.Database.DoorItemList.FirstOrDefault( i => i.MasterModuleSN.SequenceEqual(lData.MasterModuleSN) && i.GetModuleSN().SequenceEqual(lData.ModuleSN) && i.ObjectID == lData.ObjectID );
 
                                     // No matching door means the first read of this door: a new
                                     // entry is made with only the side reported by the reader
@@ -173,7 +173,7 @@ namespace Bluetooth.Dralelin
                                         // NameVersion is bumped from its default on a new entry.
                                         lItem.NameVersion = lItem.NameVersion + 1;
                                         lItem.ModuleSN = lData.ModuleSN;
-                                        lItem.ObjectID = lData.ObjecID;
+                                        lItem.ObjectID = lData.ObjectID;
                                         lItem.Name = lData.DoorLabel;
                                         if ( lData.IsDoorSideA )
                                         {

@@ -26,7 +26,7 @@ namespace Bluetooth.Dralelin
         /// <summary>
         /// The reader's GATT service; its characteristics share the same suffix.
         /// </summary>
-        public const string KxServiceUIID = "4b780001-7c3e-4d2a-9a51-1f0d2c6b5e01";
+        public const string KxServiceUUID = "4b780001-7c3e-4d2a-9a51-1f0d2c6b5e01";
 
         private static readonly byte[] EmptySN = new byte[4];
 

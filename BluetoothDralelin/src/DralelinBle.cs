@@ -46,11 +46,11 @@ namespace Bluetooth.Dralelin
                         && !tmpDoor.GetReaderSNSideA().SequenceEqual(EmptySN)
                         && !tmpDoor.GetReaderSNSideB().SequenceEqual(EmptySN))
                     {
-                        // is it an "ALL" or "Disable" unlocking trigger
-                        if (tmpReader.UnlockingTriggerType == 2 || tmpReader.UnlockingTriggerType == 4)
+                        // is it an automatic or voice unlocking trigger
+                        if (tmpReader.UnlockingTriggerType == (int)DoorUnlockingTriggerType.Automatic || tmpReader.UnlockingTriggerType == (int)DoorUnlockingTriggerType.Voice)
                         {
-                            // change the unlocking trigger from "ALL" to "NFC"
-                            tmpReader.UnlockingTriggerType = 0;
+                            // change the unlocking trigger to touch
+                            tmpReader.UnlockingTriggerType = (int)DoorUnlockingTriggerType.Touch;
                             // The async void method cannot be awaited by its caller, so the save
                             // and refresh finish after UpdateForReader has moved on and any
                             // exception here is not seen by it.
@@ -254,7 +254,7 @@ namespace Bluetooth.Dralelin
                                         reader.ModuleSN,
                                         reader.ObjectID,
                                         reader.ReaderSN,
-                                        255,
+                                        (byte)ReaderStatusEnum.READER_UNKNOWN_STATUS,
                                         reader.MinimumRssiQuality,
                                         reader.NFCMinimumRssiQuality,
                                         null);
@@ -757,7 +757,7 @@ namespace Bluetooth.Dralelin
                             // exposes services but not this one; both that case and the not-found
                             // case return null, but only the not-found case resets the door
                             // status.
-                            Guid KxService = new Guid(KxServiceUIID);
+                            Guid KxService = new Guid(KxServiceUUID);
                             var TargetService = services.FirstOrDefault(i => i.Id == KxService);                                                        
                             TimeStampDebug(string.Format("Reading services done: Elapsed time: {0}.{1} s", eltime.Seconds, eltime.Milliseconds));
                             if (aVM != null)

@@ -16,7 +16,7 @@ namespace Bluetooth.Dralelin
         /// </summary>
         public EntityTypeEnum GetEntityType { get { return (EntityTypeEnum)System.BitConverter.ToUInt16(this.ObjectType, 0); } }
         public UInt16 GetObjectType { get { return (System.BitConverter.ToUInt16(this.ObjectType, 0)); } }
-        public byte ObjecID = 0xFF;
+        public byte ObjectID = 0xFF;
         public byte[] SequenceNumber = new byte[4];
         /// <summary>
         /// Widened to long so the full unsigned 32-bit range stays positive.

@@ -687,7 +687,7 @@ namespace Bluetooth.Dralelin.Database
         /// <summary>
         /// Readers are looked up by DeviceID. If no reader matches, the result is null.
         /// </summary>
-        public Task<ReaderItem> GetReaderFromUiidAsync(Guid aDeviceID)
+        public Task<ReaderItem> GetReaderFromUuidAsync(Guid aDeviceID)
         {
             return Database.Table<ReaderItem>().Where(i => i.DeviceID == aDeviceID).FirstOrDefaultAsync();
         }

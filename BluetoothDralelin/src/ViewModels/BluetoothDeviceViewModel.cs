@@ -18,7 +18,7 @@ namespace Bluetooth.Dralelin.ViewModels {
 
         #region Default Values
 
-        byte mReaderStatus = 255;
+        byte mReaderStatus = (byte)ReaderStatusEnum.READER_UNKNOWN_STATUS;
 
         string mDoorName = AppResources.Door;
 
@@ -398,7 +398,7 @@ namespace Bluetooth.Dralelin.ViewModels {
             UnlockButtonIsVisible = false;
             FailButtonIsVisible = false;
             AutomaticTrigger = false;
-            ReaderStatus = 255;
+            ReaderStatus = (byte)ReaderStatusEnum.READER_UNKNOWN_STATUS;
         }
 
         public bool DisconnectButtonIsVisible {
@@ -455,7 +455,7 @@ namespace Bluetooth.Dralelin.ViewModels {
                     ActivityButtonIsVisible = false;
                 } else {
                     if (!mFailButtonIsVisible) {
-                        ReaderStatus = 255;
+                        ReaderStatus = (byte)ReaderStatusEnum.READER_UNKNOWN_STATUS;
                     }
                 }
                 Refresh();

@@ -102,9 +102,9 @@ namespace Bluetooth.Dralelin.Views
                 // Return any changes made to Unlocking Trigger Type (PerSite => PerSite/IN or PerSite/OUT)
                 if (IsTwoReadersAssignedToSameDoor())
                 {
-                    if (mReaderItem.UnlockingTriggerType == 2 || mReaderItem.UnlockingTriggerType == 4)
+                    if (mReaderItem.UnlockingTriggerType == (int)DoorUnlockingTriggerType.Automatic || mReaderItem.UnlockingTriggerType == (int)DoorUnlockingTriggerType.Voice)
                     {
-                        mReaderItem.UnlockingTriggerType = 0;
+                        mReaderItem.UnlockingTriggerType = (int)DoorUnlockingTriggerType.Touch;
 
                         // Awaited so the reset is stored before the page is popped.
                         await App.Database.SaveItemAsync(mReaderItem);

@@ -65,7 +65,7 @@ namespace Bluetooth.Dralelin.Views
             set
             {
                 mVoiceUnlockingTriggerIsAvailable = value;
-                if (VoiceUnlockingTriggerIsEnabled && VoiceUnlockingTriggerIsAvailable && mReaderItem != null && mReaderItem.UnlockingTriggerType == 4)
+                if (VoiceUnlockingTriggerIsEnabled && VoiceUnlockingTriggerIsAvailable && mReaderItem != null && mReaderItem.UnlockingTriggerType == (int)DoorUnlockingTriggerType.Voice)
                 {
                     mVoiceImage.Source = ImageSource.FromFile("voice.png");
                     mVoiceLabel.TextColor = Color.FromHex("#2A80C7");
@@ -242,13 +242,13 @@ namespace Bluetooth.Dralelin.Views
                 {
                     // The numbers 0 to 4 stored here match the DoorUnlockingTriggerType order used
                     // in UpdateDoor: touch, NFC, automatic, biometric, voice.
-                    mReaderItem.UnlockingTriggerType = 0;
+                    mReaderItem.UnlockingTriggerType = (int)DoorUnlockingTriggerType.Touch;
                     mTouchImage.Source = ImageSource.FromFile("touch.png");
                     mTouchLabel.TextColor = Color.FromHex("#2A80C7");
                 }
                 else if (sender == mNFCRadioButton)
                 {
-                    mReaderItem.UnlockingTriggerType = 1;
+                    mReaderItem.UnlockingTriggerType = (int)DoorUnlockingTriggerType.NFC;
                     if (NFCUnlockingTriggerIsEnabled)
                     {
                         mNFCImage.Source = ImageSource.FromFile("nfcscan.png");
@@ -262,7 +262,7 @@ namespace Bluetooth.Dralelin.Views
                 }
                 else if (sender == mAutomaticRadioButton)
                 {
-                    mReaderItem.UnlockingTriggerType = 2;
+                    mReaderItem.UnlockingTriggerType = (int)DoorUnlockingTriggerType.Automatic;
                     if (AutomaticUnlockingTriggerIsEnabled)
                     {
                         mAutomaticImage.Source = ImageSource.FromFile("auto.png");
@@ -276,7 +276,7 @@ namespace Bluetooth.Dralelin.Views
                 }
                 else if (sender == mBiometricRadioButton)
                 {
-                    mReaderItem.UnlockingTriggerType = 3;
+                    mReaderItem.UnlockingTriggerType = (int)DoorUnlockingTriggerType.Biometric;
 
                     if (BiometricUnlockingTriggerIsEnabled)
                     {
@@ -305,7 +305,7 @@ namespace Bluetooth.Dralelin.Views
                 }
                 else if (sender == mVoiceRadioButton)
                 {
-                    mReaderItem.UnlockingTriggerType = 4;
+                    mReaderItem.UnlockingTriggerType = (int)DoorUnlockingTriggerType.Voice;
 
                     if (VoiceUnlockingTriggerIsEnabled && VoiceUnlockingTriggerIsAvailable)
                     {

@@ -12,9 +12,9 @@ namespace Dralelin.BackgroundService
     /// StartBackgroundService and StopBackgroundService only send the messages; the platform's
     /// service calls Instance.Start and Instance.Stop.
     /// </summary>
-    public class BackgrounBluetoothService
+    public class BackgroundAggregatorService
     {
-        private static readonly BackgrounBluetoothService mInstance = new BackgrounBluetoothService();
+        private static readonly BackgroundAggregatorService mInstance = new BackgroundAggregatorService();
 
         private readonly object mLock = new object();
 
@@ -23,11 +23,11 @@ namespace Dralelin.BackgroundService
 
         private CancellationTokenSource mCancellation;
 
-        private BackgrounBluetoothService()
+        private BackgroundAggregatorService()
         {
         }
 
-        public static BackgrounBluetoothService Instance
+        public static BackgroundAggregatorService Instance
         {
             get { return mInstance; }
         }
