@@ -132,7 +132,7 @@ namespace Bluetooth.Dralelin
             }
 
             // start ble scan
-            await DralelinBle.Instance.ScanForDevices(30000); // ble scan with timeout 30 sec default
+            await DralelinBle.Instance.ScanForDevices(DralelinBle.Instance.ScanTimeout); // ble scan with timeout 30 sec default
 
             // bluetooth background service
             StartBackgroundService();
@@ -217,7 +217,7 @@ namespace Bluetooth.Dralelin
             await DralelinBle.Instance.UpdateBiometricAuthenticationType();
 
             // start ble scan
-            await DralelinBle.Instance.ScanForDevices(30000); // ble scan with timeout 30 sec default
+            await DralelinBle.Instance.ScanForDevices(DralelinBle.Instance.ScanTimeout); // ble scan with timeout 30 sec default
 
             // bluetooth background service
             StartBackgroundService();

@@ -69,7 +69,7 @@ namespace Bluetooth.Dralelin
         {
         }
 
-        protected System.Threading.SynchronizationContext GuiDispathcher { get { return System.Threading.SynchronizationContext.Current; } }
+        protected System.Threading.SynchronizationContext GuiDispatcher { get { return System.Threading.SynchronizationContext.Current; } }
 
         public void SetViewSort()
         {

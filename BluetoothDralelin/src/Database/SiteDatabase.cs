@@ -250,7 +250,7 @@ namespace Bluetooth.Dralelin.Database
         public void UpdateKeyList()
         {
             // Site registration codes
-            InitializeSiteRegistationCodeList();
+            InitializeSiteRegistrationCodeList();
 
             // Site keys
             InitializeSiteKeysList();
@@ -724,7 +724,7 @@ namespace Bluetooth.Dralelin.Database
         /// serial&gt;_&lt;Base64 code&gt;", and entries with fewer than two parts are skipped.
         /// Timer state is carried over from the list this replaces.
         /// </summary>
-        private void InitializeSiteRegistationCodeList()
+        private void InitializeSiteRegistrationCodeList()
         {
             List<SiteRegistrationCode> list = SiteRegistrationCodeList;
 

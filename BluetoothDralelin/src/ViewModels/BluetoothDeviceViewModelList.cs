@@ -211,14 +211,14 @@ namespace Bluetooth.Dralelin.ViewModels
                 // When duplicates were dropped, the result always counts as a change.
                 if (itemsSource.Count != distinctSource.Count) { sorted = true;	}
                 // Pinned doors come first in their saved position, then unpinned live devices.
-                var list1 = distinctSource.Where (x => x.PinnedDoor).OrderBy (x => x.DoorPosition).ToList ();
+                var pinnedDoors = distinctSource.Where (x => x.PinnedDoor).OrderBy (x => x.DoorPosition).ToList ();
                 // The second OrderByDescending replaces the RSSI order rather than refining it, so
                 // advertising devices come first but RSSI only survives through stable-sort ties.
                 // Unpinned entries with no live device are left out.
-                var list2 = distinctSource.Where (x => !x.PinnedDoor && (x.BaseItem.Device != null)).OrderByDescending (x => x.BaseItem.Device.Rssi).OrderByDescending (x => !x.DeviceNotAdvertising).ToList ();
+                var unpinnedDoors = distinctSource.Where (x => !x.PinnedDoor && (x.BaseItem.Device != null)).OrderByDescending (x => x.BaseItem.Device.Rssi).OrderByDescending (x => !x.DeviceNotAdvertising).ToList ();
                 var sortedList = new List<BluetoothDeviceViewModel> ();
-                foreach (var item in list1) { sortedList.Add (item); }
-                foreach (var item in list2) { sortedList.Add (item); }
+                foreach (var item in pinnedDoors) { sortedList.Add (item); }
+                foreach (var item in unpinnedDoors) { sortedList.Add (item); }
                 // An empty result is reported as null, the same as "no change".
                 if (sortedList.Count == 0) {
                     return null;
@@ -254,40 +254,40 @@ namespace Bluetooth.Dralelin.ViewModels
             // any flag changed, otherwise null.
             try {
                 var itemsSource = Items.ToList();
-                var sorted = false;
+                var changed = false;
                 foreach (var item in itemsSource) {
                     // Pinned doors are always made visible; weak signal only marks them as not
                     // advertising.
                     if (item.PinnedDoor) {
                         if (!item.IsVisible) {
                             item.IsVisible = true;
-                            sorted = true;
+                            changed = true;
                         }
                         if ((item.RssiQuality < item.MinimumRssiQuality) && (!item.DeviceNotAdvertising)) {
                             item.DeviceNotAdvertising = true;
-                            sorted = true;
+                            changed = true;
                         } else if ((item.RssiQuality >= item.MinimumRssiQuality) && (item.DeviceNotAdvertising) && (aAdvertisedDeviceList.FirstOrDefault(i => (item.BaseItem.Device != null) && (i.Device.Id == item.BaseItem.Device.Id)) != null)) {
                             item.DeviceNotAdvertising = false;
-                            sorted = true;
+                            changed = true;
                         }
                     } else if (aDoNotShowDeviceNotAdvertising) {
                         if (aAdvertisedDeviceList.FirstOrDefault(i => (item.BaseItem.Device != null) && (i.Device.Id == item.BaseItem.Device.Id)) == null && (item.IsVisible || !item.DeviceNotAdvertising)) {
                             item.IsVisible = false;
                             item.DeviceNotAdvertising = true;
-                            sorted = true;
+                            changed = true;
                         }
                     } else {
                         if (aAdvertisedDeviceList.FirstOrDefault(i => (item.BaseItem.Device != null) && (i.Device.Id == item.BaseItem.Device.Id)) != null) {
                             if (!item.IsVisible && (item.RssiQuality >= item.MinimumRssiQuality)) {
                                 item.IsVisible = true;
                                 item.DeviceNotAdvertising = false;
-                                sorted = true;
+                                changed = true;
                             } else if ((item.IsVisible && (item.RssiQuality < item.MinimumRssiQuality))) {
                                 item.DeviceNotAdvertising = true;
-                                sorted = true;
+                                changed = true;
                             } else if (item.IsVisible && item.DeviceNotAdvertising && (item.RssiQuality >= item.MinimumRssiQuality)) {
                                 item.DeviceNotAdvertising = false;
-                                sorted = true;
+                                changed = true;
                             }
                         } else {
                             // Devices not in the advertised list are still shown once their signal
@@ -295,16 +295,16 @@ namespace Bluetooth.Dralelin.ViewModels
                             if (!item.IsVisible && (item.RssiQuality >= item.MinimumRssiQuality)) {
                                 item.IsVisible = true;
                                 item.DeviceNotAdvertising = false;
-                                sorted = true;
+                                changed = true;
                             }
                             if (item.IsVisible && (item.RssiQuality < item.MinimumRssiQuality)) {
                                 item.DeviceNotAdvertising = true;
-                                sorted = true;
+                                changed = true;
                             }
                         }
                     }
                 }
-                if (sorted) {
+                if (changed) {
 					return itemsSource;
                 }
             } catch (Exception) {

@@ -11,7 +11,7 @@ namespace Bluetooth.Dralelin.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AddCredentialPage : ContentPage
     {
-        private bool mKeepTimerReccurring = true;
+        private bool mKeepTimerRecurring = true;
         private int mImageIndex = 0;
         private string[] mImages = new string[4]
         {
@@ -50,7 +50,7 @@ namespace Bluetooth.Dralelin.Views
                 mImage.Source = ImageSource.FromFile(mImages[mImageIndex]);
             });
 
-            mKeepTimerReccurring = true;
+            mKeepTimerRecurring = true;
 
             // Device.StartTimer keeps calling TimerElapsed until it returns false, so StopTimer
             // takes effect on the next tick, not immediately.
@@ -59,7 +59,7 @@ namespace Bluetooth.Dralelin.Views
 
         private void StopTimer()
         {
-            mKeepTimerReccurring = false;
+            mKeepTimerRecurring = false;
         }
 
         private bool TimerElapsed()
@@ -77,7 +77,7 @@ namespace Bluetooth.Dralelin.Views
 
             // Returning false here ends the timer; a later StartTimer sets the flag back to true
             // and starts a new timer.
-            return mKeepTimerReccurring;
+            return mKeepTimerRecurring;
         }
 
         protected override async void OnAppearing()

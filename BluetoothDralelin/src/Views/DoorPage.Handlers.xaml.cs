@@ -17,8 +17,6 @@ namespace Bluetooth.Dralelin.Views
             // Nothing is copied unless a reader is loaded and the user confirms the prompt.
             if (mReaderItem != null && await mUserDialogs.ConfirmAsync(AppResources.ConfirmApplyMessage, AppResources.Confirm, AppResources.Yes, AppResources.No))
             {
-                var RssiValue = Convert.ToInt32(RSSISlider.Value);
-
                 // Re-read the reader from the database list by serial so the stored instance gets
                 // the edits; if it is no longer listed, nothing is applied.
                 mReaderItem = App.Database.ReaderItemList.FirstOrDefault(i => i.GetReaderSN().SequenceEqual(mReaderItem.GetReaderSN()));
@@ -26,21 +24,21 @@ namespace Bluetooth.Dralelin.Views
                 if (mReaderItem != null)
                 {
                     // Apply min rssi quality values to all readers on the same site as the current reader
-                    var VPNMinimumRssiQuality = mReaderItem.MinimumRssiQuality;
-                    var NFCMinimumRssiQuality = mReaderItem.NFCMinimumRssiQuality;
+                    var minimumRssiQuality = mReaderItem.MinimumRssiQuality;
+                    var nfcMinimumRssiQuality = mReaderItem.NFCMinimumRssiQuality;
 
                     // Readers sharing the master module serial count as the same site; the current
                     // reader is in this list and is skipped below since its values already match.
-                    var ReaderList = App.Database.ReaderItemList.Where(i => i.GetMasterModuleSN().SequenceEqual(mReaderItem.GetMasterModuleSN())).ToList();
-                    foreach (var reader in ReaderList)
+                    var readerList = App.Database.ReaderItemList.Where(i => i.GetMasterModuleSN().SequenceEqual(mReaderItem.GetMasterModuleSN())).ToList();
+                    foreach (var reader in readerList)
                     {
-                        var aVPNMinimumRssiQuality = reader.MinimumRssiQuality;
-                        var aNFCMinimumRssiQuality = reader.NFCMinimumRssiQuality;
-                        reader.MinimumRssiQuality = VPNMinimumRssiQuality;
-                        reader.NFCMinimumRssiQuality =NFCMinimumRssiQuality;
+                        var oldMinimumRssiQuality = reader.MinimumRssiQuality;
+                        var oldNFCMinimumRssiQuality = reader.NFCMinimumRssiQuality;
+                        reader.MinimumRssiQuality = minimumRssiQuality;
+                        reader.NFCMinimumRssiQuality =nfcMinimumRssiQuality;
                         // Save and refresh only readers whose thresholds actually changed, so
                         // unchanged readers cause no database write.
-                        if (aVPNMinimumRssiQuality != reader.MinimumRssiQuality || aNFCMinimumRssiQuality != reader.NFCMinimumRssiQuality)
+                        if (oldMinimumRssiQuality != reader.MinimumRssiQuality || oldNFCMinimumRssiQuality != reader.NFCMinimumRssiQuality)
                         {
                             // The save is not awaited and failures are not logged; the in-memory
                             // item and view model are updated at once regardless of the write's
@@ -56,23 +54,23 @@ namespace Bluetooth.Dralelin.Views
                     {
                         // mDoorItem is only set by IsTwoReadersAssignedToSameDoor, so the trigger
                         // is copied only after that lookup has found a door for this reader.
-                        var DoorList = App.Database.ReaderItemList.Where(i => i.GetMasterModuleSN().SequenceEqual(mDoorItem.GetMasterModuleSN())).ToList();
-                        foreach (var door in DoorList)
+                        var masterModuleReaderList = App.Database.ReaderItemList.Where(i => i.GetMasterModuleSN().SequenceEqual(mDoorItem.GetMasterModuleSN())).ToList();
+                        foreach (var reader in masterModuleReaderList)
                         {
-                            var aUnlockingTriggerType = door.UnlockingTriggerType;
-                            door.UnlockingTriggerType = mReaderItem.UnlockingTriggerType;
-                            if (aUnlockingTriggerType != door.UnlockingTriggerType)
+                            var oldUnlockingTriggerType = reader.UnlockingTriggerType;
+                            reader.UnlockingTriggerType = mReaderItem.UnlockingTriggerType;
+                            if (oldUnlockingTriggerType != reader.UnlockingTriggerType)
                             {
                                 // The biometric type is written only alongside a trigger change; a
                                 // door already on the same trigger keeps its stored biometric
                                 // type.
-                                door.BiometricAuthenticationType = (int)BiometricAuthenticationType;
-                                App.Database.SaveItemAsync(door).SafeFireAndForget(false);
+                                reader.BiometricAuthenticationType = (int)BiometricAuthenticationType;
+                                App.Database.SaveItemAsync(reader).SafeFireAndForget(false);
 
-                                DralelinBle.Instance.SiteViewModelList.Update(door);
+                                DralelinBle.Instance.SiteViewModelList.Update(reader);
 
                                 CrossLoggingService.Current.Info("Door Unlocking Trigger changed::Door: {0}::From: {1}::To: {2}",
-                                    door.Name, StringHelper.GetUnlockingTriggerType(aUnlockingTriggerType), StringHelper.GetUnlockingTriggerType(door.UnlockingTriggerType));
+                                    reader.Name, StringHelper.GetUnlockingTriggerType(oldUnlockingTriggerType), StringHelper.GetUnlockingTriggerType(reader.UnlockingTriggerType));
                             }
                         }
                     }
@@ -127,7 +125,7 @@ namespace Bluetooth.Dralelin.Views
                 if (mReaderItem != null)
                 {
                     // Update mReaderItem
-                    var NFCMinimumRssiQuality = mReaderItem.NFCMinimumRssiQuality;
+                    var oldNFCMinimumRssiQuality = mReaderItem.NFCMinimumRssiQuality;
                     mReaderItem.NFCMinimumRssiQuality = aNFCMinimumRssiQuality;
 
                     // Apply NFC min. rssi quality for all readers on the same site
@@ -135,7 +133,7 @@ namespace Bluetooth.Dralelin.Views
 
                     // Compares against the value captured before assignment; an unchanged
                     // threshold skips the save and refresh.
-                    if (NFCMinimumRssiQuality != mReaderItem.NFCMinimumRssiQuality)
+                    if (oldNFCMinimumRssiQuality != mReaderItem.NFCMinimumRssiQuality)
                     {
                         App.Database.SaveItemAsync(mReaderItem).SafeFireAndForget(false);
 
@@ -178,7 +176,7 @@ namespace Bluetooth.Dralelin.Views
         /// Puts every trigger in its unselected look; the biometric icon follows the face or
         /// fingerprint type so the right greyed image shows.
         /// </summary>
-        private void UnckeckUnlockTriggerImages()
+        private void UncheckUnlockTriggerImages()
         {
             if (BiometricAuthenticationType == AuthenticationType.Face)
                 mBiometricImage.Source = "facialbw.png";

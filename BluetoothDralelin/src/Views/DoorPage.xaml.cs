@@ -99,7 +99,7 @@ namespace Bluetooth.Dralelin.Views
                 BiometricUnlockingTriggerIsEnabled = false;
             }
 
-            UnckeckUnlockTriggerImages();
+            UncheckUnlockTriggerImages();
             UpdateUnlockTriggerEnabledState();
         }
 
@@ -236,7 +236,7 @@ namespace Bluetooth.Dralelin.Views
 
                 // All trigger images are reset first, so only the selected trigger is highlighted
                 // and the others return to their default look.
-                UnckeckUnlockTriggerImages();
+                UncheckUnlockTriggerImages();
 
                 if (sender == mTouchRadioButton)
                 {
@@ -525,16 +525,16 @@ namespace Bluetooth.Dralelin.Views
         {
             // The slider value is rounded to an int before it is stored, so a slider at 47.6 saves
             // 48; the 10 floor below affects only the label, not the saved value.
-            int regulatedMinimumRssiQuality = Convert.ToInt32(e.NewValue);
-            double castedMinimumRssiQuality = RSSISlider.Value;
+            int minimumRssiQuality = Convert.ToInt32(e.NewValue);
+            double displayedMinimumRssiQuality = RSSISlider.Value;
             // The label never shows less than 10%, even when the slider sits lower; a slider at 3
             // shows "10%" while 3 is passed on and saved.
-            if(castedMinimumRssiQuality < 10)
+            if(displayedMinimumRssiQuality < 10)
             {
-                castedMinimumRssiQuality = 10;
+                displayedMinimumRssiQuality = 10;
             }
-            mSliderLabel.Text = string.Format("{0}%", castedMinimumRssiQuality.ToString());
-            UpdateReaderMinimumRssiQuality(regulatedMinimumRssiQuality);
+            mSliderLabel.Text = string.Format("{0}%", displayedMinimumRssiQuality.ToString());
+            UpdateReaderMinimumRssiQuality(minimumRssiQuality);
         }
     }
 }

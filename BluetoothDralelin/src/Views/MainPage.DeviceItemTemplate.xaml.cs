@@ -286,7 +286,7 @@ namespace Bluetooth.Dralelin.Views
                 openDoorButton.SetBinding(VisualElement.IsVisibleProperty, new Binding("OpenButtonIsVisible", BindingMode.OneWay));
                 openDoorButton.SetBinding(ImageButton.SourceProperty, new Binding("OpenButtonTypeImage", BindingMode.OneWay));
 
-                var forthColumn = new StackLayout
+                var fourthColumn = new StackLayout
                 {
                     Margin = new Thickness(0, -6, -2, -6),
                     BackgroundColor = Color.Transparent,
@@ -335,7 +335,7 @@ namespace Bluetooth.Dralelin.Views
                 frameGrid.Children.Add(pinnedContainer, 0, 1, 0, 2);
                 frameGrid.Children.Add(doorLabelGrid, 1, 2, 0, 2);
                 frameGrid.Children.Add(signalStrengthGrid, 2, 3, 0, 2);
-                frameGrid.Children.Add(forthColumn, 3, 4, 0, 2);
+                frameGrid.Children.Add(fourthColumn, 3, 4, 0, 2);
                 // The busy indicator occupies the same column and rows as the open button, so both
                 // render on top of each other; OpenButtonIsVisible and ActivityButtonIsVisible
                 // should not both be true, or the spinner draws over the button image.

@@ -20,9 +20,9 @@ namespace Bluetooth.Dralelin.Views
 {
     public partial class MainPage : ContentPage
     {
-        private int mTimerReccurringCount = 0;
+        private int mTimerRecurringCount = 0;
         private bool mNeedsToBeRebind = false;
-        private bool mKeepTimerReccurring = true;
+        private bool mKeepTimerRecurring = true;
         private readonly IUserDialogs mUserDialogs;
         private bool mPageInitialize = false;
         private BluetoothDeviceViewModel mSelectedBluetoothDeviceViewModel = null;
@@ -87,19 +87,19 @@ namespace Bluetooth.Dralelin.Views
 
         private void StartReorderDoorsTimer()
         {
-            mKeepTimerReccurring = true;
+            mKeepTimerRecurring = true;
             Device.StartTimer(TimeSpan.FromSeconds(3), ReorderDoorsTimerElapsed);
         }
 
         private void StopReorderDoorsTimer()
         {
-            mKeepTimerReccurring = false;
+            mKeepTimerRecurring = false;
         }
 
         private bool ReorderDoorsTimerElapsed()
         {
             ReorderDoors();
-            return mKeepTimerReccurring;
+            return mKeepTimerRecurring;
         }
 
         private void RebindSiteList()
@@ -221,7 +221,7 @@ namespace Bluetooth.Dralelin.Views
             });
         }
 
-        private void UpdatePendingSiteregistrationCodeView()
+        private void UpdatePendingSiteRegistrationCodeView()
         {
             (BindingContext as MainPageViewModel).PendingRegistrationCodeIsVisible = App.Database.SiteRegistrationCodeList != null && App.Database.SiteRegistrationCodeList.Count > 0 ? true : false;
         }
@@ -230,14 +230,14 @@ namespace Bluetooth.Dralelin.Views
         {
             if (DralelinBle.Instance.IsUnlockingDoorAvailable)
             {
-                UpdatePendingSiteregistrationCodeView();
+                UpdatePendingSiteRegistrationCodeView();
 
                 bool lDoNotShowDeviceNotAdvertisingExpectedTime = false;
 
-                mTimerReccurringCount+= 2;
-                if (mTimerReccurringCount >= mNotAdvertisingDeviceCheckTime)
+                mTimerRecurringCount+= 2;
+                if (mTimerRecurringCount >= mNotAdvertisingDeviceCheckTime)
                 {
-                    mTimerReccurringCount = 0;
+                    mTimerRecurringCount = 0;
                     lDoNotShowDeviceNotAdvertisingExpectedTime = true;
                 }
 
@@ -352,7 +352,7 @@ namespace Bluetooth.Dralelin.Views
 
         void Instance_OnSiteIDChangedHandler()
         {
-            mTimerReccurringCount = mNotAdvertisingDeviceCheckTime;
+            mTimerRecurringCount = mNotAdvertisingDeviceCheckTime;
         }
 
         private void ContentPage_Disappearing(object sender, EventArgs e)

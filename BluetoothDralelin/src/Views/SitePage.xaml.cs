@@ -220,16 +220,16 @@ namespace Bluetooth.Dralelin.Views
                         // Keeps the first reader for each ID, so a duplicate ID appears in the
                         // list only once.
                         var readerListFiltered = readerItemsInSite.ToList().GroupBy(x => x.ID).Where(x => x.Count() >= 1).Select(x => x.First()).ToList();
-                        var where = readerListFiltered.Where(x => x.Pinned).OrderBy(x => x.Position).ToList();
-                        var reversed = readerListFiltered.Where(x => !x.Pinned).OrderBy(x => x.DoorName).ToList();
+                        var pinnedReaders = readerListFiltered.Where(x => x.Pinned).OrderBy(x => x.Position).ToList();
+                        var unpinnedReaders = readerListFiltered.Where(x => !x.Pinned).OrderBy(x => x.DoorName).ToList();
 
                         var tempList = new System.Collections.Generic.List<ReaderItem>();
-                        foreach (var item in where)
+                        foreach (var item in pinnedReaders)
                         {
                             tempList.Add(item);
                         }
 
-                        foreach (var item in reversed)
+                        foreach (var item in unpinnedReaders)
                         {
                             tempList.Add(item);
                         }
