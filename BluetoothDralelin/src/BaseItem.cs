@@ -96,8 +96,7 @@ namespace Bluetooth.Dralelin
             var result = new List<Guid>();
             foreach (T item in list)
             {
-                var curItem = (BaseItem)item;
-                result.Add(curItem.Id);
+                result.Add(item.Id);
             }
 
             return result;

@@ -226,7 +226,7 @@ namespace Bluetooth.Dralelin
         {
             foreach (PropertyInfo property in aViewModel.GetType().GetProperties())
             {
-                (aViewModel as BaseItemNotifyPropertyChangedViewModel).RaisePropertyChanged(property.Name);
+                aViewModel.RaisePropertyChanged(property.Name);
             }
         }
         #endregion

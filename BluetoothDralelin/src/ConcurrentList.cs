@@ -18,7 +18,7 @@ namespace Bluetooth.Dralelin
         /// </summary>
         public static List<T> Clear(List<T> list)
         {
-            List<T> newList = new List<T>((IEnumerable<T>)list);
+            List<T> newList = new List<T>(list);
             newList.Clear();
             return newList;
         }
@@ -26,19 +26,19 @@ namespace Bluetooth.Dralelin
         public static List<T> Add(List<T> list, T item)
         {
             // The copy is made first and the item appended to it; the original list is untouched.
-            return new List<T>((IEnumerable<T>)list) { item };
+            return new List<T>(list) { item };
         }
 
         public static List<T> RemoveAt(List<T> list, int index)
         {
-            List<T> newList = new List<T>((IEnumerable<T>)list);
+            List<T> newList = new List<T>(list);
             newList.RemoveAt(index);
             return newList;
         }
 
         public static List<T> Remove(List<T> list, T item)
         {
-            List<T> newList = new List<T>((IEnumerable<T>)list);
+            List<T> newList = new List<T>(list);
             newList.Remove(item);
             return newList;
         }

@@ -724,7 +724,7 @@ namespace Bluetooth.Dralelin
                 {
                     returnObject = (T)serializer.Deserialize(xmlReader);
                 }
-                return (T)returnObject;
+                return returnObject;
             }
             catch (Exception)
             {

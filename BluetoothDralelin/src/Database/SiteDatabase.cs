@@ -18,7 +18,7 @@ namespace Bluetooth.Dralelin.Database
         /// </summary>
         static readonly Lazy<SQLiteAsyncConnection> lazyInitializer = new Lazy<SQLiteAsyncConnection>(() =>
                     new SQLiteAsyncConnection(DatabaseConstants.DatabasePath,
-                         SQLiteOpenFlags.Create | SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.SharedCache, true));
+                         DatabaseConstants.Flags, true));
 
         /// <summary>
         /// The flag is static, so the first InitializeAsync run on any instance stops every later
@@ -269,8 +269,7 @@ namespace Bluetooth.Dralelin.Database
                     UpdateKeyList();
                 }
 
-                List<SiteItem> list = await GetSitesAsync();
-                SiteItemList = list;
+                SiteItemList = await GetSitesAsync();
 
                 DoorItemList = await GetDoorsAsync();
 
