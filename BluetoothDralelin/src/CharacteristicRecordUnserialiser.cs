@@ -15,11 +15,11 @@ namespace Bluetooth.Dralelin
             if (aByteArray != null)
             {
                 // UTF-8 is converted to UTF-16 bytes first, then decoded to chars.
-                byte[] utf8Bytes = Encoding.Convert(Encoding.UTF8, Encoding.Unicode, aByteArray);
-                char[] utf8Chars = new char[Encoding.Unicode.GetCharCount(utf8Bytes, 0, utf8Bytes.Length)];
-                Encoding.Unicode.GetChars(utf8Bytes, 0, utf8Bytes.Length, utf8Chars, 0);
+                byte[] utf16Bytes = Encoding.Convert(Encoding.UTF8, Encoding.Unicode, aByteArray);
+                char[] utf16Chars = new char[Encoding.Unicode.GetCharCount(utf16Bytes, 0, utf16Bytes.Length)];
+                Encoding.Unicode.GetChars(utf16Bytes, 0, utf16Bytes.Length, utf16Chars, 0);
 
-                string resultString = new string(utf8Chars);
+                string resultString = new string(utf16Chars);
 
                 // Labels are NUL-padded on the wire, so the text is cut at the first NUL; a label
                 // with none is returned whole.
@@ -45,7 +45,7 @@ namespace Bluetooth.Dralelin
                 byte[] RxReaderSN = new byte[4];
                 byte[] RxMasterModuleSN = new byte[4];
                 byte[] EmptySerialNumber = new byte[4] { 0x00, 0x00, 0x00, 0x00 };
-                byte[] EmptySerialNumber1 = new byte[4] { 0xFF, 0xFF, 0xFF, 0xFF };
+                byte[] InvalidSerialNumber = new byte[4] { 0xFF, 0xFF, 0xFF, 0xFF };
 
                 Array.Copy(aRxBytes, 0, RxReaderSN, 0, RxReaderSN.Length);
                 Array.Copy(aRxBytes, 4, RxMasterModuleSN, 0, RxMasterModuleSN.Length);
@@ -57,8 +57,8 @@ namespace Bluetooth.Dralelin
                 // written into aData even when this returns false.
                 if ((aData.MasterModuleSN.SequenceEqual(EmptySerialNumber)) ||
                    (aData.ReaderSN.SequenceEqual(EmptySerialNumber)) ||
-                   (aData.MasterModuleSN.SequenceEqual(EmptySerialNumber1)) ||
-                   (aData.ReaderSN.SequenceEqual(EmptySerialNumber1)))
+                   (aData.MasterModuleSN.SequenceEqual(InvalidSerialNumber)) ||
+                   (aData.ReaderSN.SequenceEqual(InvalidSerialNumber)))
                 {
                     return false;
                 }
@@ -88,12 +88,12 @@ namespace Bluetooth.Dralelin
             if (aRxBytes != null && aRxBytes.Length >= 12)
             {
                 byte[] EmptySerialNumber = new byte[4] { 0x00, 0x00, 0x00, 0x00 };
-                byte[] EmptySerialNumber1 = new byte[4] { 0xFF, 0xFF, 0xFF, 0xFF };
+                byte[] InvalidSerialNumber = new byte[4] { 0xFF, 0xFF, 0xFF, 0xFF };
 
                 Array.Copy(aRxBytes, 0, aData.ModuleSN, 0, aData.ModuleSN.Length);
 
                 if ((aData.ModuleSN.SequenceEqual(EmptySerialNumber)) ||
-                    (aData.ModuleSN.SequenceEqual(EmptySerialNumber1)))
+                    (aData.ModuleSN.SequenceEqual(InvalidSerialNumber)))
                 {
                     return false;
                 }

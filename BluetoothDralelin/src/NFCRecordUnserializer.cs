@@ -56,17 +56,17 @@ namespace Bluetooth.Dralelin
                         aCoapMasterKey = new byte[16];
 
                         // Split Segments
-                        var rCmdSiteId = "0x";
+                        var rCmdSegments = "0x";
                         // The payload is 56 hex characters: 8 for the site id (4 bytes), 32 for
                         // the master key (16 bytes), then 16 kept as text for the token. "0x" is
                         // prefixed because HexToBytes is given that form here.
-                        rCmdSiteId += pCommandToSend.Substring(0, 8);
-                        aSiteID = StringHelper.HexToBytes(rCmdSiteId);
+                        rCmdSegments += pCommandToSend.Substring(0, 8);
+                        aSiteID = StringHelper.HexToBytes(rCmdSegments);
 
                         // Coap Master Key
-                        rCmdSiteId = "0x";
-                        rCmdSiteId += pCommandToSend.Substring(8, 32);
-                        aCoapMasterKey = StringHelper.HexToBytes(rCmdSiteId);
+                        rCmdSegments = "0x";
+                        rCmdSegments += pCommandToSend.Substring(8, 32);
+                        aCoapMasterKey = StringHelper.HexToBytes(rCmdSegments);
 
                         // Get the credential token
                         aCredentialToken = pCommandToSend.Substring(40, 16);
