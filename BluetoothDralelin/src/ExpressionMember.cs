@@ -740,7 +740,7 @@ namespace Bluetooth.Dralelin
         #region C Struct serialiazation
 
         /// <summary>
-        /// Serialize a .Net structure to raw bytes using FixedLayout.Sequential. 
+        /// Serialize a .Net structure to raw bytes using LayoutKind.Sequential. 
         /// </summary>
         /// <param name="aStruct">The structure to serialize.</param>
         /// <returns>The bytes containing the serialized structure.</returns>
@@ -772,7 +772,7 @@ namespace Bluetooth.Dralelin
         }
 
         /// <summary>
-        /// Unserialize a raw buffer to a structure. The structure must have FixedLayout.Sequential, CharSet.Ansi, Pack=1.
+        /// Unserialize a raw buffer to a structure. The structure must have LayoutKind.Sequential, CharSet.Ansi, Pack=1.
         /// The structure size declared must be equal or greater than the data size received.
         /// </summary>
         /// <typeparam name="S">The type of structure to unserialize.</typeparam>
