@@ -1,5 +1,5 @@
 // Stands in for Xamarin.Essentials.AppInfo: the app's version as the phone reads it from
-// 002's Properties/AndroidManifest.xml (versionName "1.0", versionCode "1").
+// BluetoothDralelin.Droid/Properties/AndroidManifest.xml (versionName "1.0", versionCode "1").
 using System;
 
 namespace Xamarin.Essentials
