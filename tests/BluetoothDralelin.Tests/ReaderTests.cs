@@ -201,12 +201,15 @@ namespace BluetoothDralelin.Tests
             {
                 using (AppSession lApp = new AppSession(AppSession.SampleReaders))
                 {
+                    // one refusing reader: each reader that the code reaches first shows its own error page
+                    lApp.Run("away back");
                     lApp.TypeCode(lCode, Looking(5));
                     lApp.Until(s => s.Contains("(AuthenticationErrorPage)"), Looking());
                     string lScreen = lApp.Screen;
                     Assert.Contains("(AuthenticationErrorPage)", lScreen);
                     Assert.Contains(lMessage, lScreen);
-                    Assert.Contains("(MainPage)", lApp.Run("tap OK"));
+                    lApp.Run("tap OK");
+                    Assert.Contains("(MainPage)", lApp.Until(s => s.Contains("(MainPage)"), Looking()));
                     Assert.DoesNotContain(lSite, lApp.Run("wait 2"));
                 }
             }
